@@ -35,6 +35,8 @@ namespace Update
         public int MailWaiting;
         public bool Online;
         public bool IsAdmin;
+        // Admin panels need the six-digit code first (AdminGate); cleared there after a good code.
+        public bool AdminLocked;
 
         // VIP
         public int VipLevel;
@@ -115,6 +117,7 @@ namespace Update
             st.MailWaiting = I(root, "mailWaiting");
             st.Online = B(root, "online");
             st.IsAdmin = B(root, "isAdmin");
+            st.AdminLocked = B(root, "adminLocked");
 
             object chs;
             if (root.TryGetValue("characters", out chs))

@@ -290,4 +290,52 @@ namespace Update
                 g.FillEllipse(b, 14, 18, 10, 10);
         }
     }
+
+    /// <summary>The class codes the MU protocol sends as a byte.</summary>
+    internal static class MuClasses
+    {
+        static readonly string[][] Lines = new string[][]
+        {
+            new string[] { "Dark Wizard", "Soul Master", "Grand Master" },
+            new string[] { "Dark Knight", "Blade Knight", "Blade Master" },
+            new string[] { "Fairy Elf", "Muse Elf", "High Elf" },
+            new string[] { "Magic Gladiator", "", "Duel Master" },
+            new string[] { "Dark Lord", "", "Lord Emperor" },
+            new string[] { "Summoner", "Bloody Summoner", "Dimension Master" },
+            new string[] { "Rage Fighter", "", "Fist Master" }
+        };
+
+        public static string Name(int cls)
+        {
+            // Bits 5-7 pick the class line, bit 4 the second tier and bit 3 the third; for example
+            // 0x18 is line 0 with bit 3 set, giving "Grand Master".
+            int line = (cls >> 5) & 0x7, line2 = (cls >> 4) & 1, line3 = (cls >> 3) & 1;
+            // Three masked bits give 0 to 7, and 7 has no line, so it gets a generic "Class n"
+            // name.
+            if (line < 0 || line >= Lines.Length) return "Class " + cls;
+            string[] l = Lines[line];
+            // The highest set tier with a name wins; an empty second-tier name falls back to the
+            // base name.
+            string n = (line3 == 1 && l[2] != "") ? l[2] : ((line2 == 1 && l[1] != "") ? l[1] : l[0]);
+            return string.IsNullOrEmpty(n) ? ("Class " + cls) : n;
+        }
+
+        public static Color Colour(int cls)
+        {
+            // Uses the same bits 5-7 as Name, so a line's colour and name always agree; line 7
+            // gets the grey default.
+            int line = (cls >> 5) & 0x7;
+            switch (line)
+            {
+                case 0: return Color.FromArgb(63, 81, 181);   // wizard
+                case 1: return Color.FromArgb(198, 40, 40);   // knight
+                case 2: return Color.FromArgb(46, 125, 50);   // elf
+                case 3: return Color.FromArgb(106, 27, 154);  // mg
+                case 4: return Color.FromArgb(230, 126, 34);  // dl
+                case 5: return Color.FromArgb(0, 131, 143);   // summoner
+                case 6: return Color.FromArgb(141, 110, 99);  // rf
+                default: return Color.FromArgb(96, 96, 106);
+            }
+        }
+    }
 }

@@ -5,6 +5,8 @@
  * which also carries a Now string and a list of changed messages, and RxSig lets code compare
  * reaction sets regardless of their order. ChatPing is the light poll with unread totals and
  * per-thread DM summaries. The admin types mirror users, channels, roles and reports for editing.
+ * ChatState is the whole shell LoadChatAsync reads; ChatShopState and ChatAdminData hold the chat
+ * shop and the staff console with their video settings.
  */
 using System;
 using System.Collections.Generic;
@@ -179,5 +181,67 @@ namespace Update
         public long Id, ReportedMsgId;
         public string From = "", FromName = "", Body = "", At = "";
         public string ReportedAcc = "", ReportedName = "";
+    }
+
+    internal sealed class ChatAdminData
+    {
+        public bool CanRoles, CanShop;
+        // Video settings (keys enabled, maxSeconds, maxMB, keepHours, keepHoursRep, gapSeconds, perDay, diskGB).
+        public bool CanVideo;
+        public int VideoUsedMB;
+        public Dictionary<string, int> Video = new Dictionary<string, int>();
+        public List<ChatAdminUser> Users = new List<ChatAdminUser>();
+        public List<ChatAdminChannel> Channels = new List<ChatAdminChannel>();
+        public List<ChatAdminRole> Roles = new List<ChatAdminRole>();
+        public List<ChatReport> Reports = new List<ChatReport>();
+        public List<ChatShopItem> Shop = new List<ChatShopItem>();
+        public List<string> FrameFiles = new List<string>();
+    }
+
+    internal sealed class ChatShopItem
+    {
+        public int Id, Price, Days;
+        public string Kind = "", Name = "", Config = "", Currency = "";
+        public bool Active = true;
+    }
+
+    internal sealed class ChatShopOwned { public int DaysLeft; public bool Active; }
+
+    internal sealed class ChatShopState
+    {
+        public List<ChatShopItem> Items = new List<ChatShopItem>();
+        /// <summary>
+        /// Keyed by shop item Id.
+        /// </summary>
+        public Dictionary<int, ChatShopOwned> Owned = new Dictionary<int, ChatShopOwned>();
+        public Dictionary<string, int> Balances = new Dictionary<string, int>();
+        public int EquipFrame, EquipNameTag;
+        public bool Online;
+
+        /// <summary>
+        /// A missing currency reads as a balance of 0 rather than throwing.
+        /// </summary>
+        public int Bal(string c) { int v; return Balances.TryGetValue(c, out v) ? v : 0; }
+        /// <summary>
+        /// Returns null for an item the account does not own, so callers must check before reading
+        /// DaysLeft or Active.
+        /// </summary>
+        public ChatShopOwned Own(int id) { ChatShopOwned v; return Owned.TryGetValue(id, out v) ? v : null; }
+    }
+
+    internal sealed class ChatState
+    {
+        public ChatMe Me = new ChatMe();
+        public List<ChatRoleTag> Roles = new List<ChatRoleTag>();
+        public List<ChatChannel> Channels = new List<ChatChannel>();
+        public List<ChatMember> Members = new List<ChatMember>();
+        public List<ChatMember> Friends = new List<ChatMember>();
+        public List<ChatRequest> Requests = new List<ChatRequest>();
+        public List<string> Blocks = new List<string>();
+        public List<ChatDmThread> Dms = new List<ChatDmThread>();
+        public int MentionTotal;
+        // Video clips: LoadChatAsync copies the limits only when positive, so these are the defaults.
+        public bool VideoOn;
+        public int VideoMaxSeconds = 60, VideoMaxMB = 100;
     }
 }

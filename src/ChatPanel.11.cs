@@ -166,6 +166,106 @@ namespace Update
             return row;
         }
 
+        /// <summary>
+        /// Refills the left column: a strip of three tabs (channels, chats, friends), then the
+        /// list of the chosen tab (_leftTab). Friends lists pending requests first. The chats tab
+        /// blinks while a direct conversation is unread and another tab is shown.
+        /// </summary>
+        private void RebuildLeft()
+        {
+            if (_leftList.IsDisposed || _state == null) return;
+            int keep = -_leftList.AutoScrollPosition.Y;
+            _leftList.SuspendLayout();
+            ClearRows(_leftList);
+            int w = Math.Max(120, _leftList.ClientSize.Width - _leftList.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
+            int unread = _state.Dms.Count(DmUnread);
+
+            var tabs = new Panel { Size = new Size(w, 32), Margin = new Padding(0, 2, 0, 4), BackColor = Rail };
+            int tw = (w - 8) / 3;
+            string[] keys = { "channels", "chats", "friends" };
+            string[] names = { Tr("chat.channels"), Tr("chat.chats") + (unread > 0 ? " " + unread : ""), Tr("chat.friends") + (_state.Requests.Count > 0 ? " " + _state.Requests.Count : "") };
+            for (int i = 0; i < 3; i++)
+            {
+                string key = keys[i];
+                var b = new Button { Size = new Size(tw, 28), Location = new Point(i * (tw + 4), 2), Text = names[i], Font = Bold(8f), AutoEllipsis = true };
+                RoundFlat(b, _leftTab == key ? Accent : InputBg, 9);
+                b.ForeColor = _leftTab == key ? Color.White : Ink;
+                b.Click += delegate { Touch(); _leftTab = key; RebuildLeft(); };
+                tabs.Controls.Add(b);
+                if (key == "channels") _tabChannels = b; else if (key == "chats") _tabChats = b; else _tabFriends = b;
+            }
+            _leftList.Controls.Add(tabs);
+
+            if (_leftTab == "chats")
+            {
+                _leftList.Controls.Add(Section(Tr("chat.chats").ToUpperInvariant(), w, Faint));
+                foreach (ChatDmThread d in _state.Dms) _leftList.Controls.Add(DmRow(d, w));
+                if (_state.Dms.Count == 0) _leftList.Controls.Add(Section(Tr("chat.nochats"), w, Soft));
+            }
+            else if (_leftTab == "friends")
+            {
+                if (_state.Requests.Count > 0)
+                {
+                    _leftList.Controls.Add(Section(Tr("chat.requests").ToUpperInvariant() + " — " + _state.Requests.Count, w, Accent));
+                    foreach (ChatRequest r in _state.Requests) _leftList.Controls.Add(RequestRow(r, w));
+                }
+                _leftList.Controls.Add(Section(Tr("chat.friends").ToUpperInvariant() + " — " + _state.Friends.Count, w, Faint));
+                // Online friends first; the sort is stable, so the server's order stays within each part.
+                foreach (ChatMember m in _state.Friends.OrderBy(x => x.Status == 0 ? 1 : 0)) _leftList.Controls.Add(PersonRow(m, w, false));
+            }
+            else
+            {
+                _leftList.Controls.Add(Section(Tr("chat.channels").ToUpperInvariant(), w, Faint));
+                foreach (ChatChannel c in _state.Channels) _leftList.Controls.Add(ChannelRow(c, w));
+            }
+            _leftList.ResumeLayout();
+            try { _leftList.AutoScrollPosition = new Point(0, keep); } catch { }
+
+            if (unread > 0 && _leftTab != "chats") { if (!_blink.Enabled) _blink.Start(); }
+            else { _blink.Stop(); _blinkOn = false; }
+            PaintChatsTab();
+        }
+
+        /// <summary>
+        /// Empties a list whose rows are rebuilt (a state reload does it every ~10 s). The old rows
+        /// are disposed only after the current event returns, since a rebuild often runs inside a
+        /// click on one of them.
+        /// </summary>
+        private void ClearRows(Control list)
+        {
+            var old = new List<Control>();
+            foreach (Control c in list.Controls) old.Add(c);
+            list.Controls.Clear();
+            Action drop = delegate { foreach (Control c in old) c.Dispose(); };
+            try { if (IsHandleCreated) { BeginInvoke(drop); return; } } catch { }
+            drop();
+        }
+
+        /// <summary>
+        /// Styles the chats tab: the accent colour when it is the chosen tab or on the "on" half
+        /// of the unread blink, the plain tab colours otherwise.
+        /// </summary>
+        private void PaintChatsTab()
+        {
+            if (_tabChats == null || _tabChats.IsDisposed) return;
+            bool hot = _leftTab == "chats" || (_blink.Enabled && _blinkOn);
+            _tabChats.BackColor = hot ? Accent : InputBg;
+            _tabChats.ForeColor = hot ? Color.White : Ink;
+        }
+
+        /// <summary>
+        /// A thread is unread when its last message is not the user's and is newer than the last
+        /// one seen here, or while the server still counts unread messages in it (sent before this
+        /// session). The open conversation is never unread.
+        /// </summary>
+        private bool DmUnread(ChatDmThread d)
+        {
+            if (d == null || d.LastFromMe || (_scope == "dm" && _target == d.Account)) return false;
+            long seen;
+            _dmSeen.TryGetValue(d.Account, out seen);
+            return d.LastId > seen || d.Unread > 0;
+        }
+
         private void SelectChannel(ChatChannel c)
         {
             _scope = "channel"; _target = c.Id.ToString(); _targetTitle = c.Name;
@@ -183,7 +283,7 @@ namespace Update
             var thread = _state.Dms.FirstOrDefault(x => x.Account == acc);
             // Opening a thread marks its last id as both seen and notified. This clears the unread
             // dot and stops a repeat notice for the same message.
-            if (thread != null) { _dmSeen[acc] = thread.LastId; _dmNotified[acc] = thread.LastId; } // clear unread
+            if (thread != null) { _dmSeen[acc] = thread.LastId; _dmNotified[acc] = thread.LastId; thread.Unread = 0; } // clear unread
             _headTitle.Text = "@  " + name;
             _headTopic.Text = Fmt("chat.dmwith", name);
             _headTopic.Visible = true;
@@ -222,303 +322,6 @@ namespace Update
             MnacHide();
             _editingId = 0; _syncSince = ""; _lastId = 0; _shown.Clear(); _stick = true; _msgHost.Controls.Clear();
             LoadConversationNow();
-        }
-
-        private async void LoadConversationNow()
-        {
-            if (Api == null || _target == "") return;
-            try
-            {
-                var list = await Api.FetchChatAsync(_scope, _target, 0, IsActive(), ChannelVisibleNow());
-                if (list != null) AppendMessages(list);
-                var l2 = list as ChatMessageList;
-                // The server's Now stamp is kept only after the messages are appended. It becomes
-                // the point later incremental syncs start from; an empty stamp leaves the old
-                // value.
-                if (l2 != null && l2.Now != "") _syncSince = l2.Now;
-            }
-            catch { }
-        }
-
-        /// <summary>
-        /// Same reset as ResetConversation, but the open edit and the mention popup are left as
-        /// they are.
-        /// </summary>
-        private void RefreshConversation() { _syncSince = ""; _lastId = 0; _shown.Clear(); _msgHost.Controls.Clear(); LoadConversationNow(); }
-
-        /// <summary>
-        /// Looks only at messages currently shown. It reports a change in deleted or edited state,
-        /// body text (ordinal, null treated as empty) or reaction signature. Unknown ids and an
-        /// empty list give false.
-        /// </summary>
-        private bool ChangedSinceShown(List<ChatMessage> fresh)
-        {
-            if (fresh == null || fresh.Count == 0) return false;
-            // Reports nothing while editing, so a refresh cannot rebuild the row under the user's
-            // cursor.
-            if (_editingId != 0) return false; // never under an open edit box
-            var map = new Dictionary<long, ChatMessage>();
-            foreach (var m in _shown) map[m.Id] = m;
-            foreach (var f in fresh)
-            {
-                ChatMessage m; if (!map.TryGetValue(f.Id, out m)) continue;
-                if (m.Deleted != f.Deleted || m.Edited != f.Edited || !string.Equals(m.Body ?? "", f.Body ?? "", StringComparison.Ordinal)) return true;
-                if (m.RxSig() != f.RxSig()) return true;
-            }
-            return false;
-        }
-
-        /// <summary>
-        /// Appends only messages newer than the last one shown. Ids at or below _lastId are
-        /// skipped, so an overlapping or repeated fetch adds no duplicate rows. This relies on each
-        /// batch arriving in ascending id order.
-        /// </summary>
-        private void AppendMessages(List<ChatMessage> msgs)
-        {
-            if (msgs == null || msgs.Count == 0) return;
-            int added = 0;
-            // Layout is suspended so that adding and trimming many rows costs a single layout pass
-            // at ResumeLayout.
-            _msgHost.SuspendLayout();
-            foreach (var m in msgs)
-            {
-                if (m.Id <= _lastId) continue;
-                var prev = _shown.Count > 0 ? _shown[_shown.Count - 1] : null;
-                // A message joins the previous block only if it has the same sender, falls in the
-                // same minute, and neither message is deleted. A grouped row then drops its avatar
-                // and header.
-                bool groupWithPrev = prev != null && prev.From == m.From && !m.Deleted && !prev.Deleted && SameMinute(prev.At, m.At);
-                // _lastId advances before the row is built, so a later message in this same batch
-                // with a lower id is dropped.
-                _lastId = m.Id; _shown.Add(m);
-                _msgHost.Controls.Add(BuildMessageRow(m, groupWithPrev)); added++;
-            }
-            // keep memory bounded
-            while (_shown.Count > 300)
-            {
-                // Trimming always drops the oldest message first, until at most 300 remain. The
-                // translation and report entries for that id go with it so those maps stay bounded
-                // too.
-                long removedId = _shown[0].Id; _shown.RemoveAt(0);
-                _trans.Remove(removedId); _reported.Remove(removedId);
-                // The row is found by its Tag holding the message. Only the first match is removed
-                // and disposed, since each id has one row.
-                foreach (Control c in _msgHost.Controls)
-                {
-                    var p = c as Panel; if (p == null) continue;
-                    var pm = p.Tag as ChatMessage;
-                    if (pm != null && pm.Id == removedId) { _msgHost.Controls.Remove(p); p.Dispose(); break; }
-                }
-            }
-            _msgHost.ResumeLayout();
-            // Skips relayout and scrolling when every message was already shown. Trimming can only
-            // happen after an add, so nothing is lost here.
-            if (added == 0) return;
-            RelayoutMessagesCore();
-            // Scrolls down only while the view is stuck to the bottom, so reading older messages
-            // is not interrupted.
-            if (_stick) ScrollBottom();
-        }
-
-        private Panel BuildMessageRow(ChatMessage m, bool grouped)
-        {
-            // One column, two lines — the same shape as the player list: avatar, then
-            // name + time, then the message body.
-            var row = new Panel { BackColor = Bg, Margin = new Padding(0), Width = MsgWidth(), Tag = m };
-            row.MouseEnter += delegate { EnterRow(row); };
-            // Text normally starts at MineH. A frame reserving more than 44px pushes it right to
-            // 10 + ring + 6. For example, Reserve giving 50 makes textLeft max(MineH, 66).
-            int textLeft = MineH;
-            var shop = ShopStyle.Parse(this, m.Frame);
-            int ringW = shop.Ok ? shop.Reserve(38) : 0;
-            if (ringW > 44) textLeft = Math.Max(MineH, 10 + ringW + 6);
-            string myName = _state.Me.PublicName ?? "";
-            // The mention strip appears only for a non-empty own name and a non-deleted message.
-            // Names match case-insensitively.
-            if (myName != "" && !m.Deleted && m.Mentions != null
-                && m.Mentions.Any(x => string.Equals(x, myName, StringComparison.OrdinalIgnoreCase)))
-            {
-                var strip = new Panel { BackColor = Accent, Dock = DockStyle.Left, Width = 3, Tag = "mnstrip" };
-                // SendToBack makes the left-docked strip take the edge before other controls are
-                // laid out.
-                row.Controls.Add(strip); strip.SendToBack();
-            }
-            if (!grouped)
-            {
-                Control av;
-                if (shop.Ok) av = new FramedAvatar(this, 38, shop, m.AvatarKind, m.Avatar, m.FromName, -1)
-                    { Location = new Point(10, 4), Tag = "fav" };
-                else { var a = new AvatarBox(this) { Size = new Size(38, 38), Location = new Point(10, 6) }; a.Set(m.AvatarKind, m.Avatar, m.FromName); av = a; }
-                av.Click += delegate { OpenProfileFromMsg(m, row); };
-                row.Controls.Add(av);
-                var nameFont = Bold(10f);
-                var shopName = ShopStyle.Parse(this, m.Nametag);
-                Control nm;
-                if (shopName.Ok && shopName.Type == "text")
-                    nm = new NameFxLabel(this, shopName, m.FromName, nameFont, NameColor(m.Color, m.Owner, Ink), 0) { Location = new Point(textLeft, 6) };
-                else nm = new Label { AutoSize = true, Location = new Point(textLeft, 6), Font = nameFont,
-                    ForeColor = NameColor(m.Color, m.Owner, Ink), Text = m.FromName };
-                nm.Click += delegate { OpenProfileFromMsg(m, row); };
-                row.Controls.Add(nm);
-                // A NameFxLabel knows its own width. A plain label is measured with the same font
-                // so the role pill and time sit just after the name.
-                int px = textLeft + (nm is NameFxLabel ? nm.Width : TextRenderer.MeasureText(m.FromName, nameFont).Width) + 4;
-                if (!string.IsNullOrEmpty(m.Rank)) { var rp = RolePill(Rn(m.Rank), HexColor(m.RankColor, Soft)); rp.Location = new Point(px, 8); row.Controls.Add(rp); px += rp.Width + 6; }
-                var tm = new Label { AutoSize = true, Location = new Point(px, 9), Font = Reg(7.5f), ForeColor = Faint, Text = ShortTime(m.At) };
-                row.Controls.Add(tm);
-            }
-            int msgTop = grouped ? 2 : 26;
-            bool hasBody = m.Deleted || !string.IsNullOrEmpty(m.Body);
-            // A deleted message never gets an edit box, even if its id is the one being edited.
-            if (m.Id == _editingId && !m.Deleted)
-            {
-                var tb = new TextBox { Multiline = true, AcceptsReturn = true, WordWrap = true, ScrollBars = ScrollBars.Vertical,
-                    Location = new Point(textLeft, msgTop), Font = Reg(10.5f), Text = m.Body ?? "", Tag = "edit",
-                    BackColor = InputBg, ForeColor = Ink, BorderStyle = BorderStyle.FixedSingle, MaxLength = 8000 };
-                tb.KeyDown += delegate(object s, KeyEventArgs e)
-                {
-                    // Escape cancels and plain Enter saves. Shift+Enter falls through and inserts
-                    // a newline, since AcceptsReturn is on.
-                    if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; CancelInlineEdit(); }
-                    else if (e.KeyCode == Keys.Return && !e.Shift) { e.SuppressKeyPress = true; SaveInlineEdit(m, tb.Text); }
-                };
-                row.Controls.Add(tb);
-                row.Controls.Add(new Label { AutoSize = true, Tag = "edithint", Font = Reg(8f), ForeColor = Faint, BackColor = Bg,
-                    Text = Tr("chat.edit.hint"), Location = new Point(textLeft, msgTop) });
-            }
-            else if (hasBody)
-            {
-                var body = MakeBody(m, textLeft, msgTop);
-                row.Controls.Add(body);
-            }
-            // Only attachment type 1 is drawn as an image. Without an Api the thumbnail gets an
-            // empty url.
-            if (!m.Deleted && m.AttType == 1 && !string.IsNullOrEmpty(m.Att))
-            {
-                string imgUrl = Api != null ? Api.ChatImageUrl(m.Att) : "";
-                var thumb = new ImageThumb(this, imgUrl, m.AttW, m.AttH) { Tag = "img", Location = new Point(textLeft, msgTop) };
-                thumb.Click += delegate { ShowImageZoom(imgUrl, true, null); };
-                row.Controls.Add(thumb);
-            }
-            string trout;
-            if (!m.Deleted && _trans.TryGetValue(m.Id, out trout))
-                row.Controls.Add(MakeTrout(trout));
-            if (!m.Deleted && m.Reactions.Count > 0)
-                row.Controls.Add(BuildReactionRow(m));
-            // Anything inside the row belongs to that row's hover state, named or not.
-            foreach (Control c in row.Controls)
-                c.MouseEnter += delegate { EnterRow(row); };
-            return row;
-        }
-
-        private Label MakeTrout(string text)
-        {
-            return new Label { AutoSize = false, Tag = "trout", Font = Reg(10f),
-                ForeColor = Good, BackColor = Bg, Text = text, Location = new Point(MineH, 0) };
-        }
-
-        /// <summary>
-        /// Reactions the user already placed get no click handler, so only reactions not yet given
-        /// can be added from here.
-        /// </summary>
-        private Panel BuildReactionRow(ChatMessage m)
-        {
-            var rr = new Panel { Tag = "rx", BackColor = Bg };
-            var emojiFont = new Font("Segoe UI Emoji", 9f);
-            int px = 0;
-            foreach (var rg in m.Reactions)
-            {
-                string emoji = rg.E; bool mine = rg.Mine;
-                var btn = new Button { Text = emoji + "  " + rg.C, Height = 25, FlatStyle = FlatStyle.Flat,
-                    Font = emojiFont, ForeColor = Ink, BackColor = mine ? Hover : Card, Cursor = Cursors.Hand,
-                    TextAlign = ContentAlignment.MiddleCenter };
-                // Width is the measured text plus 18px of padding. Buttons are placed left to
-                // right with 5px gaps, and px ends as the total width.
-                btn.Width = TextRenderer.MeasureText(btn.Text, btn.Font).Width + 18;
-                btn.Location = new Point(px, 0);
-                btn.FlatAppearance.BorderSize = 1;
-                btn.FlatAppearance.BorderColor = mine ? Accent : Line;
-                if (!mine) btn.Click += delegate { ToggleReaction(m, emoji); };
-                rr.Controls.Add(btn);
-                px += btn.Width + 5;
-            }
-            // At least 1px wide so that an empty group still yields a valid size.
-            rr.Size = new Size(Math.Max(1, px), 25);
-            return rr;
-        }
-
-        private async void ToggleReaction(ChatMessage m, string emoji)
-        {
-            if (m == null || Api == null) return;
-            try
-            {
-                var list = await Api.ReactAsync(m.Id, emoji);
-                // A null result leaves the current reactions untouched.
-                if (list == null) return;
-                // The server's list replaces the local one in place, so any row holding this
-                // message sees it.
-                m.Reactions.Clear(); m.Reactions.AddRange(list);
-                RefreshReactionRow(m.Id);
-            }
-            catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); }
-            catch { Toast(Tr("chat.err.generic")); }
-        }
-
-        /// <summary>
-        /// Swaps only the reaction strip of the matching row instead of rebuilding the whole row. A
-        /// relayout always follows, even when no row matched.
-        /// </summary>
-        private void RefreshReactionRow(long id)
-        {
-            Panel row = null; ChatMessage msg = null;
-            foreach (Control c in _msgHost.Controls)
-            {
-                var p = c as Panel; var pm = p != null ? p.Tag as ChatMessage : null;
-                if (pm != null && pm.Id == id) { row = p; msg = pm; break; }
-            }
-            if (row != null)
-            {
-                Control old = null;
-                foreach (Control c in row.Controls) if (c is Panel && (string)c.Tag == "rx") old = c;
-                if (old != null) { row.Controls.Remove(old); old.Dispose(); }
-                // The strip is rebuilt only when reactions remain on a non-deleted message.
-                // Otherwise the row is left without one.
-                if (msg != null && !msg.Deleted && msg.Reactions.Count > 0) row.Controls.Add(BuildReactionRow(msg));
-            }
-            RelayoutMessagesCore();
-        }
-
-        private void ShowReactPicker(ChatMessage m, Control near)
-        {
-            HidePop();
-            // Sized for eight 30px buttons on a 34px pitch plus margins: 8 × 34 + 12 = 284px.
-            var pop = new Panel { Size = new Size(8 * 34 + 12, 44), BackColor = Card };
-            pop.Paint += delegate(object s, PaintEventArgs e)
-            {
-                Round(e.Graphics, new Rectangle(0, 0, pop.Width - 1, pop.Height - 1), 10, Card, Line);
-            };
-            int px = 6;
-            foreach (string e in ReactEmojis)
-            {
-                string em = e;
-                var b = new Button { Text = e, Size = new Size(30, 30), Location = new Point(px, 7),
-                    FlatStyle = FlatStyle.Flat, BackColor = Card, Font = new Font("Segoe UI Emoji", 12f), Cursor = Cursors.Hand };
-                b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = Hover;
-                b.Click += delegate { HidePop(); ToggleReaction(m, em); };
-                pop.Controls.Add(b);
-                px += 34;
-            }
-            // Without an anchor control, the picker is placed relative to the centre of this
-            // panel.
-            Point at = near != null ? near.PointToScreen(Point.Empty) : this.PointToScreen(new Point(Width / 2, Height / 2));
-            Point p2 = this.PointToClient(at);
-            // Clamped to stay 8px inside both sides of the panel.
-            int x = Math.Max(8, Math.Min(p2.X - 4, this.Width - pop.Width - 8));
-            // Opens above the anchor, but never closer than 8px to the top.
-            int y = Math.Max(8, p2.Y - pop.Height - 4);
-            pop.Location = new Point(x, y);
-            // The popup is remembered in _pop so the next HidePop can remove it.
-            _pop = pop; this.Controls.Add(pop); pop.BringToFront();
         }
     }
 }

@@ -219,6 +219,38 @@ namespace Update
             if (_vidBar != null) _vidBar.Visible = false;
         }
 
+        // Image file chooser; null when cancelled.
+        static string PickImage()
+        {
+            using (var d = new OpenFileDialog())
+            {
+                d.Filter = "Image|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp";
+                d.Multiselect = false;
+                return d.ShowDialog() == DialogResult.OK ? d.FileName : null;
+            }
+        }
+
+        /// <summary>
+        /// Uploads a picked picture as the user's own avatar, then makes it the avatar through the
+        /// profile setup form (kind 1 with the stored name). A server that already applied the
+        /// upload may refuse that second step; only the upload's failure is shown.
+        /// </summary>
+        async Task UploadAvatarMine()
+        {
+            string path = PickImage();
+            if (path == null) return;
+            Touch();
+            try
+            {
+                Toast("📷 …");
+                string name = await Api.ChatUploadAvatarAsync(path);
+                try { if (!string.IsNullOrEmpty(name)) await Api.ChatSetupAsync(_state.Me.PublicName, 1, name); } catch { }
+                LoadStateNow();
+            }
+            catch (LauncherApi.ApiException ax) { Toast(MapErr(ax.Code)); }
+            catch { Toast(Tr("chat.err.generic")); }
+        }
+
         static string PickVideo()
         {
             using (var d = new OpenFileDialog())

@@ -14,6 +14,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Linq;
 using System.Reflection;              // DoubleBuffered
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace Update
@@ -552,5 +553,217 @@ namespace Update
             old.Dispose();
             _shopList.ResumeLayout();
         }
+
+        // Moved from the piece ChatPanel.4.2.cs (out of the build): the shop preview, buy and
+        // equip, and the profile popover helpers.
+        // Full preview overlay — avatar + REAL name render with the chosen frame/name-tag, plus item name.
+        private void ShowShopPreview(ChatShopItem it) {
+            Touch();
+            // Only one preview overlay exists at a time. An earlier one is removed and disposed first.
+            if (_shopPrev != null) { Controls.Remove(_shopPrev); _shopPrev.Dispose(); _shopPrev = null; }
+            Panel pv = new Panel { Bounds = new Rectangle(0, 0, Width, Height), BackColor = Color.FromArgb(12, 14, 18) };
+            _shopPrev = pv; Controls.Add(pv); pv.BringToFront();
+            ShopStyle st = ShopStyle.Parse(this, it.Config);
+            ChatMe me = _state.Me;
+            Control host;
+            if (it.Kind == "frame") {
+                host = new FramedAvatar(this, 150, st, me.AvatarKind, me.Avatar, me.PublicName, -1);
+            } else {
+                string an = st.Anim;
+                // Animations in this list get the extra 34 passed to NameFxLabel. All others get 0.
+                bool fly = an == "ember" || an == "spark" || an == "snow" || an == "firefly" || an == "bubble" || an == "confetti" || an == "butterfly" || an == "stars" || an == "rain" || an == "petals" || an == "hearts" || an == "smoke" || an == "lightning" || an == "coins" || an == "orbit" || an == "matrix" || an == "fireworks";
+                host = new NameFxLabel(this, st, me.PublicName, Bold(30f), NameColor(me.Color, me.Owner, Ink), fly ? 34 : 0);
+            }
+            // The host is centred, then lifted 30 px so the name and hint below it still fit around
+            // the middle.
+            host.Location = new Point((Width - host.Width) / 2, (Height - host.Height) / 2 - 30);
+            pv.Controls.Add(host);
+            Label nm = new Label { Text = it.Name, ForeColor = Ink, Font = Bold(13f), AutoSize = true };
+            pv.Controls.Add(nm);
+            // Labels are positioned after being added so their auto-sized width and height are used
+            // for centring and stacking.
+            nm.Location = new Point((Width - nm.Width) / 2, host.Bottom + 24);
+            Label hint = new Label { Text = Tr("chat.shop.taptoclose"), ForeColor = Soft, Font = Reg(9f), AutoSize = true };
+            pv.Controls.Add(hint);
+            hint.Location = new Point((Width - hint.Width) / 2, nm.Bottom + 10);
+            // Any click on the overlay or its contents closes it. The null check keeps repeated clicks
+            // harmless.
+            EventHandler closePrev = (s, e) => { if (_shopPrev != null) { Controls.Remove(_shopPrev); _shopPrev.Dispose(); _shopPrev = null; } };
+            pv.Click += closePrev; host.Click += closePrev; nm.Click += closePrev; hint.Click += closePrev;
+        }
+
+        private async Task ShopBuy(int id) {
+            // This must be read before the await, because _shop is replaced by the response and the
+            // item's name and price are needed for the toast and error text.
+            ChatShopItem bought = ShopItemById(id);          // keep the name/price BEFORE the rebuilt shop replaces it
+            try {
+                // _shop is assigned only on success. On any exception the previous shop state stays.
+                _shop = await Api.ChatShopBuyAsync(id);
+                RefreshShopBal();                            // balance changed — refresh in place, no rebuild
+                RefreshShopCard(id);                         // this card now shows "Equip" — swap in place, no rebuild
+                if (bought != null) {
+                    string len = bought.Days > 0 ? LauncherText.T("chat.shop.ndays", new object[] { bought.Days }) : LauncherText.T("chat.shop.forever");
+                    Toast(LauncherText.T("chat.shop.bought", new object[] { bought.Name, bought.Price, CurName(bought.Currency), len }));
+                } else Toast("✓");
+                // Done after the in-place refreshes. These calls reload the state so the new look
+                // shows elsewhere.
+                ResetConversation();
+                LoadStateNow();
+            } catch (LauncherApi.ApiException ex) {
+                // "not_enough" gets a message naming the item's currency. If the item was unknown, a
+                // generic word is used instead.
+                if (ex.Code == "not_enough") Toast(LauncherText.T("chat.shop.notenough", new object[] { bought != null ? CurName(bought.Currency) : Tr("chat.shop.currencyword") }));
+                else Toast(ShopErr(ex.Code));
+            } catch { Toast(Tr("chat.err.generic")); }
+        }
+
+        private async Task ShopEquip(string kind, int id) {
+            // The previously equipped id is read before the call replaces _shop. An id of 0 means
+            // unequip, and 0 for prev means nothing was equipped.
+            int prev = kind == "frame" ? (_shop != null ? _shop.EquipFrame : 0) : (_shop != null ? _shop.EquipNameTag : 0);
+            try {
+                _shop = await Api.ChatShopEquipAsync(kind, id);
+                if (id > 0) RefreshShopCard(id);
+                // Two cards change on a swap: the new one now shows "Unequip" and the old one "Equip".
+                // When unequipping (id 0), only prev is refreshed.
+                if (prev > 0 && prev != id) RefreshShopCard(prev);   // refresh the previously-equipped card too
+                ResetConversation();
+                LoadStateNow();
+            } catch (LauncherApi.ApiException ex) { Toast(ShopErr(ex.Code)); }
+            catch { Toast(Tr("chat.err.generic")); }
+        }
+
+        private string ShopErr(string code) {
+            switch (code) { case "online": return Tr("chat.shop.logouttobuy"); case "not_enough": return Tr("chat.shop.notenoughcur"); case "owned": return Tr("chat.shop.alreadyowned"); case "not_owned": return Tr("chat.shop.notowned"); default: return Tr("chat.err.generic"); }
+        }
+
+#region Profile popover (own profile + edits)
+
+        private async Task SetPresence(int presence) {
+            try {
+                await Api.ChatProfileActionAsync("action=setpresence&presence=" + presence);
+                // The local copy is updated only after the server accepts the change.
+                _state.Me.Presence = presence;
+                LoadStateNow();
+            } catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); }
+            catch { Toast(Tr("chat.err.generic")); }
+        }
+
+        private void EditAbout() {
+            Panel card = ModalCard(360, 220, Tr("chat.pf.about"));
+            RoundBox wrap = new RoundBox(InputBg, 8) { Size = new Size(328, 96), Location = new Point(16, 46) };
+            // MaxLength caps the text at 300 characters.
+            TextBox tb = new TextBox { BorderStyle = BorderStyle.None, BackColor = InputBg, ForeColor = Ink, Font = Reg(10f), Multiline = true, ScrollBars = ScrollBars.Vertical, Text = _state.Me.About ?? "", Location = new Point(10, 8), Size = new Size(308, 80), MaxLength = 300 };
+            wrap.Controls.Add(tb);
+            Button save = new Button { Text = Tr("chat.save"), Size = new Size(150, 34), Location = new Point(16, 158) };
+            Button cancel = new Button { Text = Tr("chat.cancel"), Size = new Size(150, 34), Location = new Point(194, 158) };
+            RoundFlat(save, Accent, 8); save.ForeColor = Color.White;
+            RoundFlat(cancel, InputBg, 8); cancel.ForeColor = Ink;
+            save.Click += async (s, e) => {
+                // The raw text is sent percent-escaped, while the local copy is trimmed.
+                try { await Api.ChatProfileActionAsync("action=setabout&about=" + Uri.EscapeDataString(tb.Text)); _state.Me.About = tb.Text.Trim(); HidePop(); LoadStateNow(); }
+                catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); }
+                catch { Toast(Tr("chat.err.generic")); }
+            };
+            cancel.Click += (s, e) => HidePop();
+            card.Controls.AddRange(new Control[] { wrap, save, cancel });
+            AddCloseX(card);
+            _pop = card; Controls.Add(card); card.BringToFront();
+            tb.Focus();
+        }
+
+        // Full-width flat action row; grows to fit its (wrapped) text — used by every popover menu so
+        // long action descriptions show in full (nothing is cut off). Returns the next free Y.
+        private int Btn(Panel host, int y, string text, Color bg, bool primary, Action onClick) {
+            int bw = host.Width - 24;
+            Size sz = TextRenderer.MeasureText(text, Reg(9.5f), new Size(bw - 16, 0), TextFormatFlags.WordBreak);
+            // The height grows with wrapped text but never drops below 32. For example, a measured
+            // height of 40 gives 52. Text is measured 16 px narrower than the button to allow for the
+            // padding.
+            int bh = Math.Max(32, sz.Height + 12);
+            Button b = new Button { Text = text, Size = new Size(bw, bh), Location = new Point(12, y), FlatStyle = FlatStyle.Flat, BackColor = bg,
+                ForeColor = primary ? Color.White : Ink, Font = Reg(9.5f), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(10, 2, 6, 2), Cursor = Cursors.Hand, AutoEllipsis = false };
+            b.FlatAppearance.BorderSize = 0;
+            b.FlatAppearance.MouseOverBackColor = primary ? ControlPaint.Light(Accent) : Hover;
+            // Exceptions from the action are swallowed so a failing menu item doesn't crash the click
+            // handler.
+            b.Click += (s, e) => { try { onClick(); } catch {} };
+            host.Controls.Add(b);
+            // A 4 px gap is left before the next row.
+            return y + bh + 4;
+        }
+        private Panel Divider(int y, int w) { return new Panel { BackColor = Line, Size = new Size(w, 1), Location = new Point(12, y) }; }
+
+        /// <summary>
+        /// This is safe to call when no popover is open.
+        /// </summary>
+        private void HidePop() { if (_pop != null) { Controls.Remove(_pop); _pop.Dispose(); _pop = null; } }
+
+        /// <summary>
+        /// Closes every overlay the chat body may hold: the popover, the shop preview and the shop,
+        /// the @-mention list and the row action bar. The admin view has its own CloseAdmin.
+        /// </summary>
+        private void HideOverlays()
+        {
+            HidePop();
+            if (_shopPrev != null) { Controls.Remove(_shopPrev); _shopPrev.Dispose(); _shopPrev = null; }
+            CloseShop();
+            MnacHide();
+            HideRowActions();
+        }
+
+        private void AddCloseX(Panel p) {
+            Button rb = new Button { Text = "✕", Size = new Size(26, 24), Location = new Point(p.Width - 30, 6), FlatStyle = FlatStyle.Flat, BackColor = Card, ForeColor = Soft, Font = Reg(9f), Cursor = Cursors.Hand };
+            rb.FlatAppearance.BorderSize = 0; rb.FlatAppearance.MouseOverBackColor = Accent;
+            rb.Click += (s, e) => HidePop();
+            p.Controls.Add(rb); rb.BringToFront();
+        }
+
+        // Popover opens to the LEFT of its anchor (toward the middle) and stays fully on-screen.
+        private void PlacePopup(Panel p, Control near) {
+            Point pt;
+            // The anchor point is the anchor's top-right corner in this panel's coordinates. If that
+            // can't be computed, the popup goes near the top-right below the header.
+            try { pt = PointToClient(near.PointToScreen(new Point(near.Width, 0))); } catch { pt = new Point(Width - p.Width - 20, HeadH + 8); }
+            // The popup is clamped to an 8 px margin on each side. Min is applied last, so if the
+            // popup is wider than the panel, the right edge wins.
+            pt.X = Math.Min(Math.Max(8, pt.X), Width - p.Width - 8);
+            pt.Y = Math.Min(Math.Max(8, pt.Y), Height - p.Height - 8);
+            p.Location = pt;
+            AddCloseX(p); _pop = p; Controls.Add(p); p.BringToFront();
+        }
+
+        private void ShowRename() {
+            ChatRenameInfo ri = _state.Me.Rename;
+            // The hint priority is locked, then cooldown, then last rename (one or fewer left), then
+            // remaining free renames.
+            string hint = ri.Locked ? Tr("chat.rn.locked") : ri.Cooldown ? Fmt("chat.rn.cooldown", (object)ri.NextInDays) : (ri.RenamesLeft <= 1 ? Tr("chat.rn.last") : Fmt("chat.rn.free", (object)ri.RenamesLeft));
+            Panel card = ModalCard(340, 200, Tr("chat.rn.title"));
+            Label hl = new Label { Text = hint, ForeColor = ri.Cooldown || ri.Locked ? Afk : Soft, Font = Reg(8.5f), AutoSize = false, Size = new Size(308, 42), Location = new Point(16, 46) };
+            RoundBox wrap = new RoundBox(InputBg, 8) { Size = new Size(308, 34), Location = new Point(16, 96) };
+            TextBox tb = new TextBox { BorderStyle = BorderStyle.None, BackColor = InputBg, ForeColor = Ink, Font = Reg(11f), Text = _state.Me.PublicName, Location = new Point(10, 8), Width = 288 };
+            wrap.Controls.Add(tb);
+            Button save = new Button { Text = Tr("chat.save"), Size = new Size(140, 34), Location = new Point(16, 144) };
+            Button cancel = new Button { Text = Tr("chat.cancel"), Size = new Size(140, 34), Location = new Point(184, 144) };
+            RoundFlat(save, Accent, 8); save.ForeColor = Color.White;
+            RoundFlat(cancel, InputBg, 8); cancel.ForeColor = Ink;
+            // When locked or on cooldown, the save button is disabled, though the hint still explains
+            // why.
+            save.Enabled = !ri.Locked && !ri.Cooldown;
+            save.Click += async (s, e) => {
+                // A name that is blank after trimming is ignored without calling the server.
+                string nv = tb.Text.Trim(); if (nv.Length == 0) return;
+                // Only the rename info returned by the server is stored locally. The visible name
+                // comes from LoadStateNow.
+                try { ChatMe mN = _state.Me; ChatRenameInfo rN = await Api.ChatRenameAsync(nv); mN.Rename = rN; HidePop(); LoadStateNow(); }   // server already renamed
+                catch (LauncherApi.ApiException ex) { hl.ForeColor = Accent; hl.Text = MapErr(ex.Code); }
+            };
+            cancel.Click += (s, e) => HidePop();
+            card.Controls.AddRange(new Control[] { hl, wrap, save, cancel });
+            AddCloseX(card);
+            _pop = card; Controls.Add(card); card.BringToFront();
+            tb.Focus();
+        }
+#endregion
     }
 }

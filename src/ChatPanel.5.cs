@@ -82,6 +82,60 @@ namespace Update
         }
 
         /// <summary>
+        /// A name's colour: the member's own colour when it parses, else the owner colour for the
+        /// owner, else fallback.
+        /// </summary>
+        private Color NameColor(string color, bool owner, Color fallback)
+        {
+            if (!string.IsNullOrEmpty(color)) return HexColor(color, owner ? Gm : fallback);
+            return owner ? Gm : fallback;
+        }
+
+        /// <summary>
+        /// The role with the highest Position (the first one on a tie), or null for a null or empty
+        /// list. Callers decide what a role at position 0 lends.
+        /// </summary>
+        private static ChatRoleTag TopRole(List<ChatRoleTag> roles)
+        {
+            ChatRoleTag top = null;
+            if (roles == null) return null;
+            foreach (ChatRoleTag r in roles) if (r != null && (top == null || r.Position > top.Position)) top = r;
+            return top;
+        }
+
+        /// <summary>
+        /// Member status as the dots paint it: 1 online, 2 away, 3 do not disturb, anything else
+        /// offline.
+        /// </summary>
+        private static string StatusText(int status)
+        {
+            switch (status)
+            {
+                case 1: return Tr("chat.st.online");
+                case 2: return Tr("chat.st.away");
+                case 3: return Tr("chat.st.dnd");
+                default: return Tr("chat.st.offline");
+            }
+        }
+        private static Color StatusColor(int status) { return status == 1 ? Good : status == 2 ? Afk : status == 3 ? Accent : Faint; }
+
+        /// <summary>
+        /// Short "how long ago" for a server timestamp: now, minutes, hours, then the date as
+        /// ShortDate writes it. Text that does not parse comes back as it is (null as "").
+        /// </summary>
+        internal static string WhenText(string at)
+        {
+            DateTime d;
+            if (string.IsNullOrEmpty(at) || !DateTime.TryParse(at, out d)) return at ?? "";
+            TimeSpan ago = DateTime.Now - d;
+            // A stamp slightly in the future (clocks apart) also reads as now.
+            if (ago.TotalMinutes < 1) return Tr("chat.when.now");
+            if (ago.TotalHours < 1) return Tr("chat.when.min", (int)ago.TotalMinutes);
+            if (ago.TotalDays < 1) return Tr("chat.when.hours", (int)ago.TotalHours);
+            return d.ToString("dd.MM HH:mm");
+        }
+
+        /// <summary>
         /// Turns a server error code into localized text. Several codes share one message, and any
         /// unknown or null code falls through to the generic message.
         /// </summary>

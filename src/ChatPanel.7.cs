@@ -232,6 +232,17 @@ namespace Update
         static Font Black(float s) { return new Font("Segoe UI Black", s, FontStyle.Bold); }
         static Font Italic(float s) { return new Font("Segoe UI", s, FontStyle.Italic); }
         static Font Tiny() { return new Font("Segoe UI", 8f, FontStyle.Bold); }
+        /// <summary>
+        /// "RRGGBB" with or without a leading "#" as a colour; null, empty, partial or non-hex text
+        /// gives fallback. Never throws, since the role editor calls it on every keystroke.
+        /// </summary>
+        static Color HexColor(string hex, Color fallback)
+        {
+            string v = (hex ?? "").Trim().TrimStart('#');
+            int rgb;
+            if (v.Length != 6 || !int.TryParse(v, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out rgb)) return fallback;
+            return Color.FromArgb((rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255);
+        }
 
         void IconBtn(Button b, string glyph)
         {
@@ -511,7 +522,7 @@ namespace Update
         sealed partial class FramedAvatar : Control
         {
             readonly ChatPanel _p; readonly int _base; readonly ShopStyle _st; readonly int _kind, _status; readonly string _val, _name;
-            public FramedAvatar(ChatPanel p, int baseSize, ShopStyle st, int kind, string val, string name, int status)
+            public FramedAvatar(ChatPanel p, int baseSize, ShopStyle st, int kind, string val, string name, int status = -1)
             {
                 _p = p; _base = baseSize; _st = st; _kind = kind; _val = val; _name = name; _status = status;
                 DoubleBuffered = true; Cursor = Cursors.Hand;
@@ -531,6 +542,43 @@ namespace Update
         static readonly Dictionary<Image, Image> _fadedIcons = new Dictionary<Image, Image>();
 
         // ======================  MEMBERS PANEL  ======================
+
+        /// <summary>
+        /// Refills the member column from _state.Members: online members first, grouped under
+        /// their highest hoisted role (higher positions first) or under "online", then the offline
+        /// ones. A click on a row opens the profile. The scroll position is kept.
+        /// </summary>
+        void RebuildMembers()
+        {
+            if (_memList.IsDisposed || _state == null) return;
+            int keep = -_memList.AutoScrollPosition.Y;
+            _memList.SuspendLayout();
+            ClearRows(_memList);
+            int w = Math.Max(120, _memList.ClientSize.Width - _memList.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
+            var groups = new List<KeyValuePair<ChatRoleTag, List<ChatMember>>>();
+            var online = new List<ChatMember>();
+            var offline = new List<ChatMember>();
+            foreach (ChatMember m in _state.Members)
+            {
+                if (m.Status == 0) { offline.Add(m); continue; }
+                ChatRoleTag hoist = TopRole(m.Roles.Where(r => r.Hoist).ToList());
+                if (hoist == null) { online.Add(m); continue; }
+                var g = groups.FirstOrDefault(x => x.Key.Id == hoist.Id);
+                if (g.Key == null) { g = new KeyValuePair<ChatRoleTag, List<ChatMember>>(hoist, new List<ChatMember>()); groups.Add(g); }
+                g.Value.Add(m);
+            }
+            foreach (var g in groups.OrderByDescending(x => x.Key.Position))
+            {
+                _memList.Controls.Add(Section(Rn(g.Key.Name).ToUpperInvariant() + " — " + g.Value.Count, w, g.Key.Position > 0 ? HexColor(g.Key.Color, Faint) : Faint));
+                foreach (ChatMember m in g.Value) _memList.Controls.Add(PersonRow(m, w, true));
+            }
+            if (online.Count > 0) _memList.Controls.Add(Section(Tr("chat.st.online").ToUpperInvariant() + " — " + online.Count, w, Faint));
+            foreach (ChatMember m in online) _memList.Controls.Add(PersonRow(m, w, true));
+            if (offline.Count > 0) _memList.Controls.Add(Section(Tr("chat.st.offline").ToUpperInvariant() + " — " + offline.Count, w, Faint));
+            foreach (ChatMember m in offline) _memList.Controls.Add(PersonRow(m, w, true));
+            _memList.ResumeLayout();
+            try { _memList.AutoScrollPosition = new Point(0, keep); } catch { }
+        }
 
         sealed class HoverRowPanel : Panel
         {
@@ -575,5 +623,140 @@ namespace Update
         // ======================  AVATAR CACHE (remote URL -> Image)  ======================
         static readonly Dictionary<string, Image> _avCache = new Dictionary<string, Image>(StringComparer.OrdinalIgnoreCase);
         static readonly object _avLock = new object();
+        // Under _avLock too: downloads in flight, and when a download last failed (retried after a minute).
+        static readonly HashSet<string> _avBusy = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, DateTime> _avFailed = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+        // UI thread only: round copies per (source image, size), and letter avatars per (name, size).
+        static readonly Dictionary<Tuple<Image, int>, Image> _clipCache = new Dictionary<Tuple<Image, int>, Image>();
+        static readonly Dictionary<string, Image> _letterAv = new Dictionary<string, Image>();
+
+        /// <summary>
+        /// Never blocks: gives the cached image, or null while it loads. A miss starts one
+        /// background download; when it lands, the panel repaints, so paint code simply asks
+        /// again. Pictures larger than 1024 px are scaled down for the cache.
+        /// </summary>
+        Image CachedRemote(string url)
+        {
+            if (string.IsNullOrEmpty(url)) return null;
+            lock (_avLock)
+            {
+                Image have;
+                if (_avCache.TryGetValue(url, out have)) return have;
+                DateTime failedAt;
+                if (_avBusy.Contains(url) || (_avFailed.TryGetValue(url, out failedAt) && (DateTime.Now - failedAt).TotalSeconds < 60)) return null;
+                _avBusy.Add(url);
+            }
+            Task.Run(() =>
+            {
+                Image got = null;
+                try
+                {
+                    byte[] b = DownloadBytes(url);
+                    if (b != null && b.Length > 0)
+                        using (var ms = new MemoryStream(b))
+                        using (Image raw = Image.FromStream(ms))
+                        {
+                            int big = Math.Max(raw.Width, raw.Height);
+                            double k = big > 1024 ? 1024.0 / big : 1.0;
+                            got = new Bitmap(raw, Math.Max(1, (int)(raw.Width * k)), Math.Max(1, (int)(raw.Height * k)));
+                        }
+                }
+                catch { got = null; }
+                lock (_avLock)
+                {
+                    _avBusy.Remove(url);
+                    if (got != null) { _avCache[url] = got; _avFailed.Remove(url); }
+                    else _avFailed[url] = DateTime.Now;
+                }
+                if (got != null) try { if (IsHandleCreated && !IsDisposed) BeginInvoke((Action)(() => Invalidate(true))); } catch { }
+            });
+            return null;
+        }
+
+        /// <summary>
+        /// A size×size round avatar: the uploaded picture (kind 1), a built-in one from the
+        /// launcher's avatars folder (kind 2), else, and while a picture loads, the initial of the
+        /// name on a HashColor disc. Results are cached; callers draw them and never dispose them.
+        /// </summary>
+        Image AvatarImage(int kind, string val, string name, int size)
+        {
+            size = Math.Max(8, size);
+            Image src = null;
+            if (kind == 1 && !string.IsNullOrEmpty(val) && Api != null) src = CachedRemote(Api.AvatarUrl(1, val));
+            else if (kind == 2 && !string.IsNullOrEmpty(val)) src = LocalAvatar(val);
+            if (src != null) return CircleClip(src, size);
+            string nm = string.IsNullOrEmpty(name) ? (val ?? "") : name;
+            string key = nm + "|" + size;
+            Image img;
+            if (_letterAv.TryGetValue(key, out img)) return img;
+            string letter = nm.Trim().Length == 0 ? "?" : nm.Trim().Substring(0, char.IsSurrogate(nm.Trim()[0]) && nm.Trim().Length > 1 ? 2 : 1).ToUpperInvariant();
+            var bmp = new Bitmap(size, size);
+            using (Graphics g = Graphics.FromImage(bmp))
+            using (var disc = new SolidBrush(HashColor(nm)))
+            using (var f = new Font("Segoe UI", Math.Max(6f, size * 0.42f), FontStyle.Bold, GraphicsUnit.Pixel))
+            using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                g.FillEllipse(disc, 0, 0, size - 1, size - 1);
+                g.DrawString(letter, f, Brushes.White, new RectangleF(0, 0, size, size), sf);
+            }
+            _letterAv[key] = bmp;
+            return bmp;
+        }
+
+        // Built-in avatar `val` from the avatars folder next to the launcher (.png assumed when no
+        // extension is given); null when absent. Only the file name is used, never a path.
+        Image LocalAvatar(string val)
+        {
+            string key = "local:" + val;
+            lock (_avLock)
+            {
+                Image have;
+                if (_avCache.TryGetValue(key, out have)) return have;
+            }
+            Image img = null;
+            try
+            {
+                string file = System.IO.Path.GetFileName(val);
+                if (!System.IO.Path.HasExtension(file)) file += ".png";
+                string p = System.IO.Path.Combine(System.IO.Path.Combine(Application.StartupPath, "avatars"), file);
+                if (File.Exists(p)) using (Image raw = Image.FromFile(p)) img = new Bitmap(raw);
+            }
+            catch { img = null; }
+            lock (_avLock) _avCache[key] = img;
+            return img;
+        }
+
+        /// <summary>
+        /// The middle square of src scaled to size×size inside a smooth circle (transparent
+        /// corners). Cached per source image and size, since paint code calls it on every frame.
+        /// </summary>
+        Image CircleClip(Image src, int size)
+        {
+            if (src == null) return null;
+            size = Math.Max(1, size);
+            var key = Tuple.Create(src, size);
+            Image have;
+            if (_clipCache.TryGetValue(key, out have)) return have;
+            var b = new Bitmap(size, size);
+            int s = Math.Max(1, Math.Min(src.Width, src.Height));
+            using (var sq = new Bitmap(size, size))
+            {
+                using (Graphics g0 = Graphics.FromImage(sq))
+                {
+                    g0.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                    g0.DrawImage(src, new Rectangle(0, 0, size, size), new Rectangle((src.Width - s) / 2, (src.Height - s) / 2, s, s), GraphicsUnit.Pixel);
+                }
+                using (Graphics g = Graphics.FromImage(b))
+                using (var tb = new TextureBrush(sq))
+                {
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    g.FillEllipse(tb, 0, 0, size - 1, size - 1);
+                }
+            }
+            _clipCache[key] = b;
+            return b;
+        }
     }
 }

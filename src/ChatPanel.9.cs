@@ -244,7 +244,7 @@ namespace Update
             /// Clearing _direct here means a later Set always switches back to the generated
             /// avatar, even after SetImage.
             /// </summary>
-            public void Set(int kind, string val, string name, int status) { _direct = null; _kind = kind; _val = val; _name = name; _status = status; Invalidate(); }
+            public void Set(int kind, string val, string name, int status = -1) { _direct = null; _kind = kind; _val = val; _name = name; _status = status; Invalidate(); }
             public void SetImage(Image img) { _direct = img; Invalidate(); }
             protected override void OnPaint(PaintEventArgs e)
             {

@@ -107,6 +107,11 @@ namespace Update
         /// </summary>
         private string _webPendingDm;
         /// <summary>
+        /// The built-in chat's counterpart: a DM asked for by OpenDm before the first state has
+        /// loaded; ApplyState opens it.
+        /// </summary>
+        private string _pendingDm;
+        /// <summary>
         /// Server time returned by the previous incremental poll, sent back so the server can
         /// report edits since then; it starts empty, and the full fetch passes null instead.
         /// </summary>
@@ -331,7 +336,10 @@ namespace Update
                 if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "oldchat.txt"))) return false;
             }
             catch { }
-            try { CreateWeb(); _webOk = true; }
+            // _webOk is set first: when the browser setup fails at once (no WebView2 runtime, whose
+            // CreateAsync hands back an already failed task), InitWeb's WebFailed runs inside
+            // CreateWeb and must find the browser on, or it would leave the dead one showing.
+            try { _webOk = true; CreateWeb(); }
             catch { _webOk = false; RemoveWeb(); }
             return _webOk;
         }
@@ -555,6 +563,46 @@ namespace Update
         }
 
         /// <summary>
+        /// Opens the direct conversation with an account (the card's unread-DM badge asks for
+        /// it). Call after Activate(true). The web chat opens it in the page; the built-in chat
+        /// opens it at once, or after its first state load when none has arrived yet.
+        /// </summary>
+        public void OpenDm(string acc)
+        {
+            if (string.IsNullOrEmpty(acc)) return;
+            if (_webOk) { WebOpenDm(acc); return; }
+            if (_state.Me.Account == "") { _pendingDm = acc; return; }
+            ChatDmThread t = _state.Dms.Find(x => string.Equals(x.Account, acc, StringComparison.OrdinalIgnoreCase));
+            ChatMember m = _state.Friends.Find(x => x.Account == acc) ?? _state.Members.Find(x => x.Account == acc);
+            _leftTab = "chats";
+            SelectDm(t != null ? t.Account : acc, t != null ? t.Name : m != null ? m.Name : acc);
+        }
+
+        /// <summary>
+        /// Takes a loaded chat state into the panel: the user's own bar, the admin button, DM
+        /// notices, then the lists. With no conversation open (or the open channel gone) the first
+        /// channel is selected, which rebuilds the lists itself. An empty state, which
+        /// LoadChatAsync answers on any bad reply, is ignored so a passing error never wipes the
+        /// lists.
+        /// </summary>
+        private void ApplyState(ChatState st)
+        {
+            if (st == null || (st.Me.Account == "" && st.Channels.Count == 0)) return;
+            _state = st;
+            _mine.Set(st.Me);
+            _admin.Visible = st.Me.CanAdmin;
+            // The first state only records every thread as seen (no notices); that must happen
+            // before the lists ask DmUnread.
+            if (!_dmInit) HandleDmNotifications();
+            if (_scope == "channel" && _target != "" && !st.Channels.Exists(c => c.Id.ToString() == _target)) _target = "";
+            if (_pendingDm != null) { string acc = _pendingDm; _pendingDm = null; OpenDm(acc); }
+            else if (_target == "" && st.Channels.Count > 0) SelectChannel(st.Channels[0]);
+            else { RebuildLeft(); RebuildMembers(); UpdateInputBar(); }
+            // Last, so UpdateInputBar above does not hide the notice's toast.
+            HandleDmNotifications();
+        }
+
+        /// <summary>
         /// The timer keeps firing while a tick awaits, so _busy makes later ticks return at once;
         /// the finally block clears it on every path, including the early return after a
         /// conversation switch.
@@ -623,6 +671,14 @@ namespace Update
         }
 
         /// <summary>
+        /// The DM notification sound. ChatSound uses WPF's MediaPlayer, which may be missing
+        /// (Mono): kept in its own method so that failure, even while loading the type, surfaces at
+        /// this call, where the caller catches it, and never stops the chat.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void PlayDmSound() { ChatSound.Play(); }
+
+        /// <summary>
         /// On the first call, every thread's current last id is recorded as seen and notified, so
         /// existing threads do not toast at start-up. Later, a thread being viewed is marked as
         /// read, and other threads toast when their last message is not from the user and is newer
@@ -648,6 +704,7 @@ namespace Update
                         // body leaves just the name.
                         string bodyP = string.IsNullOrEmpty(t.LastBody) ? "" : ": " + (t.LastBody.Length > 40 ? t.LastBody.Substring(0, 40) + "…" : t.LastBody);
                         Toast("💬 " + t.Name + bodyP);
+                        try { PlayDmSound(); } catch { }
                     }
                 }
             }

@@ -813,120 +813,88 @@ namespace Update
             RelayoutMessagesCore();
         }
 
-        /// <summary>Message body; URLs and @mentions become links, a deleted
-        /// message shows a faint italic tombstone.</summary>
-        private Label MakeBody(ChatMessage m, int x, int y)
-        {
-            // A deleted message shows a localized tombstone. An edited one gets the localized
-            // marker appended, and that marker text is scanned for links too.
-            string text = m.Deleted ? "🚫 " + Tr("chat.deleted") : m.Body;
-            if (!m.Deleted && m.Edited) text = text + "  " + Tr("chat.edited");
-            // taken marks characters already claimed by a link; URLs claim first, so a mention
-            // inside a URL is not linked. Math.Max keeps the array non-empty when the text is
-            // empty.
-            bool[] taken = new bool[Math.Max(1, text.Length)];
-            var urls = new List<int[]>();
-            if (!m.Deleted)
-            {
-                foreach (Match um in UrlRx.Matches(text))
-                {
-                    // Trailing . , ) ] } ! ? are trimmed from each URL match. Example: a match
-                    // ending in "page)." links only up to "page". A match made only of those
-                    // characters is skipped.
-                    int len = um.Value.TrimEnd('.', ',', ')', ']', '}', '!', '?').Length;
-                    if (len <= 0) continue;
-                    urls.Add(new[] { um.Index, len });
-                    for (int i = um.Index; i < um.Index + len && i < taken.Length; i++) taken[i] = true;
-                }
+        // Build a mention-aware body label for a message. The mentioned word
+        // itself is linked (WhatsApp-style "link on the message"): click opens
+        // that user's profile. URLs render as links too; otherwise a plain
+        // label.
+        Label MakeBody(ChatMessage m, int x, int y) {
+            string body = m.Deleted ? ("🚫 " + Tr("chat.deleted")) : m.Body;
+            // WhatsApp-style "Edited" mark (also inside the in-place editor).
+            if (!m.Deleted && m.Edited) body += "  " + Tr("chat.edited");
+            // One flag per character records which spans are already linked. The length is at
+            // least 1 so an empty body still gets an array.
+            bool[] taken = new bool[Math.Max(1, body.Length)];
+            List<int[]> urlRanges = new List<int[]>();
+            // URLs are claimed before mentions, so an "@name" inside a URL never becomes a second
+            // link.
+            if (!m.Deleted) foreach (System.Text.RegularExpressions.Match mu in UrlRx.Matches(body)) {
+                // Trailing punctuation is left out of the link. For "see x.com)." the link covers
+                // "x.com" only.
+                int start = mu.Index, end = mu.Index + mu.Value.TrimEnd('.', ',', ')', ']', '}', '!', '?').Length;
+                if (end - start > 0) { urlRanges.Add(new int[] { start, end - start }); for (int k = start; k < end && k < taken.Length; k++) taken[k] = true; }
             }
-            var mnSpans = new List<int[]>();
-            var mnNames = new List<string>();
-            if (!m.Deleted && m.Mentions != null && m.Mentions.Count > 0)
-            {
-                // Longest names first so a shorter handle never claims a longer one.
-                var names = new List<string>(m.Mentions);
-                // The sort is by descending length, with null counted as 0. Example: with "ann"
-                // and "anna" in "@anna", "@anna" claims the span first, so "@ann" finds it taken
-                // and is skipped.
-                names.Sort((a, b) => (b == null ? 0 : b.Length) - (a == null ? 0 : a.Length));
-                foreach (string nm in names)
-                {
-                    if (string.IsNullOrEmpty(nm)) continue;
-                    string tag = "@" + nm;
-                    int from = 0;
-                    while (from <= text.Length - tag.Length)
-                    {
-                        // Matching ignores case. Every occurrence is tried, and the search resumes
-                        // after each hit whether or not it was free.
-                        int at = text.IndexOf(tag, from, StringComparison.OrdinalIgnoreCase);
-                        if (at < 0) break;
-                        bool free = true;
-                        for (int i = at; i < at + tag.Length; i++)
-                        {
-                            if (taken[i]) { free = false; break; }
-                        }
-                        if (free)
-                        {
-                            for (int i = at; i < at + tag.Length; i++) taken[i] = true;
-                            mnSpans.Add(new[] { at, tag.Length });
-                            mnNames.Add(nm);
-                        }
-                        from = at + tag.Length;
+            List<int[]> mentionRanges = new List<int[]>();
+            List<string> mentionNames = new List<string>();
+            if (!m.Deleted && m.Mentions != null && m.Mentions.Count > 0) {
+                List<string> names = new List<string>(m.Mentions);
+                // Names are tried longest first, so "@Annabel" is claimed before "@Anna" can take
+                // its first five characters.
+                names.Sort(delegate(string a, string b) { return (b == null ? 0 : b.Length) - (a == null ? 0 : a.Length); });
+                foreach (string name in names) {
+                    if (String.IsNullOrEmpty(name)) continue;
+                    string needle = "@" + name;
+                    int pos = 0;
+                    while (pos <= body.Length - needle.Length) {
+                        // Matching ignores case, but the link keeps the member name as given in
+                        // Mentions.
+                        int idx = body.IndexOf(needle, pos, StringComparison.OrdinalIgnoreCase);
+                        if (idx < 0) break;
+                        bool hit = true;
+                        // An occurrence that overlaps an already claimed span is skipped. The
+                        // search still moves past it.
+                        for (int k = idx; k < idx + needle.Length; k++) if (taken[k]) { hit = false; break; }
+                        if (hit) { for (int k = idx; k < idx + needle.Length; k++) taken[k] = true; mentionRanges.Add(new int[] { idx, needle.Length }); mentionNames.Add(name); }
+                        pos = idx + needle.Length;
                     }
                 }
             }
-            if (urls.Count > 0 || mnSpans.Count > 0)
-            {
-                // All links in one body share one colour: Accent when any mention is present, Blue
-                // otherwise.
-                Color lc = mnSpans.Count > 0 ? Accent : Blue;
-                LinkLabel ll = new LinkLabel
-                {
-                    AutoSize = false,
-                    Location = new Point(x, y),
-                    Font = Reg(10.5f),
-                    Text = text,
-                    Tag = "body",
-                    ForeColor = Ink,
-                    LinkColor = lc,
-                    ActiveLinkColor = Accent,
-                    VisitedLinkColor = lc,
-                    BackColor = Bg,
-                    LinkBehavior = LinkBehavior.HoverUnderline
+            if (urlRanges.Count > 0 || mentionRanges.Count > 0) {
+                // One colour serves all links in a label, so a body with any mention uses the
+                // mention colour for its URLs too.
+                Color linkColor = mentionRanges.Count > 0 ? Accent : Blue;
+                LinkLabel ll = new LinkLabel {
+                    AutoSize = false, Location = new Point(x, y), Font = Reg(10.5f), Text = body, Tag = "body",
+                    ForeColor = Ink, LinkColor = linkColor, ActiveLinkColor = Accent, VisitedLinkColor = linkColor,
+                    BackColor = Bg, LinkBehavior = LinkBehavior.HoverUnderline
                 };
-                foreach (int[] u in urls) ll.Links.Add(u[0], u[1], text.Substring(u[0], u[1]));
-                // Mention links carry "mn:" plus the name so the click handler can tell them from
-                // URL links, whose data is the URL text.
-                for (int i = 0; i < mnSpans.Count; i++) ll.Links.Add(mnSpans[i][0], mnSpans[i][1], "mn:" + mnNames[i]);
-                ll.LinkClicked += (s, e) =>
-                {
+                foreach (int[] r in urlRanges) ll.Links.Add(r[0], r[1], body.Substring(r[0], r[1]));
+                for (int i = 0; i < mentionRanges.Count; i++) ll.Links.Add(mentionRanges[i][0], mentionRanges[i][1], "mn:" + mentionNames[i]);
+                ll.LinkClicked += delegate(object s, LinkLabelLinkClickedEventArgs e) {
                     Touch();
                     string data = e.Link.LinkData != null ? e.Link.LinkData.ToString() : "";
-                    if (data.StartsWith("mn:"))
-                    {
-                        OpenMentionProfile(data.Substring(3), (Control)s);
-                        return;
-                    }
-                    // Non-mention link data is passed to Process.Start, which opens it through the
-                    // shell; any failure is ignored.
-                    try { Process.Start(data); }
-                    catch { }
+                    // Mention links carry an "mn:" prefix in LinkData, which keeps them apart from
+                    // URL links.
+                    if (data.StartsWith("mn:")) { OpenMentionProfile(data.Substring(3), s as Control); return; }
+                    string target = WebLinkTarget(data);
+                    if (target == null) return;
+                    try { System.Diagnostics.Process.Start(target); } catch {}
                 };
                 return ll;
             }
-            Label body = new Label
-            {
-                AutoSize = false,
-                Location = new Point(x, y),
-                Font = Reg(10.5f),
-                Tag = "body",
-                ForeColor = m.Deleted ? Faint : Ink,
-                Text = text
-            };
-            // Only the plain-label path handles deleted messages, because link detection is
-            // skipped for them.
-            if (m.Deleted) body.Font = Italic(9.5f);
-            return body;
+            Label plain = new Label { AutoSize = false, Location = new Point(x, y), Font = Reg(10.5f), Tag = "body",
+                                      ForeColor = m.Deleted ? Faint : Ink, Text = body };
+            if (m.Deleted) plain.Font = Italic(9.5f);
+            return plain;
+        }
+        // Web address for a link in a message body; anything that is not http(s) yields null.
+        static string WebLinkTarget(string data) {
+            if (String.IsNullOrEmpty(data)) return null;
+            Uri u;
+            if (!Uri.TryCreate(data, UriKind.Absolute, out u)) Uri.TryCreate("http://" + data, UriKind.Absolute, out u);
+            // Only http and https pass, so a link never starts a local program or another protocol
+            // handler.
+            if (u == null || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps)) return null;
+            return u.AbsoluteUri;
         }
 
         /// <summary>Opens the profile of a mentioned member by display name.</summary>

@@ -130,9 +130,11 @@ namespace Update
                     };
                     _inited = true;
                 }
+                web.Visible = true;
                 web.CoreWebView2.Navigate(url);
             }
-            catch { OpenInBrowser(url); }
+            // A view without an engine stays hidden (under Mono its paint calls user32).
+            catch { if (_web != null) _web.Visible = false; OpenInBrowser(url); }
         }
 
         /// <summary>

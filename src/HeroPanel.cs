@@ -383,6 +383,59 @@ namespace Update
             return bmp;
         }
 
+        private static readonly Image[] _devIcons = new Image[4];
+
+        /// <summary>
+        /// Device icon for a platform code (1 PC, 2 Android, 3 iOS); any other code gives null.
+        /// Drawn once at 32 px and cached, because callers draw it while painting list cells.
+        /// </summary>
+        internal static Image DevIcon(int platform)
+        {
+            if (platform < 1 || platform > 3) return null;
+            if (_devIcons[platform] != null) return _devIcons[platform];
+            var bmp = new Bitmap(32, 32, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                if (platform == 1)
+                {
+                    // PC: a monitor on a stand.
+                    using (var b = new SolidBrush(Color.FromArgb(120, 170, 235)))
+                    {
+                        g.FillRectangle(b, 2, 4, 28, 19);
+                        g.FillRectangle(b, 13, 23, 6, 4);
+                        g.FillRectangle(b, 8, 27, 16, 3);
+                    }
+                    using (var b = new SolidBrush(Color.FromArgb(30, 40, 60))) g.FillRectangle(b, 5, 7, 22, 13);
+                }
+                else if (platform == 2)
+                {
+                    // Android: the green robot, head with antennae and eyes over a body.
+                    using (var b = new SolidBrush(Color.FromArgb(61, 220, 132)))
+                    using (var p = new Pen(Color.FromArgb(61, 220, 132), 2f))
+                    {
+                        g.FillPie(b, 6, 5, 20, 18, 180, 180);
+                        g.DrawLine(p, 10, 6, 8, 2);
+                        g.DrawLine(p, 22, 6, 24, 2);
+                        g.FillRectangle(b, 6, 16, 20, 12);
+                        g.FillRectangle(b, 1, 16, 4, 9);
+                        g.FillRectangle(b, 27, 16, 4, 9);
+                    }
+                    g.FillEllipse(Brushes.White, 11, 9, 3, 3);
+                    g.FillEllipse(Brushes.White, 18, 9, 3, 3);
+                }
+                else
+                {
+                    // iOS: a phone outline with its screen and home button.
+                    using (var b = new SolidBrush(Color.FromArgb(210, 214, 222))) g.FillRectangle(b, 8, 1, 16, 30);
+                    using (var b = new SolidBrush(Color.FromArgb(30, 34, 44))) g.FillRectangle(b, 10, 4, 12, 21);
+                    using (var b = new SolidBrush(Color.FromArgb(90, 96, 110))) g.FillEllipse(b, 14, 26, 4, 4);
+                }
+            }
+            _devIcons[platform] = bmp;
+            return bmp;
+        }
+
         private void LayoutCard()
         {
             Rectangle c = CardRect;

@@ -30,7 +30,7 @@ namespace Update
         /// index 20 is GlyphLast.
         /// </summary>
         private const int GlyphLast  = 7488;
-        private const string Url = "https://alnovio.com/api/launcher/item_caps.json";
+        private static readonly string Url = LauncherApi.BaseUrl + "item_caps.json";
 
         public static bool IsGlyph(int code) { return code >= GlyphFirst && code <= GlyphLast; }
 

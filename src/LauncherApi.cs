@@ -34,7 +34,7 @@ namespace Update
         /// Every relative page name given to NewRequest is appended to this, so it must end with a
         /// slash. SiteRoot derives the site root from it by cutting at "/api/".
         /// </summary>
-        const string BaseUrl = "https://alnovio.com/api/launcher/";
+        internal static readonly string BaseUrl = Environment.GetEnvironmentVariable("ALNOVIO_API") ?? "https://alnovio.com/api/launcher/";
         /// <summary>
         /// Relative prefix that climbs two levels above the launcher API path. The streamer methods
         /// below spell out the same prefix inline.
@@ -449,7 +449,7 @@ namespace Update
 
                 // openBrowser is invoked on the worker thread, so a caller that needs the UI
                 // thread must marshal inside the delegate.
-                openBrowser("https://alnovio.com/auth/google?lang=" + LauncherText.CurrentIso + "&l=" + hash);
+                openBrowser(SiteRoot() + "auth/google?lang=" + LauncherText.CurrentIso + "&l=" + hash);
                 // "L-" followed by the first 40 of DeviceId's 64 hex characters.
                 string hwid = "L-" + DeviceId().Substring(0, 40);
                 string have = GameHandoff.LoadAny() ?? "";
@@ -992,7 +992,7 @@ namespace Update
 
         public Task<List<ChatMessage>> FetchChatAsync(string scope, string target, long after, bool active, bool seen = false, string since = null)
         {
-            return Task.Run(() =>
+            return Task.Run<List<ChatMessage>>(() =>
             {
                 ChatMessageList list = new ChatMessageList();
                 // For example, scope "dm", target "abc", after 120, active true and since "s" give
@@ -2561,7 +2561,7 @@ namespace Update
             if (file.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return file;   // absolute link kept as-is
             // A bare file name goes under the packimg folder of the launcher API; for example,
             // "a.png" ends in "packimg/a.png".
-            return "https://alnovio.com/api/launcher/packimg/" + file;
+            return BaseUrl + "packimg/" + file;
         }
 
         static ShopPackage ReadPackage(Dictionary<string, object> p)
@@ -2961,7 +2961,7 @@ namespace Update
         {
             // The name is escaped, and a thumbnail request adds "t=1". An empty name returns "".
             if (string.IsNullOrEmpty(name)) return "";
-            return "https://alnovio.com/api/launcher/chatvidget.php?f=" + Uri.EscapeDataString(name) + (thumb ? "&t=1" : "");
+            return BaseUrl + "chatvidget.php?f=" + Uri.EscapeDataString(name) + (thumb ? "&t=1" : "");
         }
 
         public Task ChatVideoSettingsSaveAsync(Dictionary<string, int> v)
@@ -3236,7 +3236,7 @@ namespace Update
                     // Built by hand instead of through NewRequest, so no Authorization or device
                     // header is sent; the token travels in the body. The 5-second timeout and the
                     // swallowed error keep sign-out from hanging or failing.
-                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://alnovio.com/api/launcher/logout.php");
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(BaseUrl + "logout.php");
                     req.Method = "POST";
                     req.Timeout = 5000;
                     req.ContentType = "application/x-www-form-urlencoded";

@@ -770,4 +770,68 @@ namespace Update
 				font.Dispose();
 		}
 	}
+
+	/// <summary>
+	/// Light "Continue with Google" button in FlatButton's manner: white with a thin border, a
+	/// drawn four-colour G on the left and the caption centred. It only raises Click; the host
+	/// drives the flow (and may turn the caption into a cancel while waiting).
+	/// </summary>
+	internal sealed class GoogleButton : Control
+	{
+		private bool _hot;
+		private bool _down;
+
+		public GoogleButton()
+		{
+			SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
+				| ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+			Cursor = Cursors.Hand;
+			Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
+			ForeColor = SignInPanel.Ink;
+		}
+
+		protected override void OnMouseEnter(EventArgs e) { _hot = true; Invalidate(); base.OnMouseEnter(e); }
+		protected override void OnMouseLeave(EventArgs e) { _hot = _down = false; Invalidate(); base.OnMouseLeave(e); }
+		protected override void OnMouseDown(MouseEventArgs e) { _down = true; Invalidate(); base.OnMouseDown(e); }
+		protected override void OnMouseUp(MouseEventArgs e) { _down = false; Invalidate(); base.OnMouseUp(e); }
+		protected override void OnEnabledChanged(EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }
+		protected override void OnTextChanged(EventArgs e) { Invalidate(); base.OnTextChanged(e); }
+
+		protected override void OnPaint(PaintEventArgs e)
+		{
+			Graphics g = e.Graphics;
+			// White at rest, a light grey tint on hover and a darker one while pressed; disabled is
+			// a flat grey with a faded G and caption.
+			Color fill = !Enabled ? Color.FromArgb(244, 244, 246)
+				: (_down ? Color.FromArgb(232, 232, 238) : (_hot ? Color.FromArgb(245, 246, 250) : SignInPanel.Paper));
+			using (SolidBrush b = new SolidBrush(fill))
+				g.FillRectangle(b, ClientRectangle);
+			using (Pen p = new Pen(_hot && Enabled ? Color.FromArgb(190, 190, 200) : SignInPanel.Line))
+				g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
+
+			// The G: four arcs with the opening on the right, then the blue bar into the centre.
+			int d = Math.Min(18, Height - 12);
+			Rectangle r = new Rectangle(14, (Height - d) / 2, d, d);
+			int a = Enabled ? 255 : 110;
+			g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+			float w = Math.Max(2.5f, d / 5.5f);
+			RectangleF arc = new RectangleF(r.X + w / 2, r.Y + w / 2, d - w, d - w);
+			using (Pen blue = new Pen(Color.FromArgb(a, 66, 133, 244), w))
+			using (Pen green = new Pen(Color.FromArgb(a, 52, 168, 83), w))
+			using (Pen yellow = new Pen(Color.FromArgb(a, 251, 188, 5), w))
+			using (Pen red = new Pen(Color.FromArgb(a, 234, 67, 53), w))
+			{
+				g.DrawArc(blue, arc, 0, 45);
+				g.DrawArc(green, arc, 45, 100);
+				g.DrawArc(yellow, arc, 145, 70);
+				g.DrawArc(red, arc, 215, 100);
+				g.DrawLine(blue, r.X + d / 2f, r.Y + d / 2f, r.Right - w / 2, r.Y + d / 2f);
+			}
+			g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.Default;
+
+			TextRenderer.DrawText(g, Text, Font, ClientRectangle,
+				Enabled ? ForeColor : Color.FromArgb(160, 160, 168),
+				TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+		}
+	}
 }

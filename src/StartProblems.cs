@@ -22,14 +22,37 @@ namespace Update
     using System.Threading;
     using System.Windows.Forms;
 
+    /// <summary>
+    /// One finding shown by StartProblemForm: title, text, numbered steps and links from the
+    /// catalog, an optional IsFixed recheck and, for a blocking program, either overlay steps or a
+    /// close action whose CloseTargets lists the processes at click time.
+    /// </summary>
+    internal sealed class StartProblem
+    {
+        public string Id = "", Title = "", Text = "";
+        public readonly List<string> Steps = new List<string>();
+        // label, url
+        public readonly List<KeyValuePair<string, string>> Links = new List<KeyValuePair<string, string>>();
+        public bool Support;
+        // null = no recheck
+        public Func<bool> IsFixed;
+        public string OverlayName = "";
+        public readonly List<string> OverlaySteps = new List<string>();
+        public string ClosePath = "", CloseName = "";
+        // null = no close action
+        public Func<List<StartProblems.ProcInfo>> CloseTargets;
+    }
+
     internal static class StartProblems
     {
         /// <summary>
-        /// Both endpoints are fixed at build time; the catalog query string adds a time bucket (see
-        /// Catalog), and the diagnostic endpoint receives form posts from Report.
+        /// Both endpoints sit under the portal address (env var ALNOVIO_PORTAL, default the live
+        /// portal); the catalog query string adds a time bucket (see Catalog), and the diagnostic
+        /// endpoint receives form posts from Report.
         /// </summary>
-        private const string CatalogUrl = "https://game-portal.example/api/launcher/start_help.json";
-        private const string DiagUrl = "https://game-portal.example/api/launcher/guard_diag.php";
+        private static readonly string Portal = Environment.GetEnvironmentVariable("ALNOVIO_PORTAL") ?? "https://game-portal.example/api/launcher/";
+        private static readonly string CatalogUrl = Portal + "start_help.json";
+        private static readonly string DiagUrl = Portal + "guard_diag.php";
 
         private static Process s_game;
         /// <summary>
@@ -339,7 +362,7 @@ namespace Update
                         // The first line of the post carries launcher version, file name, GPU and,
                         // when it applies, the recent update note; the report text follows.
                         string meta = "PC crash report | launcher " + ver + " | file " + fi.Name + " | gpu " + GpuName() + UpdateNote(fi.LastWriteTimeUtc) + "\n";
-                        if (!PostText("https://game-portal.example/api/launcher/client_crash.php", meta + head))
+                        if (!PostText(Portal + "client_crash.php", meta + head))
                         {
                             break;
                         }
@@ -457,6 +480,14 @@ namespace Update
             {
                 s_showing = false;
             }
+        }
+
+        /// <summary>
+        /// The catalog's support page (the SUPPORT nav), or "" when the catalog has none.
+        /// </summary>
+        internal static string SupportUrl()
+        {
+            return Str(Catalog(), "supportUrl");
         }
 
         // catalog

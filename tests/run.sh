@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Builds the launcher, the stand-ins and the tests, then runs the tests under Mono and Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/Launcher.Tests/Launcher.Tests.csproj -v q -nologo
+out=tests/Launcher.Tests/bin/Debug/net48
+# The runner sits beside the tests, so the launcher's own folder (Application.StartupPath, where
+# it looks for Engine.exe) is the test folder.
+cp "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"xunit.runner.console/2.9.3/tools/net472/* "$out/"
+# A fresh home keeps the tests' registry, session file and settings apart from the user's.
+export HOME="$(mktemp -d)" MONO_IOMAP=all
+cd "$out"
+xvfb-run -a -s "-screen 0 1400x900x24" mono xunit.console.exe Launcher.Tests.dll -parallel none -noshadow "$@"
