@@ -8,9 +8,12 @@ out=src/bin/Debug/net48
 dotnet build src/Launcher.csproj -v q -nologo
 dotnet build stubs/Engine/Engine.csproj -v q -nologo -o "$out"
 dotnet build stubs/LauncherServer/LauncherServer.csproj -v q -nologo
-mono stubs/LauncherServer/bin/Debug/net48/LauncherServer.exe --port "$port" &
-server=$!
-trap 'kill $server 2>/dev/null' EXIT
+# A stand-in already running on the port (another start.sh) is shared, with its sessions.
+if ! curl -s -o /dev/null "http://127.0.0.1:$port/api/launcher/online.php"; then
+  mono stubs/LauncherServer/bin/Debug/net48/LauncherServer.exe --port "$port" &
+  server=$!
+  trap 'kill $server 2>/dev/null' EXIT
+fi
 export ALNOVIO_API="http://127.0.0.1:$port/api/launcher/" ALNOVIO_PORTAL="http://127.0.0.1:$port/api/launcher/" MONO_IOMAP=all
 sleep 2
 cd "$out"

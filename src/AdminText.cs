@@ -93,14 +93,17 @@ namespace Update
                 // visible control with Top below 70 that overlaps the rectangle and moves just
                 // left of it with an 8 pixel gap; after eight passes the last position is kept
                 // even if it still overlaps.
-                var r = new Rectangle(Math.Max(0, panel.ClientSize.Width - sw.Width - 56), 18, sw.Width, sw.Height);
+                // A scrolled panel's children sit at AutoScrollPosition (negative), so the spot is
+                // taken from the top of the content, not of the visible part.
+                Point o = panel is ScrollableControl ? ((ScrollableControl)panel).AutoScrollPosition : Point.Empty;
+                var r = new Rectangle(Math.Max(0, panel.ClientSize.Width - sw.Width - 56) + o.X, 18 + o.Y, sw.Width, sw.Height);
                 for (int pass = 0; pass < 8; pass++)
                 {
                     Control hit = null;
                     foreach (Control c in panel.Controls)
-                        if (!ReferenceEquals(c, sw) && c.Visible && c.Top < 70 && c.Bounds.IntersectsWith(r)) { hit = c; break; }
+                        if (!ReferenceEquals(c, sw) && c.Visible && c.Top - o.Y < 70 && c.Bounds.IntersectsWith(r)) { hit = c; break; }
                     if (hit == null) break;
-                    r.X = Math.Max(0, hit.Left - sw.Width - 8);
+                    r.X = Math.Max(o.X, hit.Left - sw.Width - 8);
                 }
                 var po = r.Location;
                 // Location is only assigned when it differs, so a Layout event that finds the

@@ -144,13 +144,13 @@ namespace Update
         private static readonly string[] WingExc = {
             "Reflect damage","Full AG recovery","Full HP recovery","Ignore defense","Add-opt (defense)","Add-opt (special)"
         };
-        // Tier 0 = ALL players; 1/2/3 = VIP group.
-        private static readonly string[] TierTabs = {
+        // Tier 0 = ALL players; 1/2/3 = VIP group. Read on each use, so the tabs follow the EN|BG switch.
+        private static string[] TierTabs { get { return new[] {
             AdminText.B("All (no VIP)", "\u0412\u0441\u0438\u0447\u043a\u0438 (\u0431\u0435\u0437 VIP)"),
             AdminText.B("VIP group 1", "VIP \u0433\u0440\u0443\u043f\u0430 1"),
             AdminText.B("VIP group 2", "VIP \u0433\u0440\u0443\u043f\u0430 2"),
             AdminText.B("VIP group 3", "VIP \u0433\u0440\u0443\u043f\u0430 3")
-        };
+        }; } }
 
         /// <summary>
         /// Builds and styles every control, wires handlers and leaves all placement to DoLayout.
@@ -377,6 +377,8 @@ namespace Update
         /// </summary>
         public void Open(string date)
         {
+            // Staff only: a locked admin enters the code first; a cancelled code closes the editor.
+            if (!AdminGate.Ensure(this)) { if (CloseRequested != null) CloseRequested(this, EventArgs.Empty); return; }
             _hdr.Text = AdminText.T("Calendar Admin", "\u041a\u0430\u043b\u0435\u043d\u0434\u0430\u0440 \u2014 \u0430\u0434\u043c\u0438\u043d");
 
             DateTime d;

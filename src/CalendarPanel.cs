@@ -379,13 +379,13 @@ namespace Update
                                 : code == "no_rewards" ? LauncherText.T("cal.noreward")
                                 : LauncherText.T("err.offline"), Bad);
                             // Reload after a failure too, so the claimed state and button reflect
-                            // the server.
-                            Reload();
+                            // the server; quietly, as Reload would overwrite this message.
+                            RefreshQuiet();
                             return;
                         }
                         SetStatus(LauncherText.T("cal.claimok") +
                             (t.Result != null && t.Result.Doubled ? "  " + LauncherText.T("cal.x2", t.Result.DoubleVip) : ""), Good);
-                        Reload();
+                        RefreshQuiet();
                     }));
                 }
                 catch { }

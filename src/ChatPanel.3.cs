@@ -312,8 +312,9 @@ namespace Update
                 // The banner is hidden only after success here; every catch block hides it as
                 // well.
                 VidBarHide();
+                UpdateInputBar();
             }
-            catch (OperationCanceledException) { VidBarHide(); }
+            catch (OperationCanceledException) { VidBarHide(); UpdateInputBar(); }
             catch (VideoShrink.ShrinkException sx)
             {
                 VidBarHide();
@@ -348,7 +349,8 @@ namespace Update
                 // Clearing _vidCts frees the single clip slot for the next upload or download.
                 _vidCts = null;
                 _attachVid.Enabled = true;
-                UpdateInputBar();
+                // Not here: UpdateInputBar clears the note, so a refusal's toast would vanish at
+                // once; the toast's own timer calls it.
             }
         }
 

@@ -281,8 +281,15 @@ namespace Update
         {
             _note.ForeColor = Ink;
             _note.Text = text; _note.Visible = true;
+            _note.BringToFront();   // added last, it lies under the input box and buttons
+            // The shop and the admin view cover the whole panel, input bar included, so there the
+            // same text shows on the view itself, where the note would be.
+            Control over = _adminView ?? _shopView;
+            Label tip = over == null ? null : new Label { Text = text, ForeColor = Ink, BackColor = Bg, Font = _note.Font, TextAlign = ContentAlignment.MiddleCenter,
+                Bounds = new Rectangle(_inputWrap.Left + _note.Left, _inputWrap.Top + _note.Top, _note.Width, _note.Height) };
+            if (tip != null) { over.Controls.Add(tip); tip.BringToFront(); }
             var t = new Timer { Interval = 2200 };
-            t.Tick += (s, e) => { t.Stop(); t.Dispose(); _note.ForeColor = Afk; UpdateInputBar(); };
+            t.Tick += (s, e) => { t.Stop(); t.Dispose(); _note.ForeColor = Afk; UpdateInputBar(); if (tip != null) tip.Dispose(); };
             t.Start();
         }
 

@@ -347,6 +347,8 @@ namespace Update
                 Button cancelBtn = new Button { Text = Tr("chat.cancel"), DialogResult = DialogResult.Cancel, Size = new Size(180, 34), Location = new Point(228, y) };
                 RoundFlat(cancelBtn, InputBg, 7); cancelBtn.ForeColor = Ink;
                 f.Controls.Add(okBtn); f.Controls.Add(cancelBtn);
+                // The rows run past the fixed 600 px height, which hid the buttons: fit the form to them.
+                f.ClientSize = new Size(f.ClientSize.Width, y + okBtn.Height + 12);
                 f.AcceptButton = okBtn; f.CancelButton = cancelBtn;
                 // Everything below runs only after the dialog closes with OK, and the form is
                 // still undisposed at that point.

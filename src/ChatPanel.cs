@@ -307,6 +307,9 @@ namespace Update
             if (on)
             {
                 Touch();
+                // Laid out again now it shows: a layout made while hidden reads the member column
+                // as hidden (a control under a hidden parent reports Visible false) and gives it no width.
+                DoLayout();
                 _poll.Start();
                 LoadStateNow();
             }

@@ -85,7 +85,9 @@ namespace Update
             try { lang = LauncherText.CurrentIso; } catch { }
             // The tick-count parameter changes between calls, so each reload requests a distinct
             // address.
-            string url = "https://alnovio.com/help/?lang=" + Uri.EscapeDataString(lang) + "&_=" + System.Environment.TickCount;
+            // The help page sits at the root of the site the API is on (LauncherApi.BaseUrl).
+            string site = LauncherApi.BaseUrl.Substring(0, LauncherApi.BaseUrl.IndexOf("/api/", StringComparison.Ordinal) + 1);
+            string url = site + "help/?lang=" + Uri.EscapeDataString(lang) + "&_=" + System.Environment.TickCount;
             try { ReloadWeb(url); } catch { OpenInBrowser(url); }
         }
 

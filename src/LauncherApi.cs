@@ -91,16 +91,25 @@ namespace Update
         }
 
         // One id per PC, hashed from machine name, user name and a random salt kept in the registry.
+        static readonly object SaltLock = new object();
+        static string _salt;
         public static string DeviceId()
         {
+            string salt;
+            // Requests run on several threads at once; one at a time reads or makes the salt, so
+            // two first requests cannot each store a different one, and it is read once a run.
+            lock (SaltLock)
+            {
             CRegistry.CreateKey();
-            string salt = CRegistry.GetValueString("DeviceSalt");
+            salt = _salt ?? CRegistry.GetValueString("DeviceSalt");
             // The salt is generated once and stored. Later calls reuse it, so the id changes only
             // if the stored value disappears or the machine or user name changes.
             if (string.IsNullOrEmpty(salt))
             {
                 salt = Guid.NewGuid().ToString("N");
                 CRegistry.UpdateString("DeviceSalt", salt);
+            }
+            _salt = salt;
             }
             // The input is the machine name, the user name and the 32-hex-digit salt joined with
             // '|'. The SHA-256 of its UTF-8 bytes becomes 64 lowercase hex characters. NewRequest

@@ -92,10 +92,12 @@ namespace Update
 
             _hero.HostSideBox(_signIn.AccountsBox);
             _hero.ResetOnline();
+            _hero.SetStatus("", false);
             WireHero();
             WireSignIn();
             WirePages();
             _signIn.SetLanguage(LauncherText.Current);
+            _signIn.Retranslate();             // its form starts with English placeholders
             _signIn.PrefillFromMemory();
             _signIn.ShowSignedOut();
 
@@ -124,8 +126,14 @@ namespace Update
         {
             _onlineTimer.Stop(); _stateTimer.Stop(); _chatTimer.Stop(); _calTimer.Stop();
             _chat.Activate(false);
-            _runner.Dispose();
             base.OnFormClosing(e);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // Polls still in flight find the window gone and stop there.
+            if (disposing) { _onlineTimer.Stop(); _stateTimer.Stop(); _chatTimer.Stop(); _calTimer.Stop(); _runner.Dispose(); }
+            base.Dispose(disposing);
         }
 
         protected override void WndProc(ref Message m)
@@ -257,7 +265,7 @@ namespace Update
             {
                 OpenAdmin(_investigate, "START GAME", delegate { _investigate.Load(); _investigate.ShowStreamers(); });
             };
-            _signIn.DmRequested += delegate { Navigate("CHAT"); };
+            _signIn.DmRequested += delegate(object s, string partner) { Navigate("CHAT"); _chat.OpenDm(partner); };
             _signIn.LanguageChanged += delegate(object s, string code) { ChangeLanguage(code); };
         }
 
@@ -277,18 +285,17 @@ namespace Update
             _chars.ResetRequested += async delegate(object s, string name)
             {
                 _chars.SetBusy(true, name);
-                try
-                {
-                    LauncherApi.ResetResult r = await _api.ResetAsync(name);
-                    _chars.ShowResult(name, ResetText(r), true);
-                }
-                catch (LauncherApi.ApiException ex) { _chars.ShowResult(name, ErrorText(ex), false); }
+                string text; bool good = true;
+                try { text = ResetText(await _api.ResetAsync(name)); }
+                catch (LauncherApi.ApiException ex) { text = ErrorText(ex); good = false; }
                 _chars.SetBusy(false, null);
+                // Show rebuilds the rows, so the result goes on the new row afterwards.
                 if (_api.State != null)
                 {
                     _chars.Show(_api.State.Characters, _api.State.Online);
                     _signIn.UpdateNumbers(_api.State);
                 }
+                _chars.ShowResult(name, text, good);
             };
             _bp.ClaimRequested += async delegate(object s, BattlePassPanel.ClaimArgs e)
             {
@@ -356,8 +363,8 @@ namespace Update
         {
             if (_google != null) { _google.Cancel(); return; }
             _google = new CancellationTokenSource();
-            _signIn.SetGoogleWaiting(true);
-            _signIn.SetBusy(true);
+            _signIn.SetBusy(true);             // first: SetBusy(true) clears the message line
+            _signIn.SetGoogleWaiting(true);    // shows the wait notice and keeps the button as cancel
             try
             {
                 await _api.GoogleSignInAsync(url => BeginInvoke(new Action(delegate { Open(url); })), _google.Token);
@@ -396,6 +403,7 @@ namespace Update
             _hero.SetSignedIn(null, null);
             _hero.SetPlayLocked(false);
             _hero.SetChatUnread(0);
+            _signIn.SetDmUnread(0, null, null);    // the next account must not see this one's badge
             _bp.ClearCharPick();
             _runner.SignedOut();
             Home();
@@ -428,7 +436,8 @@ namespace Update
 
         private async void PollOnline()
         {
-            _hero.SetOnline(await _api.OnlineCountAsync());
+            int n = await _api.OnlineCountAsync();
+            if (!IsDisposed) _hero.SetOnline(n);
         }
 
         private bool _stateBusy;
@@ -438,7 +447,7 @@ namespace Update
             _stateBusy = true;
             try
             {
-                if (await _api.RefreshStateAsync(true)) ApplyState();
+                if (await _api.RefreshStateAsync(true) && !IsDisposed) ApplyState();
             }
             catch (LauncherApi.ApiException ex) { Signal(ex); }
             finally { _stateBusy = false; }
@@ -448,7 +457,7 @@ namespace Update
         private async void AfterRefresh()
         {
             if (!_api.IsSignedIn) return;
-            try { await _api.RefreshStateAsync(false); ApplyState(); }
+            try { await _api.RefreshStateAsync(false); if (!IsDisposed) ApplyState(); }
             catch (LauncherApi.ApiException ex) { Signal(ex); }
         }
 
@@ -468,7 +477,7 @@ namespace Update
             try
             {
                 ChatPing p = await _api.ChatPingAsync(_chat.Visible);
-                if (!p.Ok) return;
+                if (!p.Ok || IsDisposed) return;
                 _hero.SetChatUnread(p.UnreadTotal);
                 string open = _chat.ActiveDmTarget;
                 int n = 0;

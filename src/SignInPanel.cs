@@ -670,6 +670,7 @@ namespace Update
 				c.Visible = true;
 			_card.Visible = false;
 			_acc.Visible = false;
+			_card.SetTickets(0); _card.SetStreamers(0);   // no staff badges left for the next account
 			_error.Text = "";
 			_pass.Text = "";
 			// Re-enables the inputs and restores the sign-in caption after a failed or cancelled

@@ -647,14 +647,9 @@ namespace LauncherServer
             if (it == null && extra.Count == 0 && wc + wp + gp + zen == 0 && r.Int("vip_tier") <= 0) return Answer.Fail("empty", "Nothing to send: pick an item or an amount");
             int excMask = 0; for (int k = 0; k < 6; k++) if (r.Bool("exc" + k)) excMask |= 1 << k;
             int batch = NextId(A.Mails, "batch");
-            string why = "reward mail #" + batch + " from " + r.Acc.Name;
             foreach (var kv in to)
             {
-                kv.Value.Mail++;
-                kv.Value.Zen += zen;
-                if (wc > 0) kv.Key.Credit("WC", wc, why);
-                if (wp > 0) kv.Key.Credit("WP", wp, why);
-                if (gp > 0) kv.Key.Credit("WG", gp, why);
+                kv.Value.Mail++;   // the currency and zen travel in the letter: the game pays them when it is opened, so a cancelled letter gives nothing
                 if (r.Int("vip_tier") > 0 && r.Int("vip_days") > 0)
                 {
                     DateTime exp; if (!DateTime.TryParse(kv.Key.VipExpire, IC, DateTimeStyles.None, out exp) || exp < DateTime.Today) exp = DateTime.Today;

@@ -77,7 +77,6 @@ namespace LauncherServer
     {
         static readonly string[] Caps = { "CanDelete", "CanEdit", "CanMute", "CanBan", "CanLockName", "CanRemoveName", "CanChannels", "CanRoles", "CanReports", "CanSeeAccount", "CanFiles" };
         static readonly string[] VideoKeys = { "enabled", "maxSeconds", "maxMB", "keepHours", "keepHoursRep", "gapSeconds", "perDay", "diskGB" };
-        static readonly string[] Blocked = { ".exe", ".bat", ".cmd", ".com", ".scr", ".pif", ".msi", ".js", ".vbs", ".ps1", ".jar", ".dll", ".lnk", ".reg" };
         const int MaxRenames = 3, RenameDays = 7, FileDays = 7, OwnerPower = 1000;
         const string Time = "yyyy-MM-dd HH:mm:ss";
 
@@ -240,13 +239,14 @@ namespace LauncherServer
 
         string Color(ChatWorld.Profile p) { var t = Top(p); return t == null ? "" : t.Color; }
 
-        int LeftHours(ChatWorld.Blob c)
+        // Seconds a clip or a file is still kept: the tiles show them as hours (or minutes) left.
+        int ClipLeft(ChatWorld.Blob c)
         {
             bool reported = W.Reports.Any(rp => W.Messages.Any(m => m.Id == rp.MsgId && m.AttType == 2 && m.Att == c.Name));
-            double h = W.Video[reported ? "keepHoursRep" : "keepHours"] - (DateTime.Now - c.At).TotalHours;
-            return h <= 0 ? 0 : (int)Math.Ceiling(h);
+            double s = W.Video[reported ? "keepHoursRep" : "keepHours"] * 3600.0 - (DateTime.Now - c.At).TotalSeconds;
+            return s <= 0 ? 0 : (int)Math.Ceiling(s);
         }
-        int LeftDays(ChatWorld.Blob f) { double d = FileDays - (DateTime.Now - f.At).TotalDays; return d <= 0 ? 0 : (int)Math.Ceiling(d); }
+        int FileLeft(ChatWorld.Blob f) { double s = FileDays * 86400.0 - (DateTime.Now - f.At).TotalSeconds; return s <= 0 ? 0 : (int)Math.Ceiling(s); }
 
         Dictionary<string, object> MsgRow(ChatWorld.Msg m, ChatWorld.Profile me)
         {
@@ -263,9 +263,9 @@ namespace LauncherServer
                 "mentions", m.MentionNames.ToList());
             ChatWorld.Blob b;
             if (!m.Deleted && m.AttType == 2 && W.Clips.TryGetValue(m.Att, out b))
-                row["vid"] = J.O("left", LeftHours(b), "thumb", b.Thumb != null, "dur", b.Dur, "size", (long)b.Data.Length);
+                row["vid"] = J.O("left", ClipLeft(b), "thumb", b.Thumb != null, "dur", b.Dur, "size", (long)b.Data.Length);
             if (!m.Deleted && m.AttType == 3 && W.Files.TryGetValue(m.Att, out b))
-                row["file"] = J.O("name", b.FileName, "kind", b.Kind, "left", LeftDays(b), "size", (long)b.Data.Length);
+                row["file"] = J.O("name", b.FileName, "kind", b.Kind, "left", FileLeft(b), "size", (long)b.Data.Length);
             return row;
         }
 
@@ -726,7 +726,8 @@ namespace LauncherServer
             else if (action != "") return Fail("bad_action", "Unknown action");
             var owned = new Dictionary<string, object>();
             foreach (var kv in me.Owned)
-                owned[kv.Key.ToString(CultureInfo.InvariantCulture)] = J.O("daysLeft", kv.Value == DateTime.MaxValue ? 0 : Math.Max(0, (int)Math.Ceiling((kv.Value - DateTime.Now).TotalDays)), "active", kv.Value > DateTime.Now);
+                // -1 for a forever item: the shop card shows "Expires in" only for 0 days and up.
+                owned[kv.Key.ToString(CultureInfo.InvariantCulture)] = J.O("daysLeft", kv.Value == DateTime.MaxValue ? -1 : Math.Max(0, (int)Math.Ceiling((kv.Value - DateTime.Now).TotalDays)), "active", kv.Value > DateTime.Now);
             var bal2 = new Dictionary<string, object>();
             foreach (var kv in a.Credits) bal2[kv.Key] = (int)Math.Min(int.MaxValue, Math.Max(int.MinValue, kv.Value));
             return Answer.Ok(J.O("items", W.Shop.Where(x => x.Active).Select(x => J.O("id", x.Id, "kind", x.Kind, "name", x.Name, "config", x.Config, "currency", x.Currency, "price", x.Price, "days", x.Days)).ToList(),
@@ -770,7 +771,7 @@ namespace LauncherServer
             if (r.Get("action") == "ticket")
             {
                 ChatWorld.Blob f;
-                if (!W.Files.TryGetValue(r.Get("id"), out f) || LeftDays(f) <= 0) return Fail("file_expired", "The file is no longer kept");
+                if (!W.Files.TryGetValue(r.Get("id"), out f) || FileLeft(f) <= 0) return Fail("file_expired", "The file is no longer kept");
                 if (!W.Messages.Any(m => m.AttType == 3 && m.Att == f.Name && !m.Deleted && Visible(m, me)) && !Same(f.Owner, a.Name)) return Fail("file_expired", "The file is no longer kept");
                 string t = Server.NewToken();
                 W.Tickets[t] = new KeyValuePair<string, DateTime>(f.Name, DateTime.Now.AddMinutes(10));
@@ -780,12 +781,12 @@ namespace LauncherServer
             if (!r.Files.TryGetValue("file", out data) || !r.FileNames.TryGetValue("file", out fname)) return Fail("no_file", "No file received");
             fname = Path.GetFileName(fname.Replace('\\', '/'));
             string ext = Path.GetExtension(fname).ToLowerInvariant();
-            if (Blocked.Contains(ext)) return Fail("file_blocked", "This kind of file cannot be shared");
+            // What the launcher's picker offers (rar / txt / Launcher.exe); the kind names its tile's icon.
+            string kind = ext.TrimStart('.');
+            if (kind != "rar" && kind != "txt" && kind != "exe") return Fail("file_kind", "Only rar, txt and Launcher.exe files are shared");
+            if (kind == "exe" && !Same(fname, "Launcher.exe")) return Fail("file_blocked", "The only program shared here is Launcher.exe");
             if (data.Length == 0) return Fail("file_kind", "The file is empty");
-            if (data.Length > 25 * 1048576) return Fail("file_big", "The file is over 25 MB");
-            string kind = new[] { ".png", ".jpg", ".jpeg", ".gif", ".webp", ".bmp" }.Contains(ext) ? "image" : new[] { ".mp4", ".webm", ".mov", ".avi", ".mkv" }.Contains(ext) ? "video"
-                : new[] { ".mp3", ".ogg", ".wav", ".m4a" }.Contains(ext) ? "audio" : new[] { ".zip", ".rar", ".7z", ".gz", ".tar" }.Contains(ext) ? "archive"
-                : new[] { ".txt", ".log", ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".csv", ".json", ".ini", ".cfg" }.Contains(ext) ? "doc" : "file";
+            if (data.Length > 39845888) return Fail("file_big", "The file is over 38 MB");
             string id = NewName("f");
             W.Files[id] = new ChatWorld.Blob { Name = id, Owner = a.Name, Data = data, FileName = fname, Kind = kind, Type = "application/octet-stream" };
             return Answer.Ok(J.O("file", J.O("id", id, "name", fname, "kind", kind, "size", (long)data.Length)));
@@ -794,7 +795,7 @@ namespace LauncherServer
         Answer FileGet(Req r)
         {
             KeyValuePair<string, DateTime> t; ChatWorld.Blob f;
-            if (!W.Tickets.TryGetValue(r.Get("t"), out t) || t.Value < DateTime.Now || !W.Files.TryGetValue(t.Key, out f) || LeftDays(f) <= 0)
+            if (!W.Tickets.TryGetValue(r.Get("t"), out t) || t.Value < DateTime.Now || !W.Files.TryGetValue(t.Key, out f) || FileLeft(f) <= 0)
                 return Answer.Text("expired", 404);
             W.Tickets.Remove(r.Get("t"));
             return Answer.Bytes(f.Data, f.Type);
@@ -866,7 +867,7 @@ namespace LauncherServer
         Answer VidGet(Req r)
         {
             ChatWorld.Blob c;
-            if (!W.Clips.TryGetValue(r.Get("f"), out c) || LeftHours(c) <= 0) return Answer.Text("not found", 404);
+            if (!W.Clips.TryGetValue(r.Get("f"), out c) || ClipLeft(c) <= 0) return Answer.Text("not found", 404);
             if (r.Get("t") == "1") return c.Thumb == null ? Answer.Text("no thumbnail", 404) : Answer.Bytes(c.Thumb, c.ThumbType);
             return Answer.Bytes(c.Data, c.Type);
         }

@@ -6,7 +6,7 @@
 // account_code.php actions (the client leaves them to the caller): "send" mails a 7-character code
 // (written to the log as "MAIL to <email>: code <code>"), "verify" checks it and then creates the
 // account (kind 1) or sets the new password (kind 2). result: 0 ok, 1 name taken, 2 bad fields,
-// 4 email has an account, 6 wait a minute, 8 device account limit, 9 wrong code (tries left),
+// 4 email has an account, 6 wait a minute, 8 device account limit (accounts created on it), 9 wrong code (tries left),
 // 10 expired or no code, 11 too many wrong tries, 12 disposable email.
 //
 // engine_hook.php?account=<name>&running=1|0[&char=<name>] is stub-only (no such page on the
@@ -30,6 +30,7 @@ namespace LauncherServer
         sealed class PendingCode { public int Kind, Tries; public string Account, Email, Password, Code, Device; public DateTime Sent, Expires; }
         readonly Dictionary<string, PendingCode> codes = new Dictionary<string, PendingCode>();   // "kind|account" -> code sent
         readonly Dictionary<string, string> googlePicks = new Dictionary<string, string>();       // sha256(secret) -> account picked on the Google page
+        readonly Dictionary<string, int> madeOn = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);   // X-Device -> accounts created from it
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         static readonly string[] Disposable = { "mailinator.com", "tempmail.com", "10minutemail.com", "guerrillamail.com", "yopmail.com" };
         static readonly Dictionary<string, string> Typos = new Dictionary<string, string> { { "gmial.com", "gmail.com" }, { "gmai.com", "gmail.com" }, { "gmail.co", "gmail.com" }, { "hotmial.com", "hotmail.com" }, { "yaho.com", "yahoo.com" } };
@@ -81,6 +82,8 @@ namespace LauncherServer
             P(api + "redeem_do.php", RedeemDo);
             P(api + "redeem_list.php", RedeemList);
             P(api + "news.php", News);
+            Route("help/", r => { lock (Data) return Answer.Html("<html><head><title>Guides</title></head><body style='font-family:sans-serif;background:#12151b;color:#ddd;padding:40px'><h2>Guides</h2><ul>"
+                + string.Concat(Data.Guides.Select(g => "<li>" + WebUtility.HtmlEncode(g) + "</li>")) + "</ul><p>Language: " + WebUtility.HtmlEncode(r.Get("lang")) + "</p></body></html>"); });
             RoutePrefix(api + "packimg/", r => Image(r.Path.Substring(api.Length)));
             RoutePrefix(api + "bpimg/", r => Image(r.Path.Substring(api.Length)));
             // portal
@@ -255,15 +258,18 @@ namespace LauncherServer
                 Account a = Data.Find(name);
                 if (kind == 1)
                 {
-                    if (!nameOk || !passOk || bad == "bad") return Answer.Ok(res(2, 0));
+                    if (!nameOk || (pass != "" && !passOk) || bad == "bad") return Answer.Ok(res(2, 0));   // the password may come with "verify" only
                     if (a != null) return Answer.Ok(res(1, 0));
                     if (bad == "disposable") return Answer.Ok(res(12, 0));
                     if (EmailUsed(email)) return Answer.Ok(res(4, 0));
-                    if (DeviceAccounts(r).Count >= Rule("deviceAccounts", 3)) return Answer.Ok(res(8, 0));
+                    int made; madeOn.TryGetValue(r.Device, out made);
+                    if (made >= Rule("deviceAccounts", 3)) return Answer.Ok(res(8, 0));                  // accounts created on this device
                 }
                 else
                 {
-                    if (a == null || (email != "" && !string.Equals(email, a.Email, StringComparison.OrdinalIgnoreCase))) return Answer.Ok(res(2, 0));
+                    // "Restore" in the launcher's list of this device's accounts sends the masked address it was given.
+                    bool masked = email != "" && email == Mask(a == null ? "" : a.Email) && DeviceAccounts(r).Contains(a);
+                    if (a == null || (email != "" && !masked && !string.Equals(email, a.Email, StringComparison.OrdinalIgnoreCase))) return Answer.Ok(res(2, 0));
                     email = a.Email;
                 }
                 PendingCode old = PendingFor(kind, name);
@@ -295,7 +301,7 @@ namespace LauncherServer
                 {
                     if (Data.Find(pc.Account) != null) return Answer.Ok(res(1, 0));
                     var a = new Account { Name = pc.Account, Id = Account.IdFor(pc.Account), Password = newPass, Email = pc.Email };
-                    if (r.Device != "") a.Devices.Add(r.Device);
+                    if (r.Device != "") { a.Devices.Add(r.Device); int made; madeOn.TryGetValue(r.Device, out made); madeOn[r.Device] = made + 1; }
                     Data.Accounts.Add(a);
                     Say("ACCOUNT created " + a.Name + " <" + a.Email + ">");
                 }
@@ -408,7 +414,8 @@ namespace LauncherServer
             {
                 bool prem = J.S(x, "row").Equals("premium", StringComparison.OrdinalIgnoreCase), claimed = a.BpClaims.Contains(J.I(x, "id"));
                 bool can = !claimed && a.BpPoints >= J.I(x, "need") && (!prem || a.BpPremium);
-                string img = J.S(x, "img") != "" ? J.S(x, "img") : J.S(x, "kind").ToLowerInvariant() == "item" ? J.I(x, "itemType") + "-" + J.I(x, "itemIndex") + ".jpg" : "";
+                string k = J.S(x, "kind").ToLowerInvariant();   // the launcher's own bpimg file names (ShopReward.ImageName)
+                string img = k == "wcoinc" ? "coin-wc.png" : k == "wcoinp" ? "coin-wp.png" : k == "goblin" ? "coin-gp.png" : J.I(x, "itemType") + "-" + J.I(x, "itemIndex") + ".jpg";
                 return (object)J.O("id", J.I(x, "id"), "need", J.I(x, "need"), "amount", J.I(x, "amount"), "itemType", J.I(x, "itemType"), "itemIndex", J.I(x, "itemIndex"),
                     "itemLevel", J.I(x, "itemLevel"), "row", prem ? "premium" : "free", "name", J.S(x, "name"), "kind", J.S(x, "kind"), "image", img, "itemName", J.S(x, "name"),
                     "img", ImgUrl("bpimg/", J.S(x, "img")), "img2", ImgUrl("bpimg/", J.S(x, "img2")), "claimed", claimed, "canClaim", can,

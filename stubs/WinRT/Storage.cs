@@ -3,7 +3,7 @@
  * launcher builds and runs where there is no Windows Runtime (see Foundation.cs).
  * This file: StorageFile and StorageFolder over plain paths, and the file properties. Video
  * properties come from the MP4's own header (Mp4Header.cs). There is no frame decoder, so
- * GetThumbnailAsync has no picture to give and answers null.
+ * GetThumbnailAsync gives a placeholder picture (a dark BMP) in the clip's shape.
  */
 using System;
 using System.IO;
@@ -42,8 +42,31 @@ namespace Windows.Storage
             return new StandInOperation<StorageItemThumbnail>(ct =>
             {
                 if (!File.Exists(Path)) throw new FileNotFoundException("File not found.", Path);
-                return null;
+                var h = Mp4Header.Read(Path);
+                if (!h.HasVideo || h.Width == 0 || h.Height == 0) return null;
+                // The longer side becomes requestedSize: 640 for a 1280×720 clip gives 640×360.
+                double s = (double)requestedSize / Math.Max(h.Width, h.Height);
+                return new StorageItemThumbnail(new MemoryStream(Bmp(Math.Max(1, (int)Math.Round(h.Width * s)), Math.Max(1, (int)Math.Round(h.Height * s)))), ThumbnailType.Image);
             });
+        }
+
+        /// <summary>A 24-bit BMP of w×h, dark blue-grey getting lighter towards the top.</summary>
+        static byte[] Bmp(int w, int h)
+        {
+            int row = (w * 3 + 3) & ~3;
+            var b = new byte[54 + row * h];
+            Action<int, int> put = (at, v) => { b[at] = (byte)v; b[at + 1] = (byte)(v >> 8); b[at + 2] = (byte)(v >> 16); b[at + 3] = (byte)(v >> 24); };
+            b[0] = (byte)'B'; b[1] = (byte)'M';
+            put(2, b.Length); put(10, 54); put(14, 40); put(18, w); put(22, h);
+            b[26] = 1; b[28] = 24;
+            put(34, row * h);
+            for (int y = 0; y < h; y++)            // rows are stored bottom-up
+                for (int x = 0, v = 24 + 40 * y / h; x < w; x++)
+                {
+                    int at = 54 + y * row + x * 3;
+                    b[at] = (byte)(v + 14); b[at + 1] = (byte)(v + 4); b[at + 2] = (byte)v;
+                }
+            return b;
         }
     }
 
