@@ -30,6 +30,7 @@ namespace LauncherServer
         sealed class PendingCode { public int Kind, Tries; public string Account, Email, Password, Code, Device; public DateTime Sent, Expires; }
         readonly Dictionary<string, PendingCode> codes = new Dictionary<string, PendingCode>();   // "kind|account" -> code sent
         readonly Dictionary<string, string> googlePicks = new Dictionary<string, string>();       // sha256(secret) -> account picked on the Google page
+        string googleWaiting = "";   // the last sign-in still polling: auth/google without l picks for it (where the launcher cannot open a browser)
         readonly Dictionary<string, int> madeOn = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);   // X-Device -> accounts created from it
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         static readonly string[] Disposable = { "mailinator.com", "tempmail.com", "10minutemail.com", "guerrillamail.com", "yopmail.com" };
@@ -174,6 +175,7 @@ namespace LauncherServer
         Answer GooglePage(Req r)
         {
             string l = r.Get("l").ToLowerInvariant(), pick = r.Get("pick");
+            if (l == "") l = googleWaiting;
             if (!Regex.IsMatch(l, "^[0-9a-f]{64}$")) return Answer.Html("<html><body><h2>Google sign-in</h2><p>This link is not valid.</p></body></html>");
             lock (Data)
             {
@@ -195,7 +197,12 @@ namespace LauncherServer
         Answer GooglePoll(Req r)
         {
             string l = Sha256(r.Get("secret").ToLowerInvariant()), name;
-            if (!googlePicks.TryGetValue(l, out name)) return Answer.Json(J.O("ok", false, "pending", true, "error", "pending", "message", "Waiting for the browser"));
+            if (!googlePicks.TryGetValue(l, out name))
+            {
+                if (googleWaiting != l) Say("GOOGLE waiting: open " + Root + "auth/google to pick an account");
+                googleWaiting = l;
+                return Answer.Json(J.O("ok", false, "pending", true, "error", "pending", "message", "Waiting for the browser"));
+            }
             googlePicks.Remove(l);
             Account a = Data.Find(name);
             if (a == null) return Answer.Fail("denied", "The account is gone");
