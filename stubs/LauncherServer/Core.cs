@@ -80,7 +80,9 @@ namespace LauncherServer
                 {
                     HttpListenerContext ctx;
                     try { ctx = listener.GetContext(); } catch { break; }
-                    ThreadPool.QueueUserWorkItem(_ => Serve(ctx));
+                    // A thread of its own per request: in-process with the launcher (the tests), the
+                    // launcher's blocking requests must not starve the pool the answers need.
+                    new Thread(() => Serve(ctx)) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true, Name = "LauncherServer" };
             loop.Start();

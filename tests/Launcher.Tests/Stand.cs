@@ -17,6 +17,9 @@ namespace Update.Tests
 
         private static LauncherServer.Server Start()
         {
+            // The launcher's requests block pool threads while they wait, as many at once as the
+            // windows the tests opened; enough threads from the start keep them from queueing.
+            ThreadPool.SetMinThreads(64, 64);
             var s = new LauncherServer.Server(null, 0);
             s.Start();
             Environment.SetEnvironmentVariable("ALNOVIO_API", s.BaseUrl);
