@@ -86,8 +86,7 @@ namespace Update
             // The tick-count parameter changes between calls, so each reload requests a distinct
             // address.
             // The help page sits at the root of the site the API is on (LauncherApi.BaseUrl).
-            string site = LauncherApi.BaseUrl.Substring(0, LauncherApi.BaseUrl.IndexOf("/api/", StringComparison.Ordinal) + 1);
-            string url = site + "help/?lang=" + Uri.EscapeDataString(lang) + "&_=" + System.Environment.TickCount;
+            string url = LauncherApi.SiteRoot() + "help/?lang=" + Uri.EscapeDataString(lang) + "&_=" + System.Environment.TickCount;
             try { ReloadWeb(url); } catch { OpenInBrowser(url); }
         }
 

@@ -3007,7 +3007,7 @@ namespace Update
         }
 
         // "https://alnovio.com/api/launcher/" -> "https://alnovio.com/"
-        static string SiteRoot()
+        internal static string SiteRoot()
         {
             // Cuts just after the host by finding "/api/". If "/api/" were absent, the whole
             // BaseUrl would be returned.

@@ -207,9 +207,7 @@ namespace Update
 
         private static string SitePage(string page)
         {
-            string b = LauncherApi.BaseUrl;
-            int i = b.IndexOf("/api/", StringComparison.OrdinalIgnoreCase);
-            return (i > 0 ? b.Substring(0, i + 1) : b) + page;
+            return LauncherApi.SiteRoot() + page;
         }
 
         private static void Open(string url)

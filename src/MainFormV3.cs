@@ -184,7 +184,7 @@ namespace Update
         {
             switch (name)
             {
-                case "WEBSITE": Open(LauncherApi.BaseUrl.Substring(0, LauncherApi.BaseUrl.IndexOf("/api/", StringComparison.Ordinal) + 1)); break;
+                case "WEBSITE": Open(LauncherApi.SiteRoot()); break;
                 case "SUPPORT": Open(StartProblems.SupportUrl()); break;
                 case "SCREEN": Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Screenshots")); break;
                 case "GUIDES": ShowPage(_guides, name); _guides.Reload(); break;
