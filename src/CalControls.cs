@@ -16,7 +16,6 @@ namespace Update
     // only moves the highlight, because the page's DaySelected handler calls it back.
     internal sealed class CalGrid : Control
     {
-        private static readonly string[] WeekDays = { "Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun" };
         private static readonly Font HeadFont = new Font("Segoe UI", 8f, FontStyle.Bold);
         private static readonly Font DayFont = new Font("Segoe UI", 10f, FontStyle.Bold);
         private static readonly Font MarkFont = new Font("Segoe UI", 8f, FontStyle.Bold);
@@ -120,7 +119,6 @@ namespace Update
 
             // Weekday header, read at paint time so a language change only needs Invalidate.
             string[] wd = LauncherText.T("cal.wdays").Split(',');
-            if (wd.Length != 7) wd = WeekDays;
             for (int i = 0; i < 7; i++)
             {
                 Rectangle c = Cell(i, rows);

@@ -99,12 +99,12 @@ namespace Update
             int max = Latest.MaxGames;
             if (max > 0 && GamesRunning() >= max)
             {
-                return max == 1 ? LauncherText.T("start.onegame") : Tx("start.maxgames", "At most {0} games can run at the same time.", max);
+                return max == 1 ? LauncherText.T("start.onegame") : LauncherText.T("start.maxgames", max);
             }
             string exe = Path.Combine(Application.StartupPath, GameExe);
             if (!File.Exists(exe))
             {
-                return Tx("start.noengine", "The game (Engine.exe) was not found in the launcher folder.");
+                return LauncherText.T("start.noengine");
             }
 
             _starting = true;
@@ -117,7 +117,7 @@ namespace Update
                 if (pf.Count > 0 && StartProblems.Show(_owner, pf, true, false) != DialogResult.OK)
                 {
                     RaiseStatus("", false);
-                    return Tx("start.cancelled", "The game was not started.");
+                    return LauncherText.T("start.cancelled");
                 }
 
                 var p = new Process();
@@ -137,12 +137,12 @@ namespace Update
                 {
                     StartProblems.Log("could not start " + exe + ": " + ex.Message);
                     RaiseStatus("", false);
-                    return Tx("start.failed", "The game could not be started: {0}", ex.Message);
+                    return LauncherText.T("start.failed", ex.Message);
                 }
                 StartProblems.NoteLaunch(p);
                 _games.Add(p);
                 StartProblems.Log("game started, pid " + p.Id);
-                RaiseStatus(Tx("play.running", "The game is running."), false);
+                RaiseStatus(LauncherText.T("play.running"), false);
                 SetLocked(false);
                 return null;
             }
@@ -169,7 +169,7 @@ namespace Update
             try { StartProblems.Log("game ended, code " + ((uint)p.ExitCode).ToString("X8") + (early ? ", early" : "")); } catch { }
             bool more = Running;
             if (!more) _discord.ClearPlayerInfo();
-            RaiseStatus(more ? Tx("play.running", "The game is running.") : "", false);
+            RaiseStatus(more ? LauncherText.T("play.running") : "", false);
             Task<bool> refresh = _api.IsSignedIn ? _api.RefreshStateAsync(false) : Task.FromResult(false);
             if (problems.Count > 0) StartProblems.Show(_owner, problems, false, early);
             try { await refresh; } catch { }
@@ -252,14 +252,6 @@ namespace Update
             catch
             {
             }
-        }
-
-        // A translated text, or the English one while the table has no entry for the key.
-        private static string Tx(string key, string english, params object[] args)
-        {
-            string s = LauncherText.T(key);
-            if (s == key) s = english;
-            try { return string.Format(s, args); } catch { return s; }
         }
 
         private static string Quote(string s)

@@ -99,7 +99,7 @@ namespace Update
             {
                 SaveSettings();
                 _settingsOpen = false;
-                SetStatus(Tx("classic.saved", "Settings saved."));
+                SetStatus(LauncherText.T("classic.saved"));
             }, true);
 
             LoadSettings();
@@ -176,7 +176,7 @@ namespace Update
             }
             try { await version; } catch { }
             _count = _download = 1f;
-            if (_status == "") SetStatus(Tx("classic.ready", "Ready."));
+            if (_status == "") SetStatus(LauncherText.T("classic.ready"));
             else Invalidate();
             if (_autostart) { _autostart = false; Play(); }
         }
@@ -185,7 +185,7 @@ namespace Update
         {
             if (!_api.IsSignedIn)
             {
-                SetStatus(Tx("classic.signin", "Sign in with the main launcher first."));
+                SetStatus(LauncherText.T("classic.signin"));
                 return;
             }
             string refused = _runner.Play();
@@ -196,13 +196,6 @@ namespace Update
         {
             _status = text ?? "";
             Invalidate();
-        }
-
-        // A translated text, or the English one while the table has no entry for the key.
-        private static string Tx(string key, string english)
-        {
-            string s = LauncherText.T(key);
-            return s == key ? english : s;
         }
 
         private static string SitePage(string page)
@@ -251,12 +244,12 @@ namespace Update
             if (_settingsOpen)
             {
                 g.DrawImage(_settingFrame, SettingsBox);
-                Label(g, _title, Tx("classic.settings", "Settings"), 20, 16);
-                Label(g, _font, Tx("classic.music", "Music"), 70, 66);
-                Label(g, _font, Tx("classic.volume", "Volume") + " " + _volume + "%", 200, 50);
-                Label(g, _font, Tx("classic.sound", "Sound"), 70, 110);
-                Label(g, _font, Tx("classic.window", "Window mode"), 70, 154);
-                Label(g, _font, Tx("classic.depth", "32-bit colour"), 240, 154);
+                Label(g, _title, LauncherText.T("classic.settings"), 20, 16);
+                Label(g, _font, LauncherText.T("classic.music"), 70, 66);
+                Label(g, _font, LauncherText.T("classic.volume") + " " + _volume + "%", 200, 50);
+                Label(g, _font, LauncherText.T("classic.sound"), 70, 110);
+                Label(g, _font, LauncherText.T("classic.window"), 70, 154);
+                Label(g, _font, LauncherText.T("classic.depth"), 240, 154);
                 for (int i = 0; i < Resolutions.Length; i++) Label(g, _small, Resolutions[i], 54 + i * 90, 202);
                 Bar(g, VolumeBar, _volumeFill, _volume / 100f, _backVolume);
             }
