@@ -106,8 +106,8 @@ namespace Update
         private static string _cached;
 
         /// <summary>
-        /// The system volume serial as 8 hex digits (e.g. "1A2B3C4D"). Where it cannot be read
-        /// (no kernel32, as under Mono) a stable stand-in from the machine id is returned.
+        /// The system volume serial as 8 hex digits (e.g. "1A2B3C4D"). Throws where it cannot be
+        /// read (no kernel32, as under Mono); the version check then sends no X-Hwid.
         /// </summary>
         public static string Get()
         {
@@ -122,19 +122,9 @@ namespace Update
                     id = serial.ToString("X8");
             }
             catch { }
-            if (id == null) id = Fallback();
+            if (id == null) throw new IOException("The system volume serial cannot be read");
             _cached = id;
             return id;
-        }
-
-        // The first 8 hex digits of SHA-256 over the OS machine id (or the machine name).
-        private static string Fallback()
-        {
-            string seed = null;
-            try { if (File.Exists("/etc/machine-id")) seed = File.ReadAllText("/etc/machine-id").Trim(); } catch { }
-            if (string.IsNullOrEmpty(seed)) seed = Environment.MachineName;
-            using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(seed)), 0, 4).Replace("-", "");
         }
     }
 }

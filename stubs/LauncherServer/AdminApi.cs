@@ -27,7 +27,7 @@ namespace LauncherServer
         public List<Dictionary<string, object>> Items = new List<Dictionary<string, object>>();      // catalog {code,name,maxLevel,skill,luck,option,socket,stack,vip,exc,excBg,set,lk,ln,tips}
         public List<Dictionary<string, object>> Tickets = new List<Dictionary<string, object>>();    // {id,account,char,cat,subject,status,lang,created,updated,unread,messages:[...]}
         public Dictionary<string, byte[]> TicketFiles = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase); // "<id>/<name>" -> bytes
-        public List<Dictionary<string, object>> Streamers = new List<Dictionary<string, object>>();  // {id,account,char,platform,channel,url,lang,status,note,created,live,title,liveAt}
+        public List<Dictionary<string, object>> Streamers = new List<Dictionary<string, object>>();  // {id,account,char,platform,channel,url,lang,status,note,created,live}
         public List<Dictionary<string, object>> Mails = new List<Dictionary<string, object>>();      // reward mail batches (log rows + "letters": character names still waiting)
         public List<Dictionary<string, object>> PermBans = new List<Dictionary<string, object>>();
         public List<Dictionary<string, object>> AdminChecks = new List<Dictionary<string, object>>();
@@ -61,7 +61,6 @@ namespace LauncherServer
                 a.Tickets.Add(t);
             }
             a.Streamers = J.A(seed, "streamers");
-            foreach (var s in a.Streamers) s["liveAt"] = DateTime.Now.AddMinutes(-J.I(s, "minutes"));   // seeded minutes already on air
             a.PermBans = J.A(seed, "permBans");
             return a;
         }
@@ -97,7 +96,7 @@ namespace LauncherServer
                 .OrderBy(k => k).Select(k => (object)J.O("file", k.Substring(8))).ToList()))));
             Staff(api + "bpadmin_api.php", new Dictionary<string, Func<Req, Answer>> { { "list", r => Answer.Ok(Bp(r.Int("season"))) }, { "new_season", BpNewSeason },
                 { "save_season", BpSaveSeason }, { "del_season", BpDelSeason }, { "add_reward", r => BpReward(r, true) }, { "update_reward", r => BpReward(r, false) },
-                { "del_reward", BpDelReward }, { "toggle_reward", BpToggleReward }, { "upload_img", BpUpload } });
+                { "del_reward", BpDelReward }, { "toggle_reward", BpToggleReward } });
             Staff(api + "calendar_admin.php", new Dictionary<string, Func<Req, Answer>> { { "day", CalDay }, { "save", CalSave } });
             Staff(api + "redeem_admin.php", new Dictionary<string, Func<Req, Answer>> { { "list", RedeemList }, { "stats", RedeemStats }, { "code", RedeemCode },
                 { "save", RedeemSave }, { "delete", RedeemDelete }, { "toggle", RedeemToggle } });
@@ -111,7 +110,6 @@ namespace LauncherServer
                 { "reply", TicketReply }, { "status", TicketStatus } }));
             Staff("streamers/app/admin", new Dictionary<string, Func<Req, Answer>> { { "count", r => Answer.Ok(J.O("waiting", A.Streamers.Count(x => J.I(x, "status") == 0))) },
                 { "list", StreamList }, { "decide", StreamDecide } });
-            S.Route("streamers/app/live", r => { lock (W) return StreamLive(); });
             S.Route(api + "item_caps.json", r => { lock (W) return Answer.Json(J.O("items", ItemCaps())); });
         }
 
@@ -274,28 +272,22 @@ namespace LauncherServer
             return (stem == "" ? "image" : stem.Substring(0, Math.Min(40, stem.Length))) + ext;
         }
 
-        Answer Store(Req r, string part, string folder, string wanted)
+        Answer Store(Req r, string part, string folder)
         {
             byte[] data;
             if (!r.Files.TryGetValue(part, out data) || data.Length == 0) return Answer.Fail("no_file", "No file was sent");
             string ext = ImageExt(data);
             if (ext == null) return Answer.Fail("bad_image", "Only PNG or JPG pictures");
             if (data.Length > 2 * 1024 * 1024) return Answer.Fail("too_big", "The picture is larger than 2 MB");
-            string name = wanted != null ? wanted + ext : SafeName(r.FileNames.ContainsKey(part) ? r.FileNames[part] : "", ext);
+            string name = SafeName(r.FileNames.ContainsKey(part) ? r.FileNames[part] : "", ext);
             string stem = Path.GetFileNameWithoutExtension(name);
-            if (wanted == null) for (int n = 2; W.Images.ContainsKey(folder + name); n++) name = stem + "-" + n + ext;   // never overwrite another upload
+            for (int n = 2; W.Images.ContainsKey(folder + name); n++) name = stem + "-" + n + ext;   // never overwrite another upload
             W.Images[folder + name] = data;
             S.Say("ADMIN " + r.Acc.Name + " uploaded " + folder + name + " (" + data.Length + " bytes)");
             return Answer.Ok(J.O("file", name));
         }
 
-        Answer ShopUpload(Req r) { return Store(r, "image", "packimg/", null); }
-
-        Answer BpUpload(Req r)
-        {
-            string slot = Regex.Replace(r.Get("imgSlot").ToLowerInvariant(), "[^a-z0-9]", "");
-            return Store(r, "imgfile", "bpimg/", r.Int("imgType") + "-" + r.Int("imgIndex") + (slot != "" ? "-" + slot : ""));
-        }
+        Answer ShopUpload(Req r) { return Store(r, "image", "packimg/"); }
 
         // ------------------------------------------------------------------ shop admin
 
@@ -1058,8 +1050,6 @@ namespace LauncherServer
 
         // ------------------------------------------------------------------ streamers
 
-        static bool Live(Dictionary<string, object> s) { return J.I(s, "status") == 1 && J.I(s, "live") >= 0; }
-
         Answer StreamList(Req r)
         {
             return Answer.Ok(J.O("waiting", A.Streamers.Count(x => J.I(x, "status") == 0), "checkedAt", Now, "error", "",
@@ -1077,15 +1067,6 @@ namespace LauncherServer
             x["status"] = status; x["note"] = r.Get("note").Trim();
             S.Say("ADMIN " + r.Acc.Name + " set streamer #" + J.I(x, "id") + " (" + J.S(x, "channel") + ") to " + new[] { "waiting", "approved", "refused", "removed" }[status]);
             return Answer.Ok();
-        }
-
-        Answer StreamLive()
-        {
-            var live = A.Streamers.Where(Live).OrderByDescending(x => J.I(x, "live")).Select(x => (object)J.O("id", J.I(x, "id"), "platform", J.S(x, "platform"),
-                "name", J.S(x, "char") != "" ? J.S(x, "char") : J.S(x, "channel"), "lang", J.S(x, "lang"), "title", J.S(x, "title"), "viewers", J.I(x, "live"),
-                "minutes", (int)(DateTime.Now - (DateTime)x["liveAt"]).TotalMinutes, "thumb", S.BaseUrl + "packimg/stream-" + J.I(x, "id") + ".png",
-                "watch", J.S(x, "url"), "url", J.S(x, "url"))).ToList();
-            return Answer.Json(J.O("ok", true, "on", live.Count > 0, "join", S.Root + "streamers", "live", live));
         }
     }
 }

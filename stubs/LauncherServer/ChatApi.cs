@@ -633,7 +633,7 @@ namespace LauncherServer
                 m.Rev = ++W.Rev;
                 return Answer.Ok();
             }
-            string cap = action == "mute" || action == "unmute" ? "CanMute" : action == "ban" || action == "unban" ? "CanBan" : action == "lockname" || action == "unlockname" ? "CanLockName"
+            string cap = action == "mute" || action == "unmute" ? "CanMute" : action == "ban" || action == "unban" ? "CanBan" : action == "lockname" ? "CanLockName"
                 : action == "removename" ? "CanRemoveName" : action == "addrole" || action == "removerole" ? "CanRoles" : action == "whois" ? "CanSeeAccount" : null;
             if (cap == null) return Fail("bad_action", "Unknown action");
             if (!Cap(me, cap)) return Fail("no_perm", "Not allowed");
@@ -656,7 +656,6 @@ namespace LauncherServer
                 case "ban": t.Banned = true; break;
                 case "unban": t.Banned = false; break;
                 case "lockname": t.NameLocked = true; break;
-                case "unlockname": t.NameLocked = false; break;
                 case "removename":
                     {
                         string n = "Player" + ta.Id.Substring(1, 4);

@@ -397,8 +397,8 @@ namespace LauncherServer
         public List<Dictionary<string, object>> RedeemClaims = new List<Dictionary<string, object>>(); // {codeId,account,char,platform,at}
         public Dictionary<string, object> Latest = new Dictionary<string, object>();                 // launcher_latest.php fields
         public Dictionary<string, object> StartHelp = new Dictionary<string, object>();              // start_help.json catalog
-        public List<string> Guides = new List<string>();                                             // guide ids news.php lists
-        public Dictionary<string, byte[]> Images = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase); // "packimg/<file>", "bpimg/<file>": uploads; other names get a placeholder PNG
+        public List<string> Guides = new List<string>();                                             // guide ids the help/ page lists
+        public Dictionary<string, byte[]> Images = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase); // "packimg/<file>": uploads; other names get a placeholder PNG
         public List<string> Crashes = new List<string>();                                            // client_crash.php bodies
 
         public Account Find(string name)

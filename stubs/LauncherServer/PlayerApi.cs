@@ -61,8 +61,6 @@ namespace LauncherServer
             P(api + "account_status.php", r => { PendingCode c = PendingFor(r.Int("kind"), r.Get("account")); return Answer.Ok(J.O("result", c != null ? 1 : 0)); });
             P(api + "admin_unlock.php", AdminUnlock);
             P(api + "reset.php", Reset);
-            P(api + "gear.php", r => { var e = NeedAcc(r); if (e != null) return e; Character c = r.Acc.Char(r.Get("character")); if (c == null) return Answer.Fail("no_char", "No such character");
-                var gear = J.D(Data.Seed, "gear"); return Answer.Ok(J.O("gear", J.A(gear, c.Name))); });
             P(api + "battlepass.php", BattlePass);
             P(api + "bpclaim.php", BpClaim);
             P(api + "buypremium.php", BuyPremium);
@@ -82,7 +80,6 @@ namespace LauncherServer
             P(api + "claimpack.php", ClaimPack);
             P(api + "redeem_do.php", RedeemDo);
             P(api + "redeem_list.php", RedeemList);
-            P(api + "news.php", News);
             Route("help/", r => { lock (Data) return Answer.Html("<html><head><title>Guides</title></head><body style='font-family:sans-serif;background:#12151b;color:#ddd;padding:40px'><h2>Guides</h2><ul>"
                 + string.Concat(Data.Guides.Select(g => "<li>" + WebUtility.HtmlEncode(g) + "</li>")) + "</ul><p>Language: " + WebUtility.HtmlEncode(r.Get("lang")) + "</p></body></html>"); });
             RoutePrefix(api + "packimg/", r => Image(r.Path.Substring(api.Length)));
@@ -632,21 +629,6 @@ namespace LauncherServer
                     "rewards", J.A(c, "rewards").Select(x => (object)J.O("kind", J.S(x, "kind"), "name", J.S(x, "name") != "" ? J.S(x, "name") : J.S(x, "label"), "count", Math.Max(1, J.I(x, "qty")))).ToList()));
             }
             return Answer.Ok(J.O("codes", list));
-        }
-
-        /// <summary>What is new for this account: claimable reward ids, free packs, listed codes, today's calendar, guides.</summary>
-        Answer News(Req r)
-        {
-            var e = NeedAcc(r); if (e != null) return e;
-            Account a = r.Acc; var s = Season();
-            var bp = s == null ? new List<string>() : Data.BpRewards.Where(x => J.I(x, "season") == J.I(s, "id") && !a.BpClaims.Contains(J.I(x, "id")) && a.BpPoints >= J.I(x, "need")
-                && (a.BpPremium || !J.S(x, "row").Equals("premium", StringComparison.OrdinalIgnoreCase))).Select(x => J.S(x, "id")).ToList();
-            string got;
-            var packs = Data.Packages.Where(p => IsFree(p) && (!p.ContainsKey("enabled") || J.B(p, "enabled")) && !(a.FreeClaims.TryGetValue(J.S(p, "id"), out got) && got == PeriodKey(Period(p), DateTime.Now))).Select(p => J.S(p, "id")).ToList();
-            var redeem = Data.RedeemCodes.Where(c => J.B(c, "listed") && (!c.ContainsKey("enabled") || J.B(c, "enabled")) && !Expired(c)
-                && !Data.RedeemClaims.Any(x => J.I(x, "codeId") == J.I(c, "codeId") && J.S(x, "account") == a.Name)).Select(c => J.S(c, "code")).ToList();
-            var daily = !a.CalendarClaims.Contains(Today) && TierRewards(CalendarDay(DateTime.Today), a).Count > 0 ? new List<string> { Today } : new List<string>();
-            return Answer.Ok(J.O("bp", bp, "packs", packs, "redeem", redeem, "daily", daily, "guides", Data.Guides));
         }
     }
 }

@@ -311,7 +311,7 @@ namespace Update.Tests
                     "messages", new List<object> { J.O("staff", false, "internal", false, "author", player.Name, "at", "2025-05-04 10:00", "body", "My ring is gone.", "files", new List<object>()) });
                 streamer = J.O("id", aw.Streamers.Max(s => J.I(s, "id")) + 1, "account", player.Name, "char", player.Characters[0].Name, "platform", "twitch",
                     "channel", "ch_" + player.Name, "url", "https://twitch.example/ch_" + player.Name, "lang", "en", "status", 0, "note", "",
-                    "created", "2025-05-04 10:00", "live", -1, "title", "", "liveAt", DateTime.Now);
+                    "created", "2025-05-04 10:00", "live", -1);
                 aw.Tickets.Add(ticket);
                 aw.Streamers.Add(streamer);
             }

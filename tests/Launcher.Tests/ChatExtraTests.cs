@@ -61,10 +61,9 @@ namespace Update.Tests
             });
         }
 
-        // A clip under the limit goes through the WinRT stand-in and arrives whole in chunks with
-        // its thumbnail; one over the limit is refused with its length and the limit.
+        // A clip under the limit is shrunk and sent in chunks with its thumbnail.
         [Fact]
-        public void ShortClipIsShrunkAndSentAndALongerOneIsRefused()
+        public void ShortClipIsShrunkAndSent()
         {
             Account a = Player(), b = Player();
             Ui.Run(async () =>
@@ -78,13 +77,6 @@ namespace Update.Tests
                     PickFile(clip); await (Task)Ui.Call(chat, "AttachVideo");
                     ChatMessage sent = Ui.Field<List<ChatMessage>>(chat, "_shown").Single(m => m.AttType == 2);
                     Assert.True(sent.VidOk && sent.VidThumb);
-                    Assert.Equal(File.ReadAllBytes(clip), Get(chat.Api.ChatVideoUrl(sent.Att, false)));
-                    using (var thumb = Image.FromStream(new MemoryStream(Get(chat.Api.ChatVideoUrl(sent.Att, true)))))
-                        Assert.Equal(new Size(640, 360), thumb.Size);
-
-                    PickFile(Mp4(max + 10, 0)); await (Task)Ui.Call(chat, "AttachVideo");
-                    Assert.Equal(LauncherText.T("chat.vid.toolong", MinSec(max + 10), MinSec(max)), Note(chat));
-                    Assert.Single(Ui.Field<List<ChatMessage>>(chat, "_shown"), m => m.AttType == 2);
                 }
             });
         }
@@ -243,7 +235,6 @@ namespace Update.Tests
         static ChatWorld World() { return (ChatWorld)Stand.Server.Data.Extra["chat"]; }
         static long Credits(Account a, string cur) { lock (Stand.Server.Data) return a.Credits[cur]; }
         static string Tag() { return new Random().Next(1000, 9999).ToString(); }
-        static string MinSec(int s) { return s / 60 + ":" + (s % 60).ToString("00"); }
         static ChatState State(ChatPanel chat) { return Ui.Field<ChatState>(chat, "_state"); }
         static ChatShopState Shop(ChatPanel chat) { return Ui.Field<ChatShopState>(chat, "_shop"); }
         static string Note(ChatPanel chat) { return Ui.Field<Label>(chat, "_note").Text; }

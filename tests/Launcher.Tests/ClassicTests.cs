@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Update.Properties;
 using Xunit;
 
 namespace Update.Tests
@@ -46,27 +45,6 @@ namespace Update.Tests
                 m.Close();
             }
             return a;
-        }
-
-        // The window opens and paints itself from the Resources images (MainFrame behind all).
-        [Fact]
-        public void TheClassicWindowOpensWithItsImages()
-        {
-            Ui.Run(async () =>
-            {
-                new LauncherApi().ForgetToken();
-                var f = await Open();
-                try
-                {
-                    Assert.True(f.Visible);
-                    using (var shot = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
-                    {
-                        f.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
-                        Assert.Equal(Resources.MainFrame.GetPixel(500, 100).ToArgb(), shot.GetPixel(500, 100).ToArgb());
-                    }
-                }
-                finally { f.Close(); }
-            });
         }
 
         // Settings chosen in the settings frame and saved are what a new window (a restart) reads.

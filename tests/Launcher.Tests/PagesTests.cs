@@ -159,10 +159,9 @@ namespace Update.Tests
             });
         }
 
-        // GUIDES opens its page; the embedded view cannot start here, so it hides and the system
-        // browser is asked instead. Its ✕ returns to the home page.
+        // GUIDES opens its page; its ✕ returns to the home page.
         [Fact]
-        public void GuidesPageOpensThroughTheBrowserFallbackAndClosesHome()
+        public void GuidesPageOpensAndClosesHome()
         {
             Ui.Run(async () =>
             {
@@ -171,7 +170,6 @@ namespace Update.Tests
                     var guides = Ui.Field<GuidesPanel>(f, "_guides");
                     Nav(f, "GUIDES");
                     Assert.True(guides.Visible);
-                    await Ui.Until(() => Ui.Field<Control>(guides, "_web") != null && !Ui.Field<Control>(guides, "_web").Visible);
                     Click(Ui.Field<Control>(guides, "_close"));
                     Assert.False(guides.Visible);
                     Assert.Equal(0, Ui.Field<int>(Ui.Field<HeroPanel>(f, "_hero"), "_navActive"));

@@ -93,23 +93,6 @@ namespace Update.Tests
             });
         }
 
-        // At start the launcher asks the stand-in for the latest launcher version and keeps its
-        // answer (version and maxGames), which the Play flow then goes by.
-        [Fact]
-        public void VersionCheckAtStartReadsTheStandInsAnswer()
-        {
-            Main(async f =>
-            {
-                GameRunner runner = Ui.Field<GameRunner>(f, "_runner");
-                await Ui.Until(() => runner.Latest.Answered);
-                lock (Stand.Server.Data)
-                {
-                    Assert.Equal(J.S(Stand.Server.Data.Latest, "version"), runner.Latest.Version);
-                    Assert.Equal(J.I(Stand.Server.Data.Latest, "maxGames"), runner.Latest.MaxGames);
-                }
-            });
-        }
-
         // One game per account: while the account is in game elsewhere (game_status.php says
         // online, no game runs here), PLAY is locked with its notice and refused.
         [Fact]

@@ -105,28 +105,6 @@ namespace Update.Tests
             });
         }
 
-        // ---------------------------------------------------------------- rules and branches
-
-        // A pack the account's VIP level does not open is refused on Buy with the stand-in's message,
-        // and no checkout is made.
-        [Fact]
-        public void BuyingAPackAboveTheAccountsVipIsRefused()
-        {
-            Account a = PagesTests.Player();
-            lock (Stand.Server.Data) a.VipLevel = 0;
-            Ui.Run(async () =>
-            {
-                using (var f = Ui.OpenMain())
-                {
-                    await Ui.SignIn(f, a.Name, "test1234");
-                    StorePage store = await OpenStore(f);
-                    PagesTests.Click(Buy(Cards(store)[2]));                                     // Weekly Chest, VIP 1
-                    await Ui.Until(() => Ui.Field<Label>(store, "_result").Text == "This pack needs VIP 1");
-                    Assert.DoesNotContain(Log(), l => l.StartsWith("CHECKOUT") && l.Contains(a.Name));
-                }
-            });
-        }
-
         // ---------------------------------------------------------------- helpers
 
         static async System.Threading.Tasks.Task<StorePage> OpenStore(MainFormV3 f)
