@@ -329,6 +329,8 @@ namespace Update.Tests
                         lang.SelectedIndex = lang.Items.IndexOf("Български");
                         Assert.Equal("bg", LauncherText.Current);
                         Assert.Equal("Забравена парола?", Ui.Field<LinkLabel>(Side(f), "_forgot").Text);
+                        Assert.Equal("Запомни ме", Ui.Field<CheckBox>(Side(f), "_stay").Text);
+                        Assert.Equal("Изход", Ui.Field<LinkLabel>(Ui.Field<AccountCard>(Side(f), "_card"), "_signOut").Text);
                         await Ui.Until(() => bp.Data != before);                       // battlepass.php?lang=bg
                         await Ui.Until(() => (string)lang.Items[0] == "Български");   // moved to the top
                     }
