@@ -278,7 +278,7 @@ namespace Update
             // The placeholder is set before the TextChanged subscription below, so it does not
             // filter; later placeholder writes do fire FilterItems, and RebuildPick turns that
             // text into an empty query.
-            Fld(_search); SetPh(_search, AdminText.T("search item...", "\u0442\u044a\u0440\u0441\u0438 \u043f\u0440\u0435\u0434\u043c\u0435\u0442..."));
+            Fld(_search); SetPh(_search, "search item...", "\u0442\u044a\u0440\u0441\u0438 \u043f\u0440\u0435\u0434\u043c\u0435\u0442...");
             _search.TextChanged += delegate { FilterItems(); };
             _pick.BackColor = Field; _pick.ForeColor = Ink; _pick.BorderStyle = BorderStyle.FixedSingle;
             _pick.Font = new Font("Segoe UI", 9f); _pick.IntegralHeight = false;
@@ -934,14 +934,14 @@ namespace Update
         private static void Btn(FlatButton b, string t, Color n, Color h, Color f)
         { b.Text = t; b.Normal = n; b.Hover = h; b.ForeColor = f; b.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold); b.Size = new Size(96, 32); }
 
-        private static void SetPh(TextBox tb, string ph)
+        private static void SetPh(TextBox tb, string en, string bg)
         {
             // The placeholder lives in the box's own text: focus clears it only while it is still
             // the placeholder, and leaving an empty box puts it back in grey. Each of these writes
             // fires TextChanged.
-            tb.Tag = ph; tb.ForeColor = Color.FromArgb(107, 116, 128); tb.Text = ph;
-            tb.GotFocus += delegate { if (tb.Text == ph) { tb.Text = ""; tb.ForeColor = Color.White; } };
-            tb.LostFocus += delegate { if (tb.Text == "") { tb.Text = ph; tb.ForeColor = Color.FromArgb(107, 116, 128); } };
+            tb.Tag = AdminText.T(en, bg); tb.ForeColor = Color.FromArgb(107, 116, 128); tb.Text = AdminText.T(en, bg);
+            tb.GotFocus += delegate { if (tb.Text == AdminText.T(en, bg)) { tb.Text = ""; tb.ForeColor = Color.White; } };
+            tb.LostFocus += delegate { if (tb.Text == "") { tb.Text = AdminText.T(en, bg); tb.ForeColor = Color.FromArgb(107, 116, 128); } };
         }
 
         protected override void OnResize(EventArgs e) { base.OnResize(e); DoLayout(); }

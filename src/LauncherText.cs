@@ -133,6 +133,9 @@ namespace Update
             { "purch.none", new[] { "No purchases yet." } },
 
             { "redeem.button", new[] { "Redeem" } },
+            { "redeem.col.code", new[] { "Code", "Код", "Mã", "兑换码", "Код", "โค้ด", "Código", "Kod", "Code", "Código", "코드", "Kod" } },
+            { "redeem.col.rewards", new[] { "Rewards", "Награди", "Phần thưởng", "奖励", "Награды", "รางวัล", "Recompensas", "Mükafatlar", "Mga gantimpala", "Recompensas", "보상", "Ödüller" } },
+            { "redeem.col.state", new[] { "State", "Състояние", "Trạng thái", "状态", "Состояние", "สถานะ", "Estado", "Vəziyyət", "Katayuan", "Estado", "상태", "Durum" } },
             { "redeem.empty", new[] { "Enter a code." } },
             { "redeem.title", new[] { "Redeem a code" } },
 

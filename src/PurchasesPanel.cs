@@ -38,9 +38,9 @@ namespace Update
             Controls.Add(_close);
 
             _body.AutoScroll = true; _body.BackColor = Bg;
-            Controls.Add(_body);
             _empty.Font = new Font("Segoe UI", 10); _empty.ForeColor = Soft; _empty.AutoSize = true; _empty.Visible = false;
             Controls.Add(_empty);
+            Controls.Add(_body);
 
             Resize += delegate { Relayout(); };
         }

@@ -209,7 +209,7 @@ namespace Update {
                 "Предмет = истински предмет в пощата. WCoinC / WCoinP / Goblin Points = толкова валута в акаунта.");
             _kind.SelectedIndexChanged += delegate { ApplyKind(); };
             Controls.Add(_lKind); Controls.Add(_kind);
-            Fld(_search); SetPh(_search, AdminText.T("search item...", "търси предмет...")); _search.TextChanged += delegate { FilterItems(); };
+            Fld(_search); SetPh(_search, "search item...", "търси предмет..."); _search.TextChanged += delegate { FilterItems(); };
             _pick.BackColor = Field; _pick.ForeColor = Ink; _pick.BorderStyle = BorderStyle.FixedSingle; _pick.Font = new Font("Segoe UI", 9f); _pick.IntegralHeight = false;
             _pick.SelectedIndexChanged += delegate { ApplyItemCaps(); };
             Controls.Add(_search); Controls.Add(_pick);
@@ -789,12 +789,12 @@ namespace Update {
         /// Puts a grey placeholder in the box and swaps it for white typed text on focus. Callers
         /// compare against the placeholder text, as RebuildPick does.
         /// </summary>
-        private static void SetPh(TextBox tb, string ph) {
-            tb.Tag = ph; tb.ForeColor = Color.FromArgb(107, 116, 128); tb.Text = ph;
+        private static void SetPh(TextBox tb, string en, string bg) {
+            tb.Tag = AdminText.T(en, bg); tb.ForeColor = Color.FromArgb(107, 116, 128); tb.Text = AdminText.T(en, bg);
             // The placeholder is cleared only when it is still there, so text the user typed is
             // never wiped.
-            tb.GotFocus += delegate { if (tb.Text == ph) { tb.Text = ""; tb.ForeColor = Color.White; } };
-            tb.LostFocus += delegate { if (tb.Text == "") { tb.Text = ph; tb.ForeColor = Color.FromArgb(107, 116, 128); } };
+            tb.GotFocus += delegate { if (tb.Text == AdminText.T(en, bg)) { tb.Text = ""; tb.ForeColor = Color.White; } };
+            tb.LostFocus += delegate { if (tb.Text == "") { tb.Text = AdminText.T(en, bg); tb.ForeColor = Color.FromArgb(107, 116, 128); } };
         }
 
         protected override void OnResize(EventArgs e) { base.OnResize(e); DoLayout(); }

@@ -328,7 +328,7 @@ namespace Update
 
             // AN ITEM (optional)
             MiniHdr(_send, _hItem, AdminText.T("4 · ITEM (optional)", "4 · ПРЕДМЕТ (по желание)"));
-            StyleField(_itemSearch); _itemSearch.Text = ""; SetPlaceholder(_itemSearch, AdminText.T("type part of the name...", "част от името..."));
+            StyleField(_itemSearch); _itemSearch.Text = ""; SetPlaceholder(_itemSearch, "type part of the name...", "част от името...");
             // Attached after SetPlaceholder, so writing the initial hint text does not trigger a
             // filter pass.
             _itemSearch.TextChanged += delegate { FilterItems(); };
@@ -349,7 +349,7 @@ namespace Update
             _send.Controls.Add(_hTips); _send.Controls.Add(_tips);
 
             MiniCap(_send, _hMake, AdminText.T("Paste /make options (Level Skill Luck Opt Exc Set [Harmony])", "Залепи /make опциите"));
-            StyleField(_makeStr); _makeStr.Text = ""; SetPlaceholder(_makeStr, AdminText.T("e.g. 15 1 1 7 63 5 (or the whole /make line)", "напр. 15 1 1 7 63 5"));
+            StyleField(_makeStr); _makeStr.Text = ""; SetPlaceholder(_makeStr, "e.g. 15 1 1 7 63 5 (or the whole /make line)", "напр. 15 1 1 7 63 5");
             _vipFill.Text = AdminText.T("Apply", "Приложи");
             AdminText.Tip(_makeStr, "Paste the numbers you use with /make in the game - Apply fills all the boxes below the same way.", "Залепи числата, които ползваш с /make в играта - 'Приложи' попълва полетата отдолу по същия начин.");
             _vipFill.FlatStyle = System.Windows.Forms.FlatStyle.Flat; _vipFill.BackColor = Field;
@@ -522,7 +522,7 @@ namespace Update
         /// </summary>
         private void RebuildItemList(string q)
         {
-            if (q == "type part of the name...") q = "";   // placeholder
+            if (q == AdminText.T("type part of the name...", "част от името...").ToLowerInvariant()) q = "";   // placeholder
             _itemList.BeginUpdate();
             _itemList.Items.Clear();
             _shownItems.Clear();
@@ -979,13 +979,13 @@ namespace Update
         /// The hint is kept in Tag and shown as grey text. Focus clears it only when the text still
         /// equals the hint, and losing focus with an empty box puts it back.
         /// </summary>
-        private static void SetPlaceholder(TextBox tb, string ph)
+        private static void SetPlaceholder(TextBox tb, string en, string bg)
         {
-            tb.Tag = ph;
+            tb.Tag = AdminText.T(en, bg);
             tb.ForeColor = Color.FromArgb(107, 116, 128);
-            tb.Text = ph;
-            tb.GotFocus += delegate { if (tb.Text == ph) { tb.Text = ""; tb.ForeColor = Color.White; } };
-            tb.LostFocus += delegate { if (tb.Text == "") { tb.Text = ph; tb.ForeColor = Color.FromArgb(107, 116, 128); } };
+            tb.Text = AdminText.T(en, bg);
+            tb.GotFocus += delegate { if (tb.Text == AdminText.T(en, bg)) { tb.Text = ""; tb.ForeColor = Color.White; } };
+            tb.LostFocus += delegate { if (tb.Text == "") { tb.Text = AdminText.T(en, bg); tb.ForeColor = Color.FromArgb(107, 116, 128); } };
         }
 
         protected override void OnResize(EventArgs e)

@@ -194,6 +194,9 @@ namespace Update
         {
             _title.Text = LauncherText.T("redeem.title");
             _go.Text = LauncherText.T("redeem.button");
+            _mine.Columns[0].Text = LauncherText.T("redeem.col.code");
+            _mine.Columns[1].Text = LauncherText.T("redeem.col.state");
+            _mine.Columns[2].Text = LauncherText.T("redeem.col.rewards");
         }
 
         public override async void Reload()

@@ -50,7 +50,7 @@ namespace Update
         /// portal); the catalog query string adds a time bucket (see Catalog), and the diagnostic
         /// endpoint receives form posts from Report.
         /// </summary>
-        private static readonly string Portal = Environment.GetEnvironmentVariable("ALNOVIO_PORTAL") ?? "https://game-portal.example/api/launcher/";
+        internal static readonly string Portal = Environment.GetEnvironmentVariable("ALNOVIO_PORTAL") ?? "https://game-portal.example/api/launcher/";
         private static readonly string CatalogUrl = Portal + "start_help.json";
         private static readonly string DiagUrl = Portal + "guard_diag.php";
 

@@ -536,7 +536,7 @@ namespace LauncherServer
             if (id > 0 && c == null) return Answer.Fail("not_found", "No code #" + id);
             if (!Regex.IsMatch(code, "^[A-Z0-9_-]{3,32}$")) return Answer.Fail("bad_code", "A code is 3-32 letters, digits, - or _");
             if (W.RedeemCodes.Any(x => x != c && string.Equals(J.S(x, "code"), code, StringComparison.OrdinalIgnoreCase))) return Answer.Fail("code_taken", "The code " + code + " already exists");
-            if (expire != "" && !IsDate(expire)) return Answer.Fail("bad_date", "Expiry is YYYY-MM-DD or empty");
+            if (expire != "" && !IsDate(expire) && !DateTime.TryParseExact(expire, "yyyy-MM-dd HH:mm", IC, DateTimeStyles.None, out _)) return Answer.Fail("bad_date", "Expiry is YYYY-MM-DD, YYYY-MM-DD HH:MM or empty");
             if (r.Int("maxUses") < 0) return Answer.Fail("bad_uses", "Max uses cannot be negative (0 = unlimited)");
             var rewards = ParseRewards(r.Get("rewards"), false, out err);
             if (rewards == null) return Answer.Fail("bad_reward", err);

@@ -159,6 +159,24 @@ namespace Update.Tests
             });
         }
 
+        // For an account with none (player2) the page says so, over the empty list.
+        [Fact]
+        public void PurchasesSaysSoForAnAccountWithNone()
+        {
+            Ui.Run(async () =>
+            {
+                using (var f = Ui.OpenMain())
+                {
+                    await Ui.SignIn(f, "player2", "test1234");
+                    Click(Ui.Field<Control>(Ui.Field<AccountCard>(Ui.Field<SignInPanel>(f, "_signIn"), "_card"), "_purch"));
+                    var purchases = Ui.Field<PurchasesPanel>(f, "_purchases");
+                    Label empty = Ui.Field<Label>(purchases, "_empty");
+                    await Ui.Until(() => empty.Text == LauncherText.T("purch.none"));
+                    Assert.Same(empty, purchases.GetChildAtPoint(new Point(empty.Left + 2, empty.Top + 2), GetChildAtPointSkip.Invisible));
+                }
+            });
+        }
+
         // GUIDES opens its page; the embedded view cannot start here, so it hides and the system
         // browser is asked instead. Its ✕ returns to the home page.
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -306,6 +307,29 @@ namespace Update.Tests
                     Assert.False(new LauncherApi().LoadToken());
                 }
             });
+        }
+
+        // Job: delete account. The red link opens the portal's page, under ALNOVIO_PORTAL. Under Mono
+        // an address is started as a program looked up on PATH, so a script at it is the browser.
+        [Fact]
+        public void DeleteAccountOpensThePortalsPage()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string browser = Path.Combine(dir, Stand.Server.PortalUrl.Replace("api/launcher/", "") + "lang/" + LauncherText.CurrentIso + "?r=%2Fdelete-account%3Ffrom%3Dlauncher");
+            Directory.CreateDirectory(Path.GetDirectoryName(browser));
+            File.WriteAllText(browser, "#!/bin/sh\ntouch \"$0.opened\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + browser + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Ui.Run(async () =>
+            {
+                using (var f = Ui.OpenMain())
+                {
+                    await Ui.SignIn(f, "tester", "test1234");
+                    Click(Ui.Field<LinkLabel>(Ui.Field<AccountCard>(Side(f), "_card"), "_delAcc"));
+                    await Ui.Until(() => File.Exists(browser + ".opened"));
+                }
+            });
+            Directory.Delete(dir, true);
         }
 
         // Job: change the language. The picker draws flags, the texts and the ?lang= pages follow,
