@@ -143,6 +143,9 @@ namespace Update
             { "purch.none", new[] { "No purchases yet.", "Все още няма покупки.", "Chưa có giao dịch mua nào.", "暂无购买记录。", "Покупок пока нет.", "ยังไม่มีการซื้อ", "Aún no hay compras.", "Hələ alış yoxdur.", "Wala pang mga pagbili.", "Nenhuma compra ainda.", "아직 구매 내역이 없습니다.", "Henüz satın alma yok." } },
 
             { "redeem.button", new[] { "Redeem", "Активирай", "Đổi mã", "兑换", "Активировать", "แลก", "Canjear", "Aktivləşdir", "I-redeem", "Resgatar", "사용", "Kullan" } },
+            { "redeem.col.code", new[] { "Code", "Код", "Mã", "兑换码", "Код", "โค้ด", "Código", "Kod", "Code", "Código", "코드", "Kod" } },
+            { "redeem.col.rewards", new[] { "Rewards", "Награди", "Phần thưởng", "奖励", "Награды", "รางวัล", "Recompensas", "Mükafatlar", "Mga gantimpala", "Recompensas", "보상", "Ödüller" } },
+            { "redeem.col.state", new[] { "State", "Състояние", "Trạng thái", "状态", "Состояние", "สถานะ", "Estado", "Vəziyyət", "Katayuan", "Estado", "상태", "Durum" } },
             { "redeem.empty", new[] { "Enter a code.", "Въведете код.", "Hãy nhập mã.", "请输入兑换码。", "Введите код.", "กรุณาใส่โค้ด", "Introduce un código.", "Kod daxil edin.", "Maglagay ng code.", "Digite um código.", "코드를 입력하세요.", "Bir kod girin." } },
             { "redeem.title", new[] { "Redeem a code", "Активиране на код", "Nhập mã quà tặng", "兑换码", "Активация кода", "แลกโค้ด", "Canjear un código", "Kodu aktivləşdir", "Mag-redeem ng code", "Resgatar um código", "코드 사용", "Kod kullan" } },
 
