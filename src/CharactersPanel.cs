@@ -43,6 +43,12 @@ namespace Update
         /// ResetRequested.
         /// </summary>
         bool _busy;
+        /// <summary>
+        /// What Show last built rows for. The state poll's short answer keeps the list it had
+        /// (RefreshStateAsync), and Show keeps the rows then, with a reset's result on them.
+        /// </summary>
+        List<CharacterInfo> _shown;
+        bool _shownOnline;
 
         public CharactersPanel()
         {
@@ -109,8 +115,10 @@ namespace Update
         /// <param name="accountOnline">Passed to each row; reset is disabled while the account is online.</param>
         public void Show(List<CharacterInfo> characters, bool accountOnline)
         {
-            // Each call starts fresh: old rows and the name index are cleared before the new list
-            // is built.
+            if (characters != null && characters == _shown && accountOnline == _shownOnline) return;
+            _shown = characters; _shownOnline = accountOnline;
+            // Otherwise it starts fresh: old rows and the name index are cleared before the new
+            // list is built.
             _list.Controls.Clear();
             _rows.Clear();
             if (characters == null || characters.Count == 0)

@@ -558,6 +558,20 @@ namespace Update
         }
 
         /// <summary>
+        /// On sign-out: closes the overlays and forgets the account before, its conversation, DM
+        /// target, state (with the lists and bar drawn from it), translations and seen-DM marks,
+        /// so the next account's first state starts the chat as at start-up.
+        /// </summary>
+        public void SignedOut()
+        {
+            Activate(false);
+            _scope = "channel"; _target = ""; _targetTitle = ""; _pendingDm = null; _headTitle.Text = ""; _headTopic.Text = "";
+            _state = new ChatState(); _trans.Clear(); _dmSeen.Clear(); _dmNotified.Clear(); _dmInit = false;
+            _mine.Set(_state.Me); _admin.Visible = false;
+            ResetConversation(); RebuildLeft(); RebuildMembers(); UpdateInputBar();
+        }
+
+        /// <summary>
         /// async void with every error swallowed, including the one thrown while Api is still null.
         /// </summary>
         private async void LoadStateNow()

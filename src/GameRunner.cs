@@ -85,6 +85,9 @@ namespace Update
         {
             LauncherLatest l = await _api.CheckLauncherVersionAsync();
             if (l != null) Latest = l;
+            Version v;
+            if (Version.TryParse(Latest.Version, out v) && v > Version.Parse(LauncherApi.AppVersion()))
+                RaiseStatus(LauncherText.T("status.newversion", Latest.Version, Latest.Url), false);
         }
 
         /// <summary>

@@ -157,6 +157,7 @@ namespace Update
             { "start.noengine", new[] { "The game (Engine.exe) was not found in the launcher folder." } },
             { "start.onegame", new[] { "Only one game can run at a time." } },
 
+            { "status.newversion", new[] { "A new launcher version is available: {0} ({1})", "Налична е нова версия на лаунчера: {0} ({1})", "Đã có phiên bản launcher mới: {0} ({1})", "启动器有新版本：{0}（{1}）", "Доступна новая версия лаунчера: {0} ({1})", "มีตัวเปิดเกมเวอร์ชันใหม่แล้ว: {0} ({1})", "Hay una nueva versión del launcher: {0} ({1})", "Launcherin yeni versiyası mövcuddur: {0} ({1})", "May bagong bersyon ng launcher: {0} ({1})", "Há uma nova versão do launcher: {0} ({1})", "새 런처 버전이 있습니다: {0} ({1})", "Başlatıcının yeni sürümü var: {0} ({1})" } },
             { "status.offline", new[] { "server offline" } },
             { "status.online", new[] { "Online" } },
 

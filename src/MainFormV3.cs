@@ -407,6 +407,7 @@ namespace Update
             _bp.ClearCharPick();
             _runner.SignedOut();
             Home();
+            _chat.SignedOut();
             _chat.WebReload();
         }
 

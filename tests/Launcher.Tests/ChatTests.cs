@@ -166,6 +166,34 @@ namespace Update.Tests
             });
         }
 
+        // Sign out: the next account in the same window sees nothing of the chat before, neither
+        // the open DM nor its messages, translations or seen marks.
+        [Fact]
+        public void TheNextAccountSeesNoneOfTheChatBeforeASignOut()
+        {
+            Account a = Player(), b = Player(), c = Player();
+            Ui.Run(async () =>
+            {
+                using (var f = Ui.OpenMain())
+                {
+                    ChatPanel chat = await OpenChat(f, a);
+                    string text = "just between us " + Tag();
+                    Ui.Call(chat, "SelectDm", b.Id, b.Name);
+                    await Send(chat, text);
+                    Ui.Call(chat, "TranslateRow", Shown(chat).Last(m => m.Body == text));
+                    var side = Ui.Field<SignInPanel>(f, "_signIn");
+                    Click(Ui.Field<LinkLabel>(Ui.Field<AccountCard>(side, "_card"), "_signOut"));
+                    await Ui.Until(() => Ui.Field<TextBox>(side, "_user").Visible);
+
+                    await OpenChat(f, c);
+                    Assert.Equal("", chat.ActiveDmTarget);
+                    Assert.DoesNotContain(Shown(chat), m => m.Body == text);
+                    Assert.Empty(Ui.Field<Dictionary<long, string>>(chat, "_trans"));
+                    Assert.Empty(Ui.Field<Dictionary<string, long>>(chat, "_dmSeen"));
+                }
+            });
+        }
+
         // ---------------------------------------------------------------- rules
 
         // Threads already there when the chat opens give no notice, nor does a new message while

@@ -181,6 +181,28 @@ namespace Update.Tests
 
         // ---------------------------------------------------------------- rules and branches
 
+        // A reset's result stays on its row when the state poll brings the account's state again.
+        [Fact]
+        public void AResetsResultStandsAfterAStateRefresh()
+        {
+            Account a = Player();
+            string knight = a.Characters[0].Name;
+            Ui.Run(async () =>
+            {
+                using (var f = Ui.OpenMain())
+                {
+                    await Ui.SignIn(f, a.Name, "test1234");
+                    Click(Ui.Field<Control>(Ui.Field<HeroPanel>(f, "_hero"), "_gear"));
+                    var rows = Ui.Field<Dictionary<string, CharacterRow>>(Ui.Field<CharactersPanel>(f, "_chars"), "_rows");
+                    Click(Ui.Field<Control>(rows[knight], "_reset"));
+                    await Ui.Until(() => Ui.Field<Label>(rows[knight], "_msg").Text != "");
+                    Ui.Call(f, "PollState");
+                    await Ui.Until(() => !Ui.Field<bool>(f, "_stateBusy"));
+                    Assert.Equal(LauncherText.T("chars.reset") + " #21 (+500)", Ui.Field<Label>(rows[knight], "_msg").Text);
+                }
+            });
+        }
+
         // While the account is in game every reset is disabled and says why.
         [Fact]
         public void ResetIsDisabledWhileTheAccountIsInGame()

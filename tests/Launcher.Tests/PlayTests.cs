@@ -110,6 +110,32 @@ namespace Update.Tests
             });
         }
 
+        // A newer launcher version on the server is told on the status line of both windows, with
+        // its address.
+        [Fact]
+        public void ANewerLauncherVersionIsShownOnBothStatusLines()
+        {
+            Dictionary<string, object> seed;
+            lock (Stand.Server.Data)
+            {
+                seed = Stand.Server.Data.Latest;
+                Stand.Server.Data.Latest = new Dictionary<string, object>(seed) { ["version"] = "9.9.9", ["url"] = "https://alnovio.com/download" };
+            }
+            string text = LauncherText.T("status.newversion", "9.9.9", "https://alnovio.com/download");
+            try
+            {
+                Main(async f => await Ui.Until(() => Status(f).Text == text));
+                Ui.Run(async () =>
+                {
+                    var classic = new MainForm();
+                    classic.Show();
+                    try { await Ui.Until(() => Ui.Field<string>(classic, "_status") == text); }
+                    finally { classic.Close(); }
+                });
+            }
+            finally { lock (Stand.Server.Data) Stand.Server.Data.Latest = seed; }
+        }
+
         // One game per account: while the account is in game elsewhere (game_status.php says
         // online, no game runs here), PLAY is locked with its notice and refused.
         [Fact]
