@@ -392,7 +392,7 @@ namespace Update
                 // is swallowed, so the click never throws into the UI.
                 try
                 {
-                    System.Diagnostics.Process.Start(StartProblems.Portal.Substring(0, StartProblems.Portal.IndexOf("/api/", StringComparison.OrdinalIgnoreCase) + 1) + "lang/" + LauncherText.CurrentIso + "?r=" + Uri.EscapeDataString("/delete-account?from=launcher"));
+                    System.Diagnostics.Process.Start(LauncherApi.SiteRoot(StartProblems.Portal) + "lang/" + LauncherText.CurrentIso + "?r=" + Uri.EscapeDataString("/delete-account?from=launcher"));
                 }
                 catch
                 {

@@ -3006,13 +3006,15 @@ namespace Update
             return "";
         }
 
-        // "https://alnovio.com/api/launcher/" -> "https://alnovio.com/"
-        internal static string SiteRoot()
+        // "https://alnovio.com/api/launcher/" -> "https://alnovio.com/"; another API address (the
+        // portal's) is cut the same way.
+        internal static string SiteRoot(string api = null)
         {
             // Cuts just after the host by finding "/api/". If "/api/" were absent, the whole
-            // BaseUrl would be returned.
-            int i = BaseUrl.IndexOf("/api/", StringComparison.OrdinalIgnoreCase);
-            return i > 0 ? BaseUrl.Substring(0, i + 1) : BaseUrl;
+            // address would be returned.
+            api = api ?? BaseUrl;
+            int i = api.IndexOf("/api/", StringComparison.OrdinalIgnoreCase);
+            return i > 0 ? api.Substring(0, i + 1) : api;
         }
 
         Dictionary<string, object> ChatPostForm(string page, string form)
