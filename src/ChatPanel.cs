@@ -89,6 +89,8 @@ namespace Update
         private Form _imgZoom;
         private int _inputH = 62, _tick = 0;
         private bool _dmInit;
+        // Counts sign-outs, so a state load that began for the account before is dropped.
+        private int _signOuts;
         private Panel _pop;
         private Panel _setup;
         private int _setupKind;
@@ -564,7 +566,7 @@ namespace Update
         /// </summary>
         public void SignedOut()
         {
-            Activate(false);
+            Activate(false); _signOuts++;
             _scope = "channel"; _target = ""; _targetTitle = ""; _pendingDm = null; _headTitle.Text = ""; _headTopic.Text = "";
             _state = new ChatState(); _trans.Clear(); _dmSeen.Clear(); _dmNotified.Clear(); _dmInit = false;
             _mine.Set(_state.Me); _admin.Visible = false;
@@ -576,7 +578,7 @@ namespace Update
         /// </summary>
         private async void LoadStateNow()
         {
-            try { ApplyState(await Api.LoadChatAsync(IsActive())); } catch { }
+            try { int n = _signOuts; var st = await Api.LoadChatAsync(IsActive()); if (n == _signOuts) ApplyState(st); } catch { }
         }
 
         /// <summary>
@@ -658,7 +660,10 @@ namespace Update
                     if (ChangedSinceShown(all)) RefreshConversation();
                 }
                 if (_tick % 4 == 0) // присъствие / списъци на ≈10 с
-                    ApplyState(await Api.LoadChatAsync(IsActive()));
+                {
+                    int n = _signOuts; var st = await Api.LoadChatAsync(IsActive());
+                    if (n == _signOuts) ApplyState(st);
+                }
             }
             catch { }
             finally { _busy = false; }

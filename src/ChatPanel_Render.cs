@@ -33,7 +33,9 @@ namespace Update
             if (Api == null || _target == "") return;
             try
             {
+                int n = _signOuts;
                 var msgs = await Api.FetchChatAsync(_scope, _target, 0, IsActive(), ChannelVisibleNow());
+                if (n != _signOuts) return;
                 if (msgs != null) AppendMessages(msgs);
                 // Only a ChatMessageList result with a non-empty Now updates _syncSince; a plain
                 // list or a null result leaves it untouched.
