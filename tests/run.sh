@@ -12,7 +12,7 @@ export HOME="$(mktemp -d)" MONO_IOMAP=all
 cd "$out"
 log="$(mktemp)"
 status=0
-xvfb-run -a -s "-screen 0 1400x900x24" mono xunit.console.exe Launcher.Tests.dll -parallel none -noshadow "$@" | tee "$log" || status=$?
+xvfb-run -a -s "-screen 0 1400x900x24" mono xunit.console.exe Launcher.Tests.dll -parallel none -noshadow -appdomains denied "$@" | tee "$log" || status=$?
 # The closing line in the plain "N passed, N failed" form.
 sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' "$log" | tail -1 |
   awk '{ printf "%d passed, %d failed, %d skipped\n", $1 - $2 - $3 - $4, $2 + $3, $4 }'
