@@ -100,7 +100,7 @@ namespace Update
             // two first requests cannot each store a different one, and it is read once a run.
             lock (SaltLock)
             {
-            CRegistry.CreateKey();
+            if (_salt == null) CRegistry.CreateKey();
             salt = _salt ?? CRegistry.GetValueString("DeviceSalt");
             // The salt is generated once and stored. Later calls reuse it, so the id changes only
             // if the stored value disappears or the machine or user name changes.
@@ -228,8 +228,7 @@ namespace Update
             req.UserAgent = "AlnoVioLauncher/" + AppVersion();
             req.Timeout = 15000;
             req.ReadWriteTimeout = 15000;
-            // DeviceId is recomputed for every request, which reads the registry and hashes again
-            // each time.
+            // DeviceId is recomputed for every request, which hashes again each time.
             req.Headers["X-Device"] = DeviceId();
             if (!string.IsNullOrEmpty(Token)) req.Headers["Authorization"] = "Bearer " + Token;
             return req;

@@ -120,7 +120,8 @@ namespace Update.Tests
                 await Ui.Until(() => F<FlatButton>(store, "_admin").Visible);
                 EnterCode(Code);
                 Click(F<FlatButton>(store, "_admin"));
-                await Ui.Until(() => F<ListBox>(shop, "_list").Items.Count > 0);
+                await Ui.Until(() => F<ListBox>(shop, "_list").Items.Count > 0
+                    && F<ComboBox>(shop, "_pkCat").Items.Count > 0 && F<ComboBox>(shop, "_rimg").Items.Count > 0);
                 int packs;
                 lock (Stand.Server.Data) packs = Stand.Server.Data.Packages.Count;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -24,8 +25,13 @@ namespace Update.Tests
             s.Start();
             Environment.SetEnvironmentVariable("ALNOVIO_API", s.BaseUrl);
             Environment.SetEnvironmentVariable("ALNOVIO_PORTAL", s.PortalUrl);
+            // After the runner's summary Mono aborts every thread still running (the stand-in's accept
+            // loop, a request in flight) and waits for each; ending here with the runner's code skips that.
+            AppDomain.CurrentDomain.ProcessExit += (o, e) => _exit(Environment.ExitCode);
             return s;
         }
+
+        [DllImport("libc")] private static extern void _exit(int status);
 
         public static LauncherServer.Account Account(string name)
         {
