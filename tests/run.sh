@@ -7,12 +7,22 @@ out=tests/Launcher.Tests/bin/Debug/net48
 # The runner sits beside the tests, so the launcher's own folder (Application.StartupPath, where
 # it looks for Engine.exe) is the test folder.
 cp "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"xunit.runner.console/2.9.3/tools/net472/* "$out/"
-# A fresh home keeps the tests' registry, session file and settings apart from the user's.
-export HOME="$(mktemp -d)" MONO_IOMAP=all
+# no-gdb-backtrace: a native crash ends Mono at once, without attaching gdb or dumping the threads,
+# either of which can hang.
+export MONO_IOMAP=all MONO_DEBUG=no-gdb-backtrace
 cd "$out"
 log="$(mktemp)"
+# A fresh home keeps the tests' registry, session file and settings apart from the user's.
+run() { HOME="$(mktemp -d)" xvfb-run -a -s "-screen 0 1400x900x24" mono xunit.console.exe Launcher.Tests.dll -parallel none -noshadow -appdomains denied "$@" | tee "$log"; }
 status=0
-xvfb-run -a -s "-screen 0 1400x900x24" mono xunit.console.exe Launcher.Tests.dll -parallel none -noshadow -appdomains denied "$@" | tee "$log" || status=$?
+run "$@" || status=$?
+# Now and then libgdiplus or fontconfig under Mono frees memory twice and the runner dies of the
+# signal (status above 128) before its summary; such a run is made once more. A failed test ends with 1.
+if [ "$status" -gt 128 ]; then
+  echo "The test runner crashed (status $status); running the tests once more."
+  status=0
+  run "$@" || status=$?
+fi
 # The closing line in the plain "N passed, N failed" form.
 sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' "$log" | tail -1 |
   awk '{ printf "%d passed, %d failed, %d skipped\n", $1 - $2 - $3 - $4, $2 + $3, $4 }'
