@@ -7,19 +7,20 @@ out=tests/Launcher.Tests/bin/Debug/net48
 # The runner sits beside the tests, so the launcher's own folder (Application.StartupPath, where
 # it looks for Engine.exe) is the test folder.
 cp "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"xunit.runner.console/2.9.3/tools/net472/* "$out/"
-# no-gdb-backtrace: a native crash ends Mono at once, without attaching gdb or dumping the threads,
-# either of which can hang.
+# no-gdb-backtrace: after a native crash Mono neither attaches gdb nor dumps the threads, either of
+# which can hang; its own crash handler still can, so a run is killed after 15 minutes (one takes 2 to 4).
 export MONO_IOMAP=all MONO_DEBUG=no-gdb-backtrace
 cd "$out"
 log="$(mktemp)"
 # A fresh home keeps the tests' registry, session file and settings apart from the user's.
-run() { HOME="$(mktemp -d)" xvfb-run -a -s "-screen 0 1400x900x24" mono xunit.console.exe Launcher.Tests.dll -parallel none -noshadow -appdomains denied "$@" | tee "$log"; }
+run() { HOME="$(mktemp -d)" xvfb-run -a -s "-screen 0 1400x900x24" timeout -s KILL 900 mono xunit.console.exe Launcher.Tests.dll -parallel none -noshadow -appdomains denied "$@" | tee "$log"; }
 status=0
 run "$@" || status=$?
 # Now and then libgdiplus or fontconfig under Mono frees memory twice and the runner dies of the
-# signal (status above 128) before its summary; such a run is made once more. A failed test ends with 1.
+# signal before its summary (status above 128; 137 when killed); such a run is made once more.
+# A failed test ends with 1.
 if [ "$status" -gt 128 ]; then
-  echo "The test runner crashed (status $status); running the tests once more."
+  echo "The test runner ended by a signal (status $status); running the tests once more."
   status=0
   run "$@" || status=$?
 fi
