@@ -410,6 +410,7 @@ namespace Update
                 if (flashing) Invalidate();
             };
             tick.Start();
+            Disposed += delegate { tick.Stop(); tick.Dispose(); };
         }
 
         protected override void OnSizeChanged(EventArgs e)
@@ -595,6 +596,8 @@ namespace Update
             _rewardCp.Visible = s.IsAdmin;
             _invCp.Visible = s.IsAdmin;
             _isAdmin = s.IsAdmin;
+            _tkBadge.Visible = _tkLast > 0 && _isAdmin;
+            BlinkOnOff();
             // At most five characters are shown; extra ones are ignored by both the mail rows and
             // LayoutLinks.
             _shownChars = s.Characters == null ? 0 : Math.Min(s.Characters.Count, _charMail.Length);
