@@ -256,6 +256,7 @@ namespace Update
                 // closed before the reply comes back. That exception is swallowed on purpose.
                 try { BeginInvoke((Action)(() =>
                 {
+                    if (t.IsFaulted) { SetStatus(FaultMsg(t), Accent); return; }
                     Apply(SafeResult(t));
                     SetStatus("", InkSoft);
                 })); } catch { }
@@ -752,10 +753,10 @@ namespace Update
         {
             int idx = _rlist.SelectedIndex;
             if (_api == null || idx < 0 || idx >= _data.Rewards.Count) return;
-            if (MessageBox.Show("Remove this reward?", "AlnoVio", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             // The id is read before the dialog's result is acted on. Rewards are addressed by
             // their server id, not by list position.
             int id = _data.Rewards[idx].Id;
+            if (MessageBox.Show("Remove this reward?", "AlnoVio", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             _api.BpDelRewardAsync(id).ContinueWith(t => { try { BeginInvoke((Action)(() => AfterChange(t, "Reward removed."))); } catch { } });
         }
 
@@ -795,7 +796,7 @@ namespace Update
             if (cur == null) { SetStatus("No season selected", Accent); return; }
             if (MessageBox.Show("Delete season \"" + cur.Name + "\" and ALL its rewards, points and logs?", "AlnoVio", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             // Resetting _curSeason to 0 lets the server pick the current season in the reload.
-            _api.BpDelSeasonAsync(cur.Id, cur.Name).ContinueWith(t => { try { BeginInvoke((Action)(() => { _curSeason = 0; AfterChange(t, "Season deleted."); })); } catch { } });
+            _api.BpDelSeasonAsync(cur.Id, cur.Name).ContinueWith(t => { try { BeginInvoke((Action)(() => { if (!t.IsFaulted) _curSeason = 0; AfterChange(t, "Season deleted."); })); } catch { } });
         }
 
         /// <summary>Качва картинка в packimg и я избира в съответното поле.</summary>
