@@ -411,7 +411,7 @@ namespace Update {
             // BeginInvoke. BeginInvoke throws when the control has no window handle, for example
             // once the panel is disposed, and the empty catch drops that case.
             _api.BpAdminListAsync(_curSeason).ContinueWith(t => {
-                try { BeginInvoke((Action)(() => { Apply(SafeResult(t)); SetStatus("", InkSoft); })); } catch { }
+                try { BeginInvoke((Action)(() => { if (t.IsFaulted || t.IsCanceled) { SetStatus(FaultMsg(t), Accent); return; } Apply(SafeResult(t)); SetStatus("", InkSoft); })); } catch { }
             });
         }
 
@@ -767,7 +767,7 @@ namespace Update {
             LauncherApi.LoadRewardImageAsync(name).ContinueWith(t => {
                 // The same stale-result check applies to the built-in icon: the name is recomputed
                 // on the UI thread and must still match.
-                try { BeginInvoke((Action)(() => { try { if (string.Equals(CurrentImageName(), name)) _imgPrev.Image = t.Result; } catch { } })); } catch { }
+                try { BeginInvoke((Action)(() => { try { if (_rimg.SelectedIndex <= 0 && string.Equals(CurrentImageName(), name)) _imgPrev.Image = t.Result; } catch { } })); } catch { }
             });
         }
 
@@ -997,9 +997,10 @@ namespace Update {
             if (MessageBox.Show("Delete season \"" + s.Name + "\" and ALL its rewards, points and logs?\n\nДа изтрия ли сезона \"" + s.Name + "\" с ВСИЧКИ награди, точки и дневници?", "AlnoVio", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             // the season id travels with the name
             _api.BpDelSeasonAsync(s.Id, s.Name).ContinueWith(t => {
-                // _curSeason is cleared first. Apply then takes the server's CurSeason, and if
-                // that season is missing the first one is selected and loaded.
-                try { BeginInvoke((Action)(() => { _curSeason = 0; AfterChange(t, "Season deleted."); })); } catch { }
+                // After a delete that went through, _curSeason is cleared first. Apply then takes
+                // the server's CurSeason, and if that season is missing the first one is selected
+                // and loaded.
+                try { BeginInvoke((Action)(() => { if (!t.IsFaulted) _curSeason = 0; AfterChange(t, "Season deleted."); })); } catch { }
             });
         }
 
