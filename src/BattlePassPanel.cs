@@ -255,7 +255,10 @@ namespace Update
 
         private void BuildTracks(BattlePassData d)
         {
+            var old = new Control[_scroll.Controls.Count];
+            _scroll.Controls.CopyTo(old, 0);
             _scroll.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             _claimables.Clear();
             // Null or empty rewards leave only the placeholder text and no strip or banners.
             if (d.Rewards == null || d.Rewards.Count == 0) { _soon.Visible = true; return; }
