@@ -219,6 +219,8 @@ namespace Update
             // The in-memory day is reset before the load finishes, so the tabs render empty
             // instead of showing the previous day's rows under the new date.
             _day = new CalAdminDay { Date = date };
+            _special.Checked = false; _note.Text = ""; _dvip.Text = "0";
+            _dirty = false;
             SetStatus("Loading...", Muted);
             RenderTier();
             // The item catalog is fetched once per editor. After a failed fetch _catalogLoaded
@@ -274,6 +276,7 @@ namespace Update
             {
                 try { BeginInvoke((Action)delegate
                 {
+                    if (date != _day.Date) return;   // a newer day was opened meanwhile
                     if (t.IsFaulted) { SetStatus("Load failed", Bad); return; }
                     // A null result means the day has no saved table yet, so an empty one is used
                     // for the same date.
