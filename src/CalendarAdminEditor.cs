@@ -36,8 +36,9 @@ namespace Update
         /// </summary>
         private bool _catalogLoaded;
         /// <summary>
-        /// Raised by every edit handler and by each list change, cleared after a load or a
-        /// successful save; ConfirmLeave asks before discarding only while it is set.
+        /// Raised by every edit handler and by each list change, cleared after a load or when a
+        /// save is sent and raised again if that save fails; ConfirmLeave asks before discarding
+        /// only while it is set or a save is in flight.
         /// </summary>
         private bool _dirty;
         /// <summary>
@@ -386,6 +387,9 @@ namespace Update
             {
                 _loadingDate = true; _pickDate.Value = d; _loadingDate = false;
             }
+            // The previous day's flag, note and double-XP level go too, so a failed load cannot
+            // save them under the new date.
+            _special.Checked = false; _note.Text = ""; _dvip.Text = "0";
             _dirty = false;
             _tier = 0;
             // A fresh empty day is rendered at once, so the previous day's rewards never appear
@@ -460,8 +464,8 @@ namespace Update
         // user agreed to the throw-away).
         private bool ConfirmLeave()
         {
-            // With no unsaved edits the caller proceeds without a dialog.
-            if (!_dirty) return true;
+            // With no unsaved edits and no save in flight the caller proceeds without a dialog.
+            if (!_dirty && _save.Enabled) return true;
             // The dialog is owned by the containing form; only Yes allows leaving, No keeps the
             // day and its edits.
             DialogResult r = MessageBox.Show(FindForm(),
@@ -484,6 +488,8 @@ namespace Update
                 {
                     BeginInvoke(new Action(delegate
                     {
+                        // A load for a day that is no longer the one being edited is ignored.
+                        if (date != _day.Date) return;
                         if (t.IsFaulted) { SetStatus("Load failed", Bad); return; }
                         CalAdminDay loaded = t.Result;
                         if (loaded == null) { loaded = new CalAdminDay(); loaded.Date = date; }
@@ -877,6 +883,8 @@ namespace Update
             // saves 100, "abc" saves 0.
             if (!int.TryParse(_dvip.Text.Trim(), out dv) || dv < 0) dv = 0;
             if (dv > 100) dv = 100;
+            CalAdminDay saving = _day;
+            _dirty = false;
             _api.CalendarAdminSaveAsync(_day.Date, _special.Checked,
                 _note.Text.Trim(), _day.All(), dv).ContinueWith(delegate(Task<int> t)
             {
@@ -885,10 +893,9 @@ namespace Update
                     BeginInvoke(new Action(delegate
                     {
                         _save.Enabled = true;
-                        if (t.IsFaulted) { SetStatus(AdminText.T("Save failed", "\u041d\u0435\u0443\u0441\u043f\u0435\u0448\u0435\u043d \u0437\u0430\u043f\u0438\u0441"), Bad); return; }
-                        // Only a successful save clears _dirty, so after a failure leaving the day
-                        // still asks first.
-                        _dirty = false;
+                        if (t.IsFaulted) { if (_day == saving) _dirty = true; SetStatus(AdminText.T("Save failed", "\u041d\u0435\u0443\u0441\u043f\u0435\u0448\u0435\u043d \u0437\u0430\u043f\u0438\u0441"), Bad); return; }
+                        // _dirty was cleared when the request was sent, so after a failure it is
+                        // set again and edits made since sending keep it set.
                         SetStatus(AdminText.T("Saved ", "\u0417\u0430\u043f\u0438\u0441\u0430\u043d\u0438 ") + t.Result + AdminText.T(" reward(s) for ", " \u043d\u0430\u0433\u0440\u0430\u0434\u0438 \u0437\u0430 ") + _day.Date, Good);
                         // Saved is raised last, after the status line is updated.
                         if (Saved != null) Saved(this, EventArgs.Empty);
