@@ -222,6 +222,8 @@ namespace Update
                     // marshalled back with BeginInvoke.
                     BeginInvoke(new Action(delegate
                     {
+                        // A reply for a month the user has already moved away from is dropped.
+                        if (y != _vy || m != _vm) return;
                         if (t.IsFaulted) { SetStatus(LauncherText.T("err.offline"), Bad); return; }
                         _month = t.Result;
                         // Adopt the year and month the server returned, which may differ from the
