@@ -98,8 +98,9 @@ namespace Update
 
         public void Show(List<CharacterInfo> characters, bool accountOnline)
         {
-            // Old rows are removed but not disposed here; _rows is cleared with them so stale
+            // Old rows are removed and disposed here; _rows is cleared with them so stale
             // names receive no results.
+            while (_list.Controls.Count > 0) _list.Controls[0].Dispose();
             _list.Controls.Clear();
             _rows.Clear();
             // An empty or null list shows the placeholder over the list area, at the same bounds
@@ -209,6 +210,18 @@ namespace Update
         {
             base.OnResize(e);
             _reset.Bounds = new Rectangle(Width - 132, 20, 116, 34);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _name.Font.Dispose();
+                _line.Font.Dispose();
+                _msg.Font.Dispose();
+                _reset.Font.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         public void Retranslate()
