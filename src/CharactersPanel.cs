@@ -119,7 +119,10 @@ namespace Update
             _shown = characters; _shownOnline = accountOnline;
             // Otherwise it starts fresh: old rows and the name index are cleared before the new
             // list is built.
+            Control[] old = new Control[_list.Controls.Count];
+            _list.Controls.CopyTo(old, 0);
             _list.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             _rows.Clear();
             if (characters == null || characters.Count == 0)
             {
