@@ -126,7 +126,11 @@ namespace Update {
             // back.
             bool st = _stick;
             // _lastId is reset so the held messages are appended again as if new.
+            List<Control> gone = new List<Control>();
+            foreach (Control c in _msgHost.Controls) if (!ReferenceEquals(c, _actName) && !ReferenceEquals(c, _actions)) gone.Add(c);
             _lastId = 0; _shown.Clear(); _msgHost.Controls.Clear();
+            Action drop = delegate { foreach (Control c in gone) c.Dispose(); };
+            if (IsHandleCreated) BeginInvoke(drop); else drop();
             _stick = st;
             AppendMessages(held); if (held.Count > 0) RelayoutMessagesCore();
         }
@@ -290,14 +294,17 @@ namespace Update {
                         // The decoded image is copied into a new Bitmap because GDI+ needs the
                         // source stream alive for an image made from it. The copy stays valid
                         // after the using block disposes the stream.
-                        Image raw = new Bitmap(Image.FromStream(ms));
+                        Image raw;
+                        using (Image src = Image.FromStream(ms)) raw = new Bitmap(src);
                         Image img;
                         if (zst.Ok && zst.Type == "image" && !String.IsNullOrEmpty(zst.Image) && Api != null) {
                             Image dec = null;
                             byte[] db = DownloadBytes(Api.FrameUrl(zst.Image));
-                            if (db != null) try { using (MemoryStream dms = new MemoryStream(db)) dec = new Bitmap(Image.FromStream(dms)); } catch {}
+                            if (db != null) try { using (MemoryStream dms = new MemoryStream(db)) using (Image ds = Image.FromStream(dms)) dec = new Bitmap(ds); } catch {}
                             img = ComposeFramed(raw, dec, zst);
+                            if (dec != null) dec.Dispose();
                         } else img = new Bitmap(raw);
+                        raw.Dispose();
                         // The decode runs on a pool thread, so the image is handed to the
                         // PictureBox through the form's invoke queue.
                         try { f.BeginInvoke(new Action(delegate { pic.Image = img; })); } catch {}
