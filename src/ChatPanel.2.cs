@@ -94,7 +94,8 @@ namespace Update
                         // Image.FromStream needs its stream alive for the image's lifetime.
                         // Copying into a new Bitmap detaches it before the MemoryStream is
                         // disposed.
-                        Image im = new Bitmap(Image.FromStream(ms));
+                        Image im;
+                        using (var src = Image.FromStream(ms)) im = new Bitmap(src);
                         // Compositing happens only for an "image" style that names an asset while
                         // Api is available. Every other case shows the plain picture.
                         if (zSt.Ok && zSt.Type == "image" && !string.IsNullOrEmpty(zSt.Image) && Api != null)
@@ -104,10 +105,9 @@ namespace Update
                             // If the frame bytes are missing or fail to decode, deco stays null
                             // and ComposeFramed still draws the round-clipped avatar without a
                             // frame.
-                            if (fb != null) { try { using (var fm = new MemoryStream(fb)) deco = new Bitmap(Image.FromStream(fm)); } catch { } }
-                            im = ComposeFramed(im, deco, zSt);
+                            if (fb != null) { try { using (var fm = new MemoryStream(fb)) using (var fs = Image.FromStream(fm)) deco = new Bitmap(fs); } catch { } }
+                            using (Image plain = im) using (deco) im = ComposeFramed(plain, deco, zSt);
                         }
-                        else im = new Bitmap(im);
                         // BeginInvoke marshals the assignment to the viewer's thread. The try
                         // covers a viewer that was closed, and lost its handle, before the
                         // download finished.
