@@ -670,6 +670,7 @@ namespace Update
             // A disabled placeholder item keeps the menu from opening empty.
             if (menu.Items.Count == 0)
                 menu.Items.Add(new ToolStripMenuItem("—") { Enabled = false });
+            menu.Closed += (s, e) => BeginInvoke((Action)menu.Dispose);
             menu.Show(Cursor.Position);
         }
 
