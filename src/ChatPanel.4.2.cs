@@ -15,7 +15,7 @@ internal sealed partial class ChatPanel : Panel {
     private void BuildShop(int keepScroll = 0) {
         if (_shopView == null) return;
         _shopView.SuspendLayout();
-        _shopView.Controls.Clear();
+        while (_shopView.Controls.Count > 0) _shopView.Controls[0].Dispose();
         int w = _shopView.Width;
         Panel top = new Panel { Bounds = new Rectangle(0, 0, w, HeadH), BackColor = Head };
         top.Paint += (s, e) => { using (var p = new Pen(Line)) e.Graphics.DrawLine(p, 0, HeadH - 1, top.Width, HeadH - 1); };
@@ -353,6 +353,7 @@ internal sealed partial class ChatPanel : Panel {
             // comes from LoadStateNow.
             try { ChatMe mN = _state.Me; ChatRenameInfo rN = await Api.ChatRenameAsync(nv); mN.Rename = rN; HidePop(); LoadStateNow(); }   // server already renamed
             catch (LauncherApi.ApiException ex) { hl.ForeColor = Accent; hl.Text = MapErr(ex.Code); }
+            catch { hl.ForeColor = Accent; hl.Text = Tr("chat.err.generic"); }
         };
         cancel.Click += (s, e) => HidePop();
         card.Controls.AddRange(new Control[] { hl, wrap, save, cancel });
