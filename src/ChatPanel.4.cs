@@ -203,6 +203,7 @@ namespace Update
               }
             // When no role qualifies, a single disabled dash is shown instead of an empty menu.
             if (menu.Items.Count == 0) menu.Items.Add(new ToolStripMenuItem("—") { Enabled = false });
+            menu.Closed += (s, e) => BeginInvoke((Action)menu.Dispose);
             // The menu opens at the mouse position, not anchored to the profile card.
             menu.Show(Cursor.Position);
         }
@@ -330,7 +331,9 @@ namespace Update
             _shopView.SuspendLayout();
             // Every rebuild starts from an empty view; only the cached tab order and _shop carry
             // over.
+            Control[] olds = _shopView.Controls.Cast<Control>().ToArray();
             _shopView.Controls.Clear();
+            foreach (Control c in olds) c.Dispose();
             int w = _shopView.Width;
 
             Panel top = new Panel { Bounds = new Rectangle(0, 0, w, HeadH), BackColor = Head };
