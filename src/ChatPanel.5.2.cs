@@ -149,11 +149,12 @@ namespace Update {
                 save.Click += async (s, e) => {
                     // Position is sent back unchanged, since this row has no control for editing
                     // it.
-                    await Api.ChatAdminActionAsync("action=channel_save&id=" + row_ + "&name=" + Uri.EscapeDataString(nameTb.Text) + "&topic=" + Uri.EscapeDataString(topicTb.Text)
-                        + "&position=" + g.Position + "&readOnly=" + (ro.Checked ? 1 : 0) + "&staffOnly=" + (so.Checked ? 1 : 0) + "&active=" + (ac.Checked ? 1 : 0));
+                    try { await Api.ChatAdminActionAsync("action=channel_save&id=" + row_ + "&name=" + Uri.EscapeDataString(nameTb.Text) + "&topic=" + Uri.EscapeDataString(topicTb.Text)
+                        + "&position=" + g.Position + "&readOnly=" + (ro.Checked ? 1 : 0) + "&staffOnly=" + (so.Checked ? 1 : 0) + "&active=" + (ac.Checked ? 1 : 0)); }
+                    catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); } catch { Toast(Tr("chat.err.generic")); }
                     LoadAdminData();
                 };
-                delB.Click += async (s, e) => { await Api.ChatAdminActionAsync("action=channel_del&id=" + row_); LoadAdminData(); };
+                delB.Click += async (s, e) => { try { await Api.ChatAdminActionAsync("action=channel_del&id=" + row_); } catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); } catch { Toast(Tr("chat.err.generic")); } LoadAdminData(); };
                 row.Controls.AddRange(new Control[] { nameTb, topicTb, ro, so, ac, delB, save });
                 list.Controls.Add(row);
             }
@@ -168,7 +169,8 @@ namespace Update {
                 // Names that are empty or only whitespace are ignored; the name sent is not
                 // trimmed, though.
                 if (nb.Text.Trim().Length == 0) return;
-                await Api.ChatAdminActionAsync("action=channel_add&name=" + Uri.EscapeDataString(nb.Text) + "&topic=" + Uri.EscapeDataString(tb2.Text) + "&staffOnly=" + (aso.Checked ? 1 : 0));
+                try { await Api.ChatAdminActionAsync("action=channel_add&name=" + Uri.EscapeDataString(nb.Text) + "&topic=" + Uri.EscapeDataString(tb2.Text) + "&staffOnly=" + (aso.Checked ? 1 : 0)); }
+                catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); } catch { Toast(Tr("chat.err.generic")); }
                 LoadAdminData();
             };
             addRow.Controls.AddRange(new Control[] { nb, tb2, aso, addB });
