@@ -328,7 +328,7 @@ namespace Update
         }
 
         /// <summary>
-        /// async void so button handlers can call it without awaiting. Any failure is swallowed,
+        /// async void so button handlers can call it without awaiting. Any failure raises a toast,
         /// and the view keeps what it last showed.
         /// </summary>
         private async void LoadAdminData()
@@ -338,7 +338,8 @@ namespace Update
                 _adminData = await Api.LoadChatAdminAsync(_adminQuery);
                 BuildAdmin();
             }
-            catch { }
+            catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); }
+            catch { Toast(Tr("chat.err.generic")); }
         }
 
         /// <summary>
@@ -349,6 +350,7 @@ namespace Update
         {
             if (_adminView == null) return;
             _adminView.SuspendLayout();
+            for (int i = _adminView.Controls.Count - 1; i >= 0; i--) _adminView.Controls[i].Dispose();
             _adminView.Controls.Clear();
             int w = _adminView.Width;
 
@@ -544,11 +546,13 @@ namespace Update
                     if (_state.Me.Can("mute"))
                         ab(u.Muted ? "Unmute" : "Mute", Card, async () =>
                         {
-                            // Unmuting is sent directly and then reloads, ignoring errors; muting
+                            // Unmuting is sent directly and then reloads, toasting any error; muting
                             // goes through MuteWithPrompt instead.
                             if (u.Muted)
                             {
-                                try { await Api.ChatModActionAsync("action=unmute&who=" + Uri.EscapeDataString(u.Account)); } catch { }
+                                try { await Api.ChatModActionAsync("action=unmute&who=" + Uri.EscapeDataString(u.Account)); }
+                                catch (LauncherApi.ApiException ex) { Toast(MapErr(ex.Code)); }
+                                catch { Toast(Tr("chat.err.generic")); }
                                 LoadAdminData();
                             }
                             else MuteWithPrompt(u.Account, u.Name);
@@ -567,6 +571,7 @@ namespace Update
         private void AdminRoleMenu(ChatAdminUser u)
         {
             var m = new ContextMenuStrip();
+            m.Closed += (s, e) => BeginInvoke((Action)m.Dispose);
             int my = _state.Me.Power;
             var has = new HashSet<int>();
             if (u.Roles != null) foreach (var r in u.Roles) has.Add(r.Id);
