@@ -358,11 +358,13 @@ namespace Update
                 // the server too.
                 foreach (var kv in capChecks) sb.Append("&").Append(kv.Key).Append("=").Append(kv.Value.Checked ? 1 : 0);
                 // Fire-and-forget: the continuation runs on a pool thread whether the save
-                // succeeded or failed, so the reload is marshalled back with BeginInvoke, and the
-                // try swallows the error thrown once the panel's handle is gone.
-                Api.ChatAdminActionAsync(sb.ToString()).ContinueWith(_ =>
+                // succeeded or failed, so the reload or a generic toast on failure is marshalled
+                // back with BeginInvoke, and the try swallows the error thrown once the panel's
+                // handle is gone.
+                Api.ChatAdminActionAsync(sb.ToString()).ContinueWith(t =>
                 {
-                    try { BeginInvoke(new Action(LoadAdminData)); } catch { }
+                    bool failed = t.Exception != null || t.IsCanceled;
+                    try { BeginInvoke(new Action(() => { if (failed) Toast(Tr("chat.err.generic")); else LoadAdminData(); })); } catch { }
                 });
             }
         }
