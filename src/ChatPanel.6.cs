@@ -70,6 +70,8 @@ namespace Update
                     // Name and topic are URL-escaped, and the three flags go as 1 or 0. Position
                     // is resent from the loaded data unchanged, because the row has no field for
                     // it.
+                    try
+                    {
                     await Api.ChatAdminActionAsync("action=channel_save&id=" + cid
                         + "&name=" + Uri.EscapeDataString(nameTb.Text)
                         + "&topic=" + Uri.EscapeDataString(topicTb.Text)
@@ -77,14 +79,16 @@ namespace Update
                         + "&readOnly=" + (chkRead.Checked ? 1 : 0)
                         + "&staffOnly=" + (chkStaff.Checked ? 1 : 0)
                         + "&active=" + (chkActive.Checked ? 1 : 0));
-                    // The reload runs only after the awaited request has completed. This handler
-                    // has no catch, unlike the shop and role handlers.
+                    // The reload runs only after the awaited request has completed. On failure
+                    // the generic error toast is shown, as in the shop and role handlers.
                     LoadAdminData();
+                    }
+                    catch { Toast(Tr("chat.err.generic")); }
                 };
                 del.Click += async delegate(object s, EventArgs e)
                 {
-                    await Api.ChatAdminActionAsync("action=channel_del&id=" + cid);
-                    LoadAdminData();
+                    try { await Api.ChatAdminActionAsync("action=channel_del&id=" + cid); LoadAdminData(); }
+                    catch { Toast(Tr("chat.err.generic")); }
                 };
                 // All controls sit directly on the row panel at absolute positions, so the order
                 // of AddRange does not affect layout.
@@ -114,9 +118,13 @@ namespace Update
                 // An empty or whitespace-only name does nothing. A name that passes is sent
                 // untrimmed, including its surrounding spaces.
                 if (newName.Text.Trim().Length == 0) { return; }
+                try
+                {
                 await Api.ChatAdminActionAsync("action=channel_add&name=" + Uri.EscapeDataString(newName.Text)
                     + "&topic=" + Uri.EscapeDataString(newTopic.Text) + "&staffOnly=" + (chkNewStaff.Checked ? 1 : 0));
                 LoadAdminData();
+                }
+                catch { Toast(Tr("chat.err.generic")); }
             };
             addRow.Controls.AddRange(new Control[] { newName, newTopic, chkNewStaff, add });
             scroll.Controls.Add(addRow);
@@ -399,8 +407,8 @@ namespace Update
                     double cnd;
                     // A failed parse leaves 0, and zero or negative values are replaced by the
                     // defaults 1.5 and 1.1.
-                    double.TryParse(tbScale.Text, NumberStyles.Any, iv, out cm);
-                    double.TryParse(tbAvS.Text, NumberStyles.Any, iv, out cnd);
+                    double.TryParse(tbScale.Text.Replace(',', '.'), NumberStyles.Any, iv, out cm);
+                    double.TryParse(tbAvS.Text.Replace(',', '.'), NumberStyles.Any, iv, out cnd);
                     cj.Append(",\"scale\":" + (cm <= 0 ? 1.5 : cm).ToString(iv));
                     cj.Append(",\"avscale\":" + (cnd <= 0 ? 1.1 : cnd).ToString(iv));
                 }
