@@ -84,13 +84,14 @@ namespace Update
         {
             _send.Text = "➤";
             _memHdr.Text = Tr("chat.members").ToUpperInvariant();
-            _input.Text = "";
+            string typed = _input.Text;
             if (_state != null && _state.Channels != null)
             {
                 RebuildLeft();
                 RebuildMembers();
                 UpdateInputBar();
             }
+            if (_input.Text != typed) _input.Text = typed;
         }
 
         protected override void OnResize(EventArgs e) { base.OnResize(e); DoLayout(); }

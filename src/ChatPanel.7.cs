@@ -311,12 +311,11 @@ namespace Update
 
         public void Retranslate()
         {
-            // Reapplies the texts after a language change and also clears any unsent draft. The
-            // lists are rebuilt only once the state with its channels has loaded, because the
-            // rebuilds read it.
+            // Reapplies the texts after a language change; an unsent draft is kept. The lists are
+            // rebuilt only once the state with its channels has loaded, because the rebuilds read
+            // it.
             _send.Text = "➤";
             _memHdr.Text = Tr("chat.members").ToUpperInvariant();
-            _input.Text = "";
             if (_state != null && _state.Channels != null) { RebuildLeft(); RebuildMembers(); UpdateInputBar(); }
         }
 
