@@ -24,7 +24,7 @@ namespace Update
                 int W = Width, H = Height;
                 // density per type
                 int n = (type == "confetti" || type == "snow" || type == "spark") ? 7 : 6;
-                long tick = Environment.TickCount;
+                long tick = Environment.TickCount & int.MaxValue;
 
                 for (int i = 0; i < n; i++)
                 {
@@ -210,7 +210,7 @@ namespace Update
                         // Lightning ignores the shared lifecycle. Each bolt shows only during the
                         // first 150 ms of its own 1200 ms window, offset by i * 190 ms, so bolts
                         // flash briefly instead of fading.
-                        long tk = (Environment.TickCount + i * 190) % 1200;
+                        long tk = ((long)(Environment.TickCount & int.MaxValue) + i * 190) % 1200;
                         if (tk < 150)
                         {
                             float lx = (float)x;
@@ -343,7 +343,7 @@ namespace Update
                 // ---- Glitch: RGB channel split, faint flicker ----
                 if (an == "glitch")
                 {
-                    long t = Environment.TickCount;
+                    long t = Environment.TickCount & int.MaxValue;
                     // The glitch flickers for 70 ms out of every 420 ms. During a flicker the
                     // offset changes sign every 30 ms.
                     bool flick = (t % 420) < 70;
@@ -479,6 +479,7 @@ namespace Update
                             g.DrawString(ch, _font, b, cx2, y + lift, sf2);
                         cx2 += cw;
                     }
+                    sf2.Dispose();
                     return;
                 }
                 // ---- Glow / Neon: blurred colour halo under the text ----
