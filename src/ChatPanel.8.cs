@@ -170,7 +170,7 @@ namespace Update
             {
                 int w = Width, h = Height;
                 int count = (type == "confetti" || type == "snow" || type == "spark") ? 7 : 6;
-                long now = Environment.TickCount;
+                long now = (uint)Environment.TickCount;
                 for (int i = 0; i < count; i++)
                 {
                     // Multiples of the golden ratio spread the particles across the width with a
@@ -297,7 +297,7 @@ namespace Update
                     {
                         // A bolt shows for 150 ms out of every 1200 ms, offset by 190 ms per
                         // index; it ignores ph.
-                        if ((Environment.TickCount + i * 190) % 1200 < 150)
+                        if ((now + i * 190) % 1200 < 150)
                         {
                             float xx = (float)x;
                             float y0 = (float)(Frac((i + 1) * 0.31) * h * 0.25);
@@ -354,7 +354,7 @@ namespace Update
                         // smaller side, stretched 1.3 times horizontally, while alpha falls from
                         // 235 to 0. With w 100 and h 20, that reaches 12 pixels vertically and
                         // 15.6 horizontally.
-                        double bp = (Environment.TickCount % 1500) / 1500.0;
+                        double bp = (now % 1500) / 1500.0;
                         float cx = w / 2f, cy2 = h / 2f;
                         double ang = i * (2 * Math.PI / Math.Max(1, count));
                         float sx = (float)(bp * Math.Min(w, h) * 0.6); float px = cx + (float)(Math.Cos(ang) * sx * 1.3), py = cy2 + (float)(Math.Sin(ang) * sx);
