@@ -186,7 +186,7 @@ namespace Update
                     using (SolidBrush b = new SolidBrush(cols[0])) g.DrawString(Text, _font, b, x, y);
                     return;
                 }
-                if (an == "shimmer" || an == "rainbow" || cols.Count >= 2)
+                if (an == "shimmer" || an == "rainbow" || (an != "pulse" && cols.Count >= 2))
                 {
                     // The first color is appended again so the tile ends where it starts and
                     // repeats without a seam; [A, B] becomes [A, B, A] at 0, 0.5 and 1, and one
@@ -367,7 +367,7 @@ namespace Update
                 bool ok = _m.FileLeft > 0;
                 Round(g, new Rectangle(0, 0, Width - 1, Height - 1), 9, InputBg, Line);
                 string ic = _m.FileKind == "rar" ? "📦" : _m.FileKind == "txt" ? "📄" : _m.FileKind == "exe" ? "⚙" : "📎";
-                TextRenderer.DrawText(g, ic, new Font("Segoe UI Emoji", 15f), new Rectangle(8, 0, 34, Height), Ink, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (Font ef = new Font("Segoe UI Emoji", 15f)) TextRenderer.DrawText(g, ic, ef, new Rectangle(8, 0, 34, Height), Ink, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 // When the file has expired the button takes no space, so the name and meta lines
                 // use the full width.
                 int btnW = ok ? 92 : 0;
