@@ -320,7 +320,7 @@ namespace Update
         private void ResetConversation()
         {
             MnacHide();
-            _editingId = 0; _syncSince = ""; _lastId = 0; _shown.Clear(); _stick = true; _msgHost.Controls.Clear();
+            _editingId = 0; _syncSince = ""; _lastId = 0; _shown.Clear(); _stick = true; ClearMessageRows();
             LoadConversationNow();
         }
     }

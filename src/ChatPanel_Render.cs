@@ -54,7 +54,7 @@ namespace Update
             _syncSince = "";
             _lastId = 0;
             _shown.Clear();
-            _msgHost.Controls.Clear();
+            ClearMessageRows();
             LoadConversationNow();
         }
 
@@ -389,6 +389,7 @@ namespace Update
             // 5px gap.
             Panel w = new Panel { Tag = "rx", BackColor = Bg };
             Font ef = new Font("Segoe UI Emoji", 9f);
+            w.Disposed += (s, e) => ef.Dispose();
             int rx = 0;
             foreach (var r in m.Reactions)
             {
@@ -644,10 +645,10 @@ namespace Update
             if (_actName.Parent != _msgHost) _msgHost.Controls.Add(_actName);
             int lx = _actions.Left + btn.Left - 4;
             int ly = _actions.Top - _actName.PreferredHeight - 3;
-            // viewTop is the scroll offset read from AutoScrollPosition. When the caption would
-            // start above viewTop + 2 it goes 3px below the bar instead. Example: at offset 0, a
-            // bar top of 10 and a 20px caption give y −13, so it moves below.
-            int viewTop = -_msgHost.AutoScrollPosition.Y;
+            // viewTop is 0 because child positions are already relative to the visible area. When
+            // the caption would start above viewTop + 2 it goes 3px below the bar instead. Example:
+            // a bar top of 10 and a 20px caption give y −13, so it moves below.
+            int viewTop = 0;
             if (ly < viewTop + 2) ly = _actions.Bottom + 3;
             // x is clamped so the caption stays at least 4px from the left edge and 6px from the
             // right edge.
@@ -742,12 +743,26 @@ namespace Update
             // seen.
             _lastId = 0;
             _shown.Clear();
-            _msgHost.Controls.Clear();
+            ClearMessageRows();
             // _stick is restored to its value from before the clear, so AppendMessages decides
             // whether to scroll on that value.
             _stick = stick;
             AppendMessages(keep);
             if (keep.Count > 0) RelayoutMessagesCore();
+        }
+
+        /// <summary>Removes every control from _msgHost and disposes the message rows.</summary>
+        private void ClearMessageRows()
+        {
+            var old = new List<Control>();
+            foreach (Control c in _msgHost.Controls)
+            {
+                if (c.Tag is ChatMessage) old.Add(c);
+            }
+            _msgHost.Controls.Clear();
+            // Disposal waits for the current message, since a row may be raising the event that led here.
+            Action free = () => { foreach (Control c in old) c.Dispose(); };
+            if (IsHandleCreated) BeginInvoke(free); else free();
         }
 
         /// <summary>Toggles the translation line of a message.</summary>
