@@ -80,8 +80,8 @@ namespace Update
                    | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             _navRect = new Rectangle[_nav.Length];
 
-            LoadHero();
             BuildCard();
+            LoadHero();
         }
 
         private List<LauncherSkin> _skins;
@@ -120,7 +120,7 @@ namespace Update
             if (old != null && !ReferenceEquals(old, _hero))
                 try { old.Dispose(); } catch { }
             // The PLAY colours follow the skin accent. The constructor defaults set in BuildCard
-            // run after LoadHero, so they replace these until the skin is applied again.
+            // run before LoadHero, so the skin accent replaces them.
             _start.Normal = skin.Accent;
             _start.Hover = ControlPaint.Light(skin.Accent, 0.25f);
             _radio.Hover = skin.Accent;
@@ -258,10 +258,6 @@ namespace Update
             _volume.ValueChanged += delegate { CRegistry.Update("RadioVolume", _volume.Value); ApplyVolume(); };
             Controls.Add(_volume);
 
-            _skinBox.DropDownStyle = ComboBoxStyle.DropDownList;
-            _skinBox.Font = new Font("Segoe UI", 8.5F);
-            Controls.Add(_skinBox);
-
             _radioLbl.Font = new Font("Segoe UI", 8F);
             _radioLbl.ForeColor = Color.FromArgb(138, 138, 148);
             _radioLbl.AutoSize = true;
@@ -271,6 +267,10 @@ namespace Update
 
         private void BuildSkinPicker()
         {
+            _skinBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            _skinBox.Font = new Font("Segoe UI", 8.5F);
+            Controls.Add(_skinBox);
+
             _skins = LauncherSkin.All();
             // With fewer than two skins the picker stays hidden, and LayoutCard then leaves it
             // alone.
@@ -499,10 +499,9 @@ namespace Update
             Rectangle c = CardRect;
             int lift = 12, left = 180;
             int desired = c.Top - lift;
-            int maxY = left + 20;
-            // The box top is clamped to 180..200 whatever the card position is. For example, with
-            // card top 500 and a box 100 high, desired - Height = 388, which clamps to 200.
-            int y = Math.Max(left, Math.Min(maxY, desired - _sideBox.Height));
+            // The box bottom sits lift px above the card top, but its top never goes above 180.
+            // For example, with card top 500 and a box 100 high, desired - Height = 388.
+            int y = Math.Max(left, desired - _sideBox.Height);
             _sideBox.Location = new Point(c.Left + 6, y);
         }
         private Image _qrPlain, _qrBadged;
