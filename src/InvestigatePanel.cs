@@ -1225,6 +1225,7 @@ namespace Update
         private void ApplyAccount(InvAccount a)
         {
             if (a == null) { _accHint.Text = AdminText.T("No data.", "Няма данни."); return; }
+            bool same = a.Account == _acc;
             _accData = a;
             _acc = a.Account;
             // prefill the admin name once; a name the admin typed stays
@@ -1266,13 +1267,16 @@ namespace Update
             FillPassChg(a.PassChanges);
             FillCharEdit(a.CharEdits);
 
-            _credStatus.Text = "";
-            _adminStatus.Text = "";
-            _charsHint.Text = "";
+            if (!same)
+            {
+                _credStatus.Text = "";
+                _adminStatus.Text = "";
+                _charsHint.Text = "";
+            }
             // A character editor left open would belong to the previous account, so a new account
             // always returns to the overview. ShowPage already runs DoLayout, which is why the
             // else branch exists.
-            if (_page == "char") { ShowPage("overview"); }
+            if (_page == "char" && !same) { ShowPage("overview"); }
             else DoLayout();
         }
 
@@ -1302,6 +1306,7 @@ namespace Update
                     BeginInvoke(new Action(() =>
                     {
                         if (t.IsFaulted) { _credStatus.Text = AdminText.T("Error: ", "Грешка: ") + Fault(t); _credStatus.ForeColor = Accent; return; }
+                        if (acc != _acc) return;
                         InvCreditResult r = t.Result;
                         // The reply carries all five balances, so every row is refreshed, not just
                         // the one that changed.
@@ -1471,7 +1476,7 @@ namespace Update
                         if (t.IsFaulted) { _aaInfo.Text = AdminText.T("Error: ", "Грешка: ") + Fault(t); _aaInfo.ForeColor = Accent; return; }
                         // The issue reply carries the check list and the password, and this is the
                         // only call that passes the password to ShowAa.
-                        ShowAa(t.Result, t.Result.Password);
+                        if (acc == _acc) ShowAa(t.Result, t.Result.Password);
                     }));
                 }
                 catch { }
@@ -1756,7 +1761,7 @@ namespace Update
                 {
                     BeginInvoke(new Action(() =>
                     {
-                        if (t.IsFaulted || t.Result == null) return;
+                        if (t.IsFaulted || t.Result == null || acc != _acc) return;
                         _accData = t.Result;
                         FillCredLog(t.Result.CreditLog);
                         FillBan(t.Result.BanLog);

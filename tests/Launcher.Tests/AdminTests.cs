@@ -333,6 +333,11 @@ namespace Update.Tests
                 await Ui.Until(() => credLog.Items.Count == 1);
                 Assert.Equal("+100", credLog.Items[0].SubItems[2].Text);
                 lock (Stand.Server.Data) Assert.Equal(wc + 100, player.Credits["WC"]);
+                // A new password reloads the account to log it; the confirmation stays on screen.
+                F<TextBox>(inv, "_newPass").Text = "newpass1";
+                Click(F<FlatButton>(inv, "_setPass"));
+                await Ui.Until(() => F<ListView>(inv, "_lvPassChg").Items.Count == 1);
+                Assert.Contains(player.Name, F<Label>(inv, "_adminStatus").Text);
 
                 Click(F<FlatButton>(inv, "_tabTk"));
                 ListView tickets = F<ListView>(inv, "_lvTk");
