@@ -145,7 +145,12 @@ namespace Update
                 // The write replaces the whole file, so only the latest session is ever stored.
                 File.WriteAllBytes(TokenFile, enc);
             }
-            catch { ForgetToken(); }
+            catch
+            {
+                // Only the file is dropped; the live session stays signed in.
+                try { File.Delete(TokenFile); }
+                catch { }
+            }
         }
 
         /// <summary>Switch the live session to a ticket from the website (launcher_open).</summary>
