@@ -150,8 +150,8 @@ namespace Update
         // DPAPI, then bound to this boot
         public void SaveToken()
         {
-            // Any failure while encrypting or writing clears both the file and the in-memory
-            // session, rather than leaving a half-saved state.
+            // Any failure while encrypting or writing deletes the file rather than leaving a
+            // half-saved state; the live session stays signed in.
             try
             {
                 // An empty token leaves nothing to keep, so the stored file is deleted instead of
@@ -163,7 +163,7 @@ namespace Update
                 byte[] sealed1 = ProtectedData.Protect(Encoding.UTF8.GetBytes(Account + "\n" + Token), BootEntropy(), DataProtectionScope.CurrentUser);
                 File.WriteAllBytes(TokenFile, sealed1);
             }
-            catch { ForgetToken(); }
+            catch { try { File.Delete(TokenFile); } catch { } }
         }
 
         /// <summary>
@@ -485,6 +485,7 @@ namespace Update
 
                     }
                     catch (WebException) { continue; }   // transient - keep waiting
+                    catch (ApiException ex) { if (ex.Code != "offline") throw; continue; }
 
                     // A null answer, from a 304 or an empty body, simply waits for the next round.
                     if (r != null)
