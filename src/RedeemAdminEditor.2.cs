@@ -358,9 +358,8 @@ namespace Update
             int id = _cur.CodeId;
             _api.RedeemAdminDeleteAsync(id).ContinueWith(delegate(System.Threading.Tasks.Task t)
             {
-                // The list is reloaded whether or not the delete succeeded, and "Deleted." is
-                // shown in both cases.
-                try { BeginInvoke((Action)delegate { NewCode(); LoadList(); SetStatus("Deleted.", Gold); }); }
+                // The list is reloaded and "Deleted." is shown only when the delete succeeded.
+                try { BeginInvoke((Action)delegate { if (t.IsFaulted || t.IsCanceled) { SetStatus("Delete failed: " + FaultCode(t), Bad); return; } NewCode(); LoadList(); SetStatus("Deleted.", Gold); }); }
                 catch { }
             });
         }
