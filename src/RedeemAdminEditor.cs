@@ -388,9 +388,9 @@ namespace Update {
             if (MessageBox.Show("Delete code '" + _cur.Code + "' and its rewards + claims?\n\nДа изтрия ли кода '" + _cur.Code + "' с наградите и списъка кой го е взел?",
                     "Redeem", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.Yes) return;
             int id = _cur.CodeId;
-            // When the call finishes, the editor is reset to a new code and the list is reloaded,
+            // When the call succeeds, the editor is reset to a new code and the list is reloaded,
             // so the deleted row goes away.
-            _api.RedeemAdminDeleteAsync(id).ContinueWith(t => { try { BeginInvoke(new Action(() => { NewCode(); LoadList(); SetStatus(AdminText.T("Deleted.", "Изтрит."), Gold); })); } catch {} });
+            _api.RedeemAdminDeleteAsync(id).ContinueWith(t => { try { BeginInvoke(new Action(() => { if (t.IsFaulted) { SetStatus(AdminText.T("Delete failed: ", "Неуспешно изтриване: ") + FaultCode(t), Bad); return; } NewCode(); LoadList(); SetStatus(AdminText.T("Deleted.", "Изтрит."), Gold); })); } catch {} });
         }
 
         /// <summary>
@@ -399,9 +399,10 @@ namespace Update {
         private void ToggleCode() {
             if (_cur.CodeId <= 0 || _api == null) { SetStatus(AdminText.T("Pick a saved code first.", "Първо избери записан код."), Bad); return; }
             int id = _cur.CodeId;
-            // The checkbox takes the state the server returns; when the call fails it is shown as
-            // off. The list is reloaded either way, so its status dot shows the current state.
-            _api.RedeemAdminToggleAsync(id).ContinueWith(t => { try { BeginInvoke(new Action(() => { _enabled.Checked = !t.IsFaulted && t.Result; LoadList(); })); } catch {} });
+            // The checkbox takes the state the server returns; when the call fails it is left as
+            // it was and an error is shown. The list is reloaded either way, so its status dot
+            // shows the current state.
+            _api.RedeemAdminToggleAsync(id).ContinueWith(t => { try { BeginInvoke(new Action(() => { if (t.IsFaulted) SetStatus(AdminText.T("On/Off failed: ", "Неуспешно вкл./изкл.: ") + FaultCode(t), Bad); else _enabled.Checked = t.Result; LoadList(); })); } catch {} });
         }
 
         /// <summary>
@@ -425,13 +426,14 @@ namespace Update {
             // Save is disabled while the request runs, so a second click cannot send the same code
             // twice; it is enabled again when the reply arrives, whether it succeeded or not.
             SetStatus("Saving...", Muted); _save.Enabled = false;
-            _api.RedeemAdminSaveAsync(_cur).ContinueWith(t => {
+            RedeemCodeFull saved = _cur;
+            _api.RedeemAdminSaveAsync(saved).ContinueWith(t => {
                 try { BeginInvoke(new Action(() => {
                     _save.Enabled = true;
                     if (t.IsFaulted) { SetStatus(AdminText.T("Save failed: ", "Неуспешен запис: ") + FaultCode(t), Bad); return; }
                     // The id returned by the server is stored, so later saves, toggles and deletes
                     // in this session work on that code.
-                    _cur.CodeId = t.Result; SetStatus(AdminText.T("Saved ", "Записан ") + "'" + _cur.Code + "'.", Good); LoadList();
+                    saved.CodeId = t.Result; SetStatus(AdminText.T("Saved ", "Записан ") + "'" + saved.Code + "'.", Good); LoadList();
                 })); } catch {}
             });
         }
