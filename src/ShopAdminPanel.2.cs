@@ -309,6 +309,7 @@ namespace Update
                 {
                     BeginInvoke(new Action(delegate
                     {
+                        if (t.IsFaulted || t.IsCanceled) { SetStatus("Load failed: " + FaultMsg(t), Accent); return; }
                         ApplyList(SafeResult(t));
                         SetStatus("", InkSoft);
                     }));
