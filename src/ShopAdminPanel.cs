@@ -1052,17 +1052,18 @@ namespace Update
                 if (!_rimg.Items.Contains(r.Img)) _rimg.Items.Add(r.Img);
                 _rimg.SelectedItem = r.Img;
             }
-            else _rimg.SelectedIndex = 0;
+            else if (_rimg.Items.Count > 0) _rimg.SelectedIndex = 0;
             if (!string.IsNullOrEmpty(r.Img2))
             {
                 if (!_rimg2.Items.Contains(r.Img2)) _rimg2.Items.Add(r.Img2);
                 _rimg2.SelectedItem = r.Img2;
             }
-            else _rimg2.SelectedIndex = 0;
+            else if (_rimg2.Items.Count > 0) _rimg2.SelectedIndex = 0;
             // Runs once with all values in place. Options the item cannot have are disabled and
             // cleared, just as when the item is picked by hand.
             ApplyExcCaps();
             _loadingRow = false;
+            UpdatePreview();
         }
 
         // ---- Items by category: the catalog split by item group ----

@@ -135,6 +135,11 @@ namespace Update.Tests
                 F<ComboBox>(shop, "_pkCat").SelectedIndex = 0;   // WCoinC
                 F<TextBox>(shop, "_rqty").Text = "25";
                 Click(F<FlatButton>(shop, "_radd"));
+                // Picking a saved reward puts it back in the composer, and the preview follows it.
+                F<TextBox>(shop, "_rqty").Text = "7";
+                Click(F<FlatButton>(shop, "_radd"));
+                F<ListBox>(shop, "_rlist").SelectedIndex = 0;
+                Assert.Contains("25", F<Label>(shop, "_rPreview").Text);
                 Click(F<FlatButton>(shop, "_save"));
                 await Ui.Until(() => F<Label>(shop, "_status").Text == "Saved.");
                 lock (Stand.Server.Data) Assert.Equal(packs + 1, Stand.Server.Data.Packages.Count);
