@@ -903,7 +903,7 @@ namespace Update
             else if (check == "server-online")
             {
                 int port = 55999;
-                int.TryParse(Str(cat, "guardPort"), out port);
+                if (!int.TryParse(Str(cat, "guardPort"), out port)) port = 55999;
                 string ip = GameServerIp();
                 if (ip != "")
                 {
@@ -1139,8 +1139,8 @@ namespace Update
 
         /// <summary>
         /// Waits at most 2.5 seconds for the connection and also requires Connected, so a refused
-        /// connection that completes in time still gives false. EndConnect is called to finish the
-        /// pending operation, and its errors are ignored.
+        /// connection that completes in time still gives false. EndConnect is called only for an
+        /// operation that has completed, and its errors are ignored.
         /// </summary>
         private static bool TcpOk(string host, int port)
         {
@@ -1152,7 +1152,7 @@ namespace Update
                     bool ok = ar.AsyncWaitHandle.WaitOne(2500) && c.Connected;
                     try
                     {
-                        c.EndConnect(ar);
+                        if (ar.IsCompleted) c.EndConnect(ar);
                     }
                     catch
                     {
@@ -1606,9 +1606,9 @@ namespace Update
                 try
                 {
                     bool running;
-                    // A HasExited failure counts as not running, so such a process is added to
-                    // closed without a kill.
-                    try { running = !pr.HasExited; } catch { running = false; }
+                    // When HasExited fails, the process counts as running while its pid still
+                    // shows the same path.
+                    try { running = !pr.HasExited; } catch { running = PathOf(p.Pid).Equals(p.Path, StringComparison.OrdinalIgnoreCase); }
                     // The path is checked again just before the kill, so a pid taken over by
                     // another program is never killed.
                     if (running && PathOf(p.Pid).Equals(p.Path, StringComparison.OrdinalIgnoreCase))
