@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Update.Tests
 {
-    // Issue 8: uploads, video clips, the chat shop and chat admin, driven through the chat panel's
+    // Uploads, video clips, the chat shop and chat admin, driven through the chat panel's
     // own handlers the way its buttons and menus call them.
     public class ChatExtraTests
     {
@@ -218,7 +218,7 @@ namespace Update.Tests
 
         // ---------------------------------------------------------------- helpers
 
-        // A fresh player with a chat profile (the chat's first-run setup is not part of issue 8),
+        // A fresh player with a chat profile (the chat's first-run setup is not tested here),
         // holding the default role and any roles given.
         static Account Player(params int[] roles)
         {

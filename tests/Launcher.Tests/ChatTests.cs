@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Update.Tests
 {
-    // Issue 7: the built-in chat (WebView2 cannot start here) driven through its own handlers, two
+    // The built-in chat (WebView2 cannot start here) driven through its own handlers, two
     // accounts in two main windows: channel messages, direct messages with the host's badges, and
     // profile and moderation actions.
     public class ChatTests

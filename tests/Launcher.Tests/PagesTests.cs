@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Update.Tests
 {
-    // Issue 5: characters and reset, battle pass, daily calendar, purchases and guides, driven
+    // Characters and reset, battle pass, daily calendar, purchases and guides, driven
     // through the hero's nav and each page's own buttons.
     public class PagesTests
     {

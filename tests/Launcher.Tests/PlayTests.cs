@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Update.Tests
 {
-    // Issue 4: PLAY and the stand-in game (stubs/Engine, built beside the tests, which is the
+    // PLAY and the stand-in game (stubs/Engine, built beside the tests, which is the
     // launcher's folder here). The game is ended the way a player ends it: its window is closed.
     public class PlayTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Update.Tests
 {
-    // Issue 3: sign-in, staying signed in, Google, account codes, sign-out and the language.
+    // Sign-in, staying signed in, Google, account codes, sign-out and the language.
     public class SignInTests
     {
         private static void Click(Control c) { Ui.Call(c, "OnClick", EventArgs.Empty); }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Update.Tests
 {
-    // Issue 6: the store (DONATE/PACKS) and redeem (REDEEM) pages MainFormV3 builds, driven through
+    // The store (DONATE/PACKS) and redeem (REDEEM) pages MainFormV3 builds, driven through
     // the hero's nav and the pages' own buttons.
     public class StoreTests
     {
