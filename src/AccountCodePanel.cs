@@ -2,10 +2,10 @@
  * The account-code view of the sign-in page: create an account (kind 1) or set a new password
  * (kind 2) with a code sent by e-mail. Step 1 asks for the account and the e-mail and sends the
  * code ("send"); step 2 asks for the code and the new password ("verify"). Both go through
- * LauncherApi.AccountCodeAsync; result 0 is success and 1..12 are the AT texts "r1".."r12". A sent
+ * LauncherApi.AccountCodeAsync; result 0 is success and 1..12 are the AccountText texts "r1".."r12". A sent
  * code is remembered in the registry until it expires, so the sign-in page can offer it again
  * (PendingGet, OpenPending). MineBox lists the accounts the server knows for this PC, each with a
- * "restore" link; the host may re-parent it. All texts come from AT.
+ * "restore" link; the host may re-parent it. All texts come from AccountText.
  */
 using System;
 using System.Collections.Generic;
@@ -178,19 +178,19 @@ namespace Update
 
 		public void Retranslate()
 		{
-			_title.Text = AT.T(_kind == 1 ? "title.register" : "title.reset");
-			_capUser.Text = AT.T("f.username");
-			_capEmail.Text = AT.T("f.email");
-			_capCode.Text = AT.T("f.code");
-			_capPass.Text = AT.T(_kind == 1 ? "f.password" : "f.newpassword");
-			_capPass2.Text = AT.T("f.repassword");
+			_title.Text = AccountText.T(_kind == 1 ? "title.register" : "title.reset");
+			_capUser.Text = AccountText.T("f.username");
+			_capEmail.Text = AccountText.T("f.email");
+			_capCode.Text = AccountText.T("f.code");
+			_capPass.Text = AccountText.T(_kind == 1 ? "f.password" : "f.newpassword");
+			_capPass2.Text = AccountText.T("f.repassword");
 			if (!_busy) _go.Text = GoText();
-			_have.Text = AT.T("have");
-			_back.Text = AT.T(_step == 2 ? "b.back" : "b.cancel");
-			_mineTitle.Text = AT.T("mine");
-			_mineHint.Text = AT.T("mine.hint");
+			_have.Text = AccountText.T("have");
+			_back.Text = AccountText.T(_step == 2 ? "b.back" : "b.cancel");
+			_mineTitle.Text = AccountText.T("mine");
+			_mineHint.Text = AccountText.T("mine.hint");
 			foreach (Control c in _mineRows)
-				if (c is LinkLabel) c.Text = AT.T("restore");
+				if (c is LinkLabel) c.Text = AccountText.T("restore");
 			ShowMsg();
 		}
 
@@ -262,13 +262,13 @@ namespace Update
 
 		private Label CapOf(TextBox b) { return b == _user ? _capUser : b == _email ? _capEmail : b == _code ? _capCode : b == _pass ? _capPass : _capPass2; }
 
-		private string GoText() { return AT.T(_step == 1 ? "b.send" : (_kind == 1 ? "b.create" : "b.change")); }
+		private string GoText() { return AccountText.T(_step == 1 ? "b.send" : (_kind == 1 ? "b.create" : "b.change")); }
 
 		private void SetBusy(bool busy)
 		{
 			_busy = busy;
 			_go.Enabled = !busy;
-			_go.Text = busy ? AT.T("b.wait") : GoText();
+			_go.Text = busy ? AccountText.T("b.wait") : GoText();
 			foreach (Control c in new Control[] { _user, _email, _code, _pass, _pass2, _have, _suggest })
 				c.Enabled = !busy;
 		}
@@ -282,7 +282,7 @@ namespace Update
 		private void ShowMsg()
 		{
 			_msg.ForeColor = _msgColor;
-			_msg.Text = _msgRaw ?? (_msgKey == null ? "" : (_msgArgs == null ? AT.T(_msgKey) : AT.T(_msgKey, _msgArgs)));
+			_msg.Text = _msgRaw ?? (_msgKey == null ? "" : (_msgArgs == null ? AccountText.T(_msgKey) : AccountText.T(_msgKey, _msgArgs)));
 		}
 
 		// A server result 1..12 (r9 carries the tries left).
@@ -363,7 +363,7 @@ namespace Update
 			if (r[0] == 0)
 			{
 				ClearPending();
-				Close(acc, AT.T(kind == 1 ? "done.register" : "done.reset"));
+				Close(acc, AccountText.T(kind == 1 ? "done.register" : "done.reset"));
 				return;
 			}
 			// An expired or locked code is of no more use: forget it and ask for a new one.
@@ -431,7 +431,7 @@ namespace Update
 					Label name = new Label { Text = a[0] + (string.IsNullOrEmpty(a[1]) ? "" : "  ·  " + a[1]),
 						Font = new Font("Segoe UI", 8.5f), ForeColor = SignInPanel.Ink, AutoEllipsis = true, Bounds = new Rectangle(10, y, 180, 20) };
 					LinkLabel restore = Link();
-					restore.Text = AT.T("restore");
+					restore.Text = AccountText.T("restore");
 					restore.Location = new Point(196, y + 2);
 					string acc = a[0], masked = a[1];
 					restore.Click += delegate { Restore(acc, masked); };

@@ -144,7 +144,7 @@ namespace Update
             if (_signIn.Enabled) _signIn.Text = LauncherText.T("signin.button");
             _regCaption.Text = LauncherText.T("signin.register");
             _register.Text = LauncherText.T("signin.register.link");
-            _forgot.Text = AT.T("link.forgot");
+            _forgot.Text = AccountText.T("link.forgot");
             RefreshPending();
             _acc.Retranslate();
             _card.Retranslate();
@@ -363,7 +363,7 @@ namespace Update
             // The pending link is shown only on the bare form: never while the signed-in card or
             // the account-code screen has the panel, even if a signup is still waiting.
             bool show = AccountCodePanel.PendingGet(out kind, out account) && !_card.Visible && !_acc.Visible;
-            if (show) _pend.Text = AT.T("pend", account);
+            if (show) _pend.Text = AccountText.T("pend", account);
             _pend.Visible = show;
         }
 

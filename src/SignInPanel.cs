@@ -261,7 +261,7 @@ namespace Update
 			_google.Text = LauncherText.T(_googleWaiting ? "signin.google.cancel" : "signin.google");
 			_regCaption.Text = LauncherText.T("signin.register");
 			_register.Text = LauncherText.T("signin.register.link");
-			_forgot.Text = AT.T("link.forgot");
+			_forgot.Text = AccountText.T("link.forgot");
 			// Rebuilds the pending-code link in the new language and rechecks whether it should
 			// show.
 			RefreshPending();
@@ -591,7 +591,7 @@ namespace Update
 			// card nor the code panel is visible.
 			bool show = AccountCodePanel.PendingGet(out kind, out account)
 				&& !_card.Visible && !_acc.Visible;
-			if (show) _pend.Text = AT.T("pend", account);
+			if (show) _pend.Text = AccountText.T("pend", account);
 			_pend.Visible = show;
 		}
 

@@ -189,10 +189,10 @@ namespace Update.Tests
                     Assert.NotNull(code);
 
                     Go(acc, "_code", code == "AAAAAAA" ? "BBBBBBB" : "AAAAAAA", "_pass", "fresh123", "_pass2", "fresh123");
-                    await Ui.Until(() => Msg(acc) == AT.T("r9", 2));
+                    await Ui.Until(() => Msg(acc) == AccountText.T("r9", 2));
                     Go(acc, "_code", code.ToLowerInvariant(), "_pass", "fresh123", "_pass2", "fresh123");
                     await Ui.Until(() => !acc.Visible);
-                    Assert.Equal(AT.T("done.register"), Ui.Field<Label>(side, "_error").Text);
+                    Assert.Equal(AccountText.T("done.register"), Ui.Field<Label>(side, "_error").Text);
                     Assert.Equal(name, Ui.Field<TextBox>(side, "_user").Text);
 
                     await Ui.SignIn(f, name, "fresh123");
@@ -220,7 +220,7 @@ namespace Update.Tests
                     await Ui.Until(() => Ui.Field<TextBox>(acc, "_code").Visible);
                     Go(acc, "_code", CodeFor(a.Email), "_pass", "other567", "_pass2", "other567");
                     await Ui.Until(() => !acc.Visible);
-                    Assert.Equal(AT.T("done.reset"), Ui.Field<Label>(side, "_error").Text);
+                    Assert.Equal(AccountText.T("done.reset"), Ui.Field<Label>(side, "_error").Text);
 
                     await Ui.SignIn(f, a.Name, "test1234");
                     Assert.Equal("Wrong account name or password", Ui.Field<Label>(side, "_error").Text);
@@ -266,12 +266,12 @@ namespace Update.Tests
                     SignInPanel side = Side(again);
                     LinkLabel pend = Ui.Field<LinkLabel>(side, "_pend");
                     Assert.True(pend.Visible);
-                    Assert.Equal(AT.T("pend", b.Name), pend.Text);
+                    Assert.Equal(AccountText.T("pend", b.Name), pend.Text);
                     Click(pend);
                     AccountCodePanel acc = Ui.Field<AccountCodePanel>(side, "_acc");
                     Assert.True(Ui.Field<TextBox>(acc, "_code").Visible);
                     string wrong = CodeFor(b.Email) == "AAAAAAA" ? "BBBBBBB" : "AAAAAAA";
-                    foreach (string shown in new[] { AT.T("r9", 2), AT.T("r9", 1), AT.T("r11") })
+                    foreach (string shown in new[] { AccountText.T("r9", 2), AccountText.T("r9", 1), AccountText.T("r11") })
                     {
                         Go(acc, "_code", wrong, "_pass", "other567", "_pass2", "other567");
                         await Ui.Until(() => Msg(acc) == shown);

@@ -6,7 +6,7 @@ namespace Update
     // In-app translation. The launcher text is shown per the player's language setting
     // (LauncherText.Current). A key with no text for that language falls back to English.
     // Array order everywhere: 0=en 1=bg 2=vi 3=zh 4=ru 5=th 6=es 7=az 8=tl 9=pt 10=ko 11=tr
-    internal static class AT
+    internal static class AccountText
     {
         // Translate a key (returns the key itself if unknown, so a miss is visible).
         public static string T(string key)
