@@ -2,12 +2,12 @@
  * Out of the build (src/Unbuilt is not compiled: the project's *.cs is not recursive).
  * These are the member copies that stood twice in built ChatPanel parts and were replaced by the
  * built ones, moved here verbatim:
- *  - from ChatPanel.11.cs: LoadConversationNow, RefreshConversation, ChangedSinceShown,
+ *  - from ChatPanel.Lists.cs: LoadConversationNow, RefreshConversation, ChangedSinceShown,
  *    AppendMessages, BuildMessageRow, MakeTrout, BuildReactionRow, ToggleReaction,
  *    RefreshReactionRow and ShowReactPicker; the built copies are those in ChatPanel_Render.cs
  *    (its BuildMessageRow draws files, videos and selection; its AppendMessages skips messages
  *    that arrive already deleted).
- *  - from ChatPanel_Render.cs: MakeBody; the built one is the copy from ChatPanel.2.2.cs, now in
+ *  - from ChatPanel_Render.cs: MakeBody; the built one is the copy from ChatPanel.Conversation.2.cs, now in
  *    ChatPanel_Render.cs with WebLinkTarget, which opens only http and https links.
  */
 using System;
@@ -22,7 +22,7 @@ namespace Update
 {
     internal sealed partial class ChatPanel : Panel
     {
-        // ---- from ChatPanel.11.cs ----
+        // ---- from ChatPanel.Lists.cs ----
 
         private async void LoadConversationNow()
         {

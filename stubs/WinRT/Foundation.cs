@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.10.cs) calls, so the
+ * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.Media.cs) calls, so the
  * launcher builds and runs where there is no Windows Runtime (dotnet build on Linux, Mono).
  * It is not the Windows Runtime: it cannot decode or re-encode video. It reads the size,
  * duration and tracks from an MP4/MOV file's own header, and its "transcoder" writes the output

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.10.cs) calls, so the
+ * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.Media.cs) calls, so the
  * launcher builds and runs where there is no Windows Runtime (see Foundation.cs).
  * This file: encoding profiles. CreateFromFileAsync fills the video size and frame rate and the
  * audio channel count from the MP4's own header; the CreateMp4 preset is plain values that

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.10.cs) calls, so the
+ * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.Media.cs) calls, so the
  * launcher builds and runs where there is no Windows Runtime (see Foundation.cs).
  * This file: a reader for an MP4/MOV (ISO base media) file's own header, standing in for the
  * media decoders the real properties come from. From 'moov' it takes 'mvhd' (timescale,

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.10.cs) calls, so the
+ * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.Media.cs) calls, so the
  * launcher builds and runs where there is no Windows Runtime (see Foundation.cs).
  * This file: StorageFile and StorageFolder over plain paths, and the file properties. Video
  * properties come from the MP4's own header (Mp4Header.cs). There is no frame decoder, so

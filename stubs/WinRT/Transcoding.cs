@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.10.cs) calls, so the
+ * Stand-in for the Windows Runtime members VideoShrink (src/ChatPanel.Media.cs) calls, so the
  * launcher builds and runs where there is no Windows Runtime (see Foundation.cs).
  * This file: the transcoder. IT CANNOT RE-ENCODE: TranscodeAsync writes the destination as a
  * byte-for-byte copy of the source, whatever the profile asks, and reports progress 0..100 (whole

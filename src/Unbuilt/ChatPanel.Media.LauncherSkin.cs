@@ -1,6 +1,6 @@
 /*
  * Out of the build (src/Unbuilt is not compiled: the project's *.cs is not recursive).
- * The copy of LauncherSkin that stood in ChatPanel.10.cs, moved here verbatim. The built
+ * The copy of LauncherSkin that stood in ChatPanel.Media.cs, moved here verbatim. The built
  * LauncherSkin is LauncherSkin.cs, which behaves the same.
  */
 using System;

@@ -5,7 +5,7 @@
  * layout. ShrinkAsync checks the source, encodes through EncodeAsync
  * up to twice to fit the size cap, and hands the file to FinishAsync for the thumbnail. Any
  * failure other than cancellation reaches the caller as a ShrinkException with a code.
- * (The copy of LauncherSkin that stood here is in Unbuilt/ChatPanel.10.LauncherSkin.cs; the built
+ * (The copy of LauncherSkin that stood here is in Unbuilt/ChatPanel.Media.LauncherSkin.cs; the built
  * one is LauncherSkin.cs.)
  */
 using System;

@@ -557,7 +557,7 @@ namespace Update
             _shopList.ResumeLayout();
         }
 
-        // Moved from the piece ChatPanel.4.2.cs (out of the build): the shop preview, buy and
+        // Moved from the piece ChatPanel.PopupsAndShop.2.cs (out of the build): the shop preview, buy and
         // equip, and the profile popover helpers.
         // Full preview overlay — avatar + REAL name render with the chosen frame/name-tag, plus item name.
         private void ShowShopPreview(ChatShopItem it) {
