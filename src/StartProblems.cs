@@ -902,7 +902,7 @@ namespace Update
             }
             else if (check == "server-online")
             {
-                int port = 55999;
+                int port;
                 if (!int.TryParse(Str(cat, "guardPort"), out port)) port = 55999;
                 string ip = GameServerIp();
                 if (ip != "")
