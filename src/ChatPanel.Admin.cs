@@ -350,8 +350,7 @@ namespace Update
         {
             if (_adminView == null) return;
             _adminView.SuspendLayout();
-            for (int i = _adminView.Controls.Count - 1; i >= 0; i--) _adminView.Controls[i].Dispose();
-            _adminView.Controls.Clear();
+            ClearRows(_adminView);
             int w = _adminView.Width;
 
             var top = new Panel { Bounds = new Rectangle(0, 0, w, HeadH), BackColor = Head };

@@ -331,9 +331,7 @@ namespace Update
             _shopView.SuspendLayout();
             // Every rebuild starts from an empty view; only the cached tab order and _shop carry
             // over.
-            Control[] olds = _shopView.Controls.Cast<Control>().ToArray();
-            _shopView.Controls.Clear();
-            foreach (Control c in olds) c.Dispose();
+            ClearRows(_shopView);
             int w = _shopView.Width;
 
             Panel top = new Panel { Bounds = new Rectangle(0, 0, w, HeadH), BackColor = Head };
