@@ -315,8 +315,9 @@ namespace Update
                 _input.Text = "";
                 // Only messages after the last known id are fetched and appended, so the sent
                 // image shows without a full reload.
+                string tgt = _target;
                 List<ChatMessage> got = await Api.FetchChatAsync(_scope, _target, _lastId, true, ChannelVisibleNow(), null);
-                if (got != null) AppendMessages(got);
+                if (got != null && tgt == _target) AppendMessages(got);
                 ScrollBottom();
                 if (_scope == "dm") LoadStateNow();
                 UpdateInputBar();

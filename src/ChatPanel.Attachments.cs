@@ -94,8 +94,9 @@ namespace Update
                 _input.Text = "";
                 // Fetches only messages after _lastId, so the new image message is appended rather
                 // than the whole history reloaded.
+                string tgt = _target;
                 var fresh = await Api.FetchChatAsync(_scope, _target, _lastId, true, ChannelVisibleNow(), null);
-                if (fresh != null) AppendMessages(fresh);
+                if (fresh != null && tgt == _target) AppendMessages(fresh);
                 ScrollBottom();
                 if (_scope == "dm") LoadStateNow();
                 UpdateInputBar();
@@ -130,8 +131,9 @@ namespace Update
                 // used for images and the 2 used for clips.
                 await Api.ChatSendAsync(_scope, _target, _input.Text.Trim(), 3, token);
                 _input.Text = "";
+                string tgt = _target;
                 var fresh = await Api.FetchChatAsync(_scope, _target, _lastId, true, ChannelVisibleNow(), null);
-                if (fresh != null) AppendMessages(fresh);
+                if (fresh != null && tgt == _target) AppendMessages(fresh);
                 ScrollBottom();
                 if (_scope == "dm") LoadStateNow();
             }
@@ -305,7 +307,7 @@ namespace Update
                 {
                     _input.Text = "";
                     var fresh = await Api.FetchChatAsync(_scope, _target, _lastId, true, ChannelVisibleNow(), null);
-                    if (fresh != null) AppendMessages(fresh);
+                    if (fresh != null && _scope == scope && _target == target) AppendMessages(fresh);
                     ScrollBottom();
                     if (_scope == "dm") LoadStateNow();
                 }

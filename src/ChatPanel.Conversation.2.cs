@@ -501,8 +501,9 @@ namespace Update {
                 _input.Text = "";
                 // Only messages after _lastId are fetched, so the sent message arrives with any
                 // others that came in meanwhile.
+                string tgt = _target;
                 List<ChatMessage> page = await Api.FetchChatAsync(_scope, _target, _lastId, true, ChannelVisibleNow(), null);
-                if (page != null) AppendMessages(page);
+                if (page != null && tgt == _target) AppendMessages(page);
                 // A second scroll is queued for after pending layout messages have run, because
                 // the content height can still grow after this call.
                 ScrollBottom();

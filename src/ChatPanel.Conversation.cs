@@ -591,8 +591,9 @@ namespace Update
                 // draft.
                 _input.Text = "";
                 // Fetching from _lastId pulls the just-sent message and anything newer.
+                string tgt = _target;
                 var got = await Api.FetchChatAsync(_scope, _target, _lastId, true, ChannelVisibleNow(), null);
-                if (got != null) AppendMessages(got);
+                if (got != null && tgt == _target) AppendMessages(got);
                 ScrollBottom();
                 // The second, deferred scroll runs after queued layout work has grown the content.
                 BeginInvoke((Action)(ScrollBottom));

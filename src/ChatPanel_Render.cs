@@ -33,9 +33,10 @@ namespace Update
             if (Api == null || _target == "") return;
             try
             {
-                int n = _signOuts;
+                int n = _signOuts; string tgt = _target;
                 var msgs = await Api.FetchChatAsync(_scope, _target, 0, IsActive(), ChannelVisibleNow());
-                if (n != _signOuts) return;
+                // A sign-out or a switch to another conversation meanwhile drops the late reply.
+                if (n != _signOuts || tgt != _target) return;
                 if (msgs != null) AppendMessages(msgs);
                 // Only a ChatMessageList result with a non-empty Now updates _syncSince; a plain
                 // list or a null result leaves it untouched.

@@ -29,7 +29,9 @@ namespace Update
             if (Api == null || _target == "") return;
             try
             {
+                string tgt = _target;
                 var list = await Api.FetchChatAsync(_scope, _target, 0, IsActive(), ChannelVisibleNow());
+                if (tgt != _target) return; // switched to another conversation meanwhile
                 if (list != null) AppendMessages(list);
                 var l2 = list as ChatMessageList;
                 // The server's Now stamp is kept only after the messages are appended. It becomes

@@ -106,6 +106,17 @@ namespace Update.Tests
                     Click(badge);
                     await Ui.Until(() => cb.ActiveDmTarget == a.Id && Shown(cb).Any(m => m.Body == text));
                     await Ui.Until(() => Polled(fb) == 0 && !badge.Visible);
+
+                    // A switch while the channel's load is still out: its late reply stays out of
+                    // the direct messages, whose own load still shows.
+                    Ui.Call(ca, "SelectChannel", State(ca).Channels.First(c => c.Name == "general"));
+                    string later = "see you there " + Tag();
+                    await Send(ca, later);
+                    Ui.Call(cb, "SelectChannel", State(cb).Channels.First(c => c.Name == "general"));
+                    Ui.Call(cb, "SelectDm", a.Id, a.Name);
+                    await Ui.Until(() => Shown(cb).Any(m => m.Body == text));
+                    await Task.Delay(1000);
+                    Assert.DoesNotContain(Shown(cb), m => m.Body == later);
                 }
             });
         }
