@@ -876,6 +876,8 @@ namespace Update
         {
             if (_api == null || _editChar == null) return;
             InvCharEdit c = _editChar;
+            foreach (TextBox t in new[] { _ceClass, _ceLevel, _ceResets, _ceGres, _ceMoney, _ceLvlUp, _cePk, _ceStr, _ceAgi, _ceVit, _ceEne, _ceCmd, _ceMlvl, _ceMexp, _ceMpoint })
+            { int v; if (!int.TryParse(t.Text.Trim(), out v)) { _ceStatus.Text = "Само цели числа: " + t.Text; _ceStatus.ForeColor = Accent; return; } }
             c.Class = PInt(_ceClass);
             c.Level = PInt(_ceLevel);
             c.Resets = PInt(_ceResets);

@@ -1668,13 +1668,15 @@ namespace Update
         }
 
         /// <summary>
-        /// Copies every field into the open character object and sends it. PInt turns empty or
-        /// non-numeric text into 0, so a Level box holding "abc" saves Level 0.
+        /// Copies every field into the open character object and sends it. A box that is empty or
+        /// not a whole number (a Level box holding "abc") stops the save, so no field is saved as 0.
         /// </summary>
         private void DoCharSave()
         {
             if (_api == null || _editChar == null) return;
             InvCharEdit c = _editChar;
+            foreach (TextBox t in new[] { _ceClass, _ceLevel, _ceResets, _ceGres, _ceMoney, _ceLvlUp, _cePk, _ceStr, _ceAgi, _ceVit, _ceEne, _ceCmd, _ceMlvl, _ceMexp, _ceMpoint })
+            { int v; if (!int.TryParse(t.Text.Trim(), out v)) { _ceStatus.Text = AdminText.T("Whole numbers only: ", "Само цели числа: ") + t.Text; _ceStatus.ForeColor = Accent; return; } }
             c.Class = PInt(_ceClass);
             c.Level = PInt(_ceLevel);
             c.Resets = PInt(_ceResets);

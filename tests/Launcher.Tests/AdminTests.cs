@@ -343,6 +343,16 @@ namespace Update.Tests
                 Click(F<FlatButton>(inv, "_setPass"));
                 await Ui.Until(() => F<ListView>(inv, "_lvPassChg").Items.Count == 1);
                 Assert.Contains(player.Name, F<Label>(inv, "_adminStatus").Text);
+                // The character editor refuses a box that is not a number rather than saving it as 0.
+                Character ch = player.Characters[0];
+                Ui.Call(inv, "OpenCharEditor", ch.Name);
+                await Ui.Until(() => F<InvCharEdit>(inv, "_editChar") != null);
+                F<TextBox>(inv, "_ceMoney").Text = "9x";
+                Click(F<FlatButton>(inv, "_ceSave"));
+                Assert.Contains("9x", F<Label>(inv, "_ceStatus").Text);
+                F<TextBox>(inv, "_ceMoney").Text = "12345";
+                Click(F<FlatButton>(inv, "_ceSave"));
+                await Ui.Until(() => { lock (Stand.Server.Data) return ch.Zen == 12345; });
 
                 Click(F<FlatButton>(inv, "_tabTk"));
                 ListView tickets = F<ListView>(inv, "_lvTk");
