@@ -407,7 +407,12 @@ namespace Update
 
         void FillItems() { RebuildItemList(""); }
 
-        void FilterItems() { RebuildItemList((_itemSearch.Text ?? "").Trim().ToLowerInvariant()); }
+        void FilterItems()
+        {
+            // Focus clearing the grey hint, or putting it back, filters nothing: the full list keeps its pick.
+            if ((_itemSearch.Text.Trim() == "" || _itemSearch.Text == (string)_itemSearch.Tag) && _shownItems.Count == _info.Items.Count + 1) return;
+            RebuildItemList((_itemSearch.Text ?? "").Trim().ToLowerInvariant());
+        }
 
         void RebuildItemList(string q)
         {
@@ -547,7 +552,7 @@ namespace Update
         void ApplyMakeString()
         {
             List<int> nums = new List<int>();
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(_makeStr.Text ?? "", @"-?\d+"))
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(_makeStr.Text == (string)_makeStr.Tag ? "" : _makeStr.Text ?? "", @"-?\d+"))
             {
                 // Numbers too large for int are dropped silently. The positions after them then
                 // shift left by one.

@@ -513,6 +513,8 @@ namespace Update
 
         private void FilterItems()
         {
+            // Focus clearing the grey hint, or putting it back, filters nothing: the full list keeps its pick.
+            if ((_itemSearch.Text.Trim() == "" || _itemSearch.Text == (string)_itemSearch.Tag) && _shownItems.Count == _info.Items.Count + 1) return;
             RebuildItemList((_itemSearch.Text ?? "").Trim().ToLowerInvariant());
         }
 
@@ -669,7 +671,8 @@ namespace Update
         private void ApplyMakeString()
         {
             List<int> nums = new List<int>();
-            foreach (Match m in Regex.Matches(_makeStr.Text ?? "", @"-?\d+")) { int v; if (int.TryParse(m.Value, out v)) nums.Add(v); }
+            // The grey hint's own numbers are no input: the box then reads as empty.
+            foreach (Match m in Regex.Matches(_makeStr.Text == (string)_makeStr.Tag ? "" : _makeStr.Text ?? "", @"-?\d+")) { int v; if (int.TryParse(m.Value, out v)) nums.Add(v); }
             // Checked after parsing but before any box is touched, so nothing changes without a
             // picked item.
             if (SelectedItem() == null) { _status.Text = AdminText.T("Select an item first, then Apply.", "Първо избери предмет, после Приложи."); _status.ForeColor = Color.OrangeRed; return; }

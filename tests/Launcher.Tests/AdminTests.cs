@@ -277,6 +277,12 @@ namespace Update.Tests
                 F<TextBox>(rc, "_charName").Text = ch.Name;
                 F<TextBox>(rc, "_wc").Text = "500";
                 F<ListBox>(rc, "_itemList").SelectedIndex = 1;
+                // Apply with only the grey hint in the /make box fills in none of its numbers, and
+                // the search box clearing its hint on focus keeps the picked item.
+                Click(F<Button>(rc, "_vipFill"));
+                Assert.Equal(0, F<ComboBox>(rc, "_ilevel").SelectedIndex);
+                Ui.Call(F<TextBox>(rc, "_itemSearch"), "OnGotFocus", EventArgs.Empty);
+                Assert.Equal(1, F<ListBox>(rc, "_itemList").SelectedIndex);
                 Click(F<FlatButton>(rc, "_btnSend"));
                 await Ui.Until(() => { lock (Stand.Server.Data) return ch.Mail == 1; });
 
